@@ -1,0 +1,45 @@
+namespace Accessory.Programming.Software
+{
+    /// <summary>
+    /// Upgrade failure codes start at 1000 and run without gaps, so a new code should take the next
+    /// free number rather than reuse one.
+    /// </summary>
+    public enum Errors
+    {
+        FLIP_NOT_INSTALLED                      = 1000,
+        SELECTED_DEVICE_NOT_EXIST               = 1001,
+        UPGRADE_PACKAGE_NOT_VALID               = 1002,
+        UPGRADE_PACKAGE_NOT_FOUND               = 1003,
+        ATMEL_FIRMWARE_INVALID                  = 1004,
+        UNABLE_TO_CONNECT_FOR_CSR_UPGRADE       = 1005,
+        UNABLE_TO_CONNECT_FOR_ATMEL_UPGRADE     = 1006,
+        NOT_IN_CSR_MODE                         = 1007,
+        /// <summary>
+        /// Device mode is checked before any stage and again after the CSR and Atmel stages, each
+        /// check reporting its own code.
+        /// </summary>
+        NOT_IN_CDC_MODE_INITIALLY               = 1008,
+        NOT_IN_CDC_MODE_AFTER_CSR_UPGRADE       = 1009,
+        NOT_IN_CDC_MODE_AFTER_ATMEL_UPGRADE     = 1010,
+        NOT_IN_ATMEL_DFU_MODE                   = 1011,
+        CSR_NOT_SUCCESSFULLY_UPGRADED           = 1012,
+        ATMEL_NOT_SUCCESSFULLY_UPGRADED         = 1013,
+        UNABLE_TO_RETRIEVE_LOG                  = 1014,
+        /// <summary>
+        /// Reports an unexpected exception rather than a specific failed step.
+        /// </summary>
+        EXCEPTION                               = 1015,
+        UNABLE_TO_DETERMINE_CHECKSUM            = 1016,
+        UNABLE_TO_RETRIEVE_BT_ADDRESS           = 1017,
+        NOT_IN_DSP_DFU_MODE                     = 1018,
+        DSP_NOT_SUCCESSFULLY_UPGRADED           = 1019,
+        UNABLE_TO_CONNECT_FOR_DSP_UPGRADE       = 1020,
+        /// <summary>
+        /// The NXP_KU84 stage has its own connect, mode and success codes, like the CSR, Atmel and
+        /// DSP stages.
+        /// </summary>
+        NXP_KU84_NOT_SUCCESSFULLY_UPGRADED      = 1021,
+        UNABLE_TO_CONNECT_FOR_NXP_KU84_UPGRADE  = 1022,
+        NOT_IN_NXP_KU84_DFU_MODE                = 1023
+    }
+}

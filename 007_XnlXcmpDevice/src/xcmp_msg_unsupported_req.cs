@@ -1,0 +1,53 @@
+using System;
+
+namespace XnlXcmpDevice
+{
+    public class xcmp_msg_unsupported_req
+    {
+        /// <summary>
+        /// Replies with the request opcode after setting the reply bit. For example, 0x040B becomes
+        /// 0x840B. The opcode goes out high byte first, followed by result code 3.
+        /// </summary>
+        public static success_failure_t xcmp_msg_send_unsupported_xcmp_msg_reply(ushort unsupported_xcmp_opcode)
+        {
+            byte[] udata = new byte[3];
+            success_failure_t resp = success_failure_t.FAILURE;
+            try
+            {
+                unsupported_xcmp_opcode |= 0x8000;
+                udata[0] = (byte)(unsupported_xcmp_opcode >> 8);
+                udata[1] = (byte)unsupported_xcmp_opcode;
+                udata[2] = (byte)3;
+                resp = xnl_msg_data_msg.xnl_tx_data_msg(3, udata , 3);
+            }
+            catch (Exception e)
+            {
+                xnl_device.writeLog(e.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + e.StackTrace);
+            }
+            return resp;
+        }
+
+        /// <summary>
+        /// Same reply form as the unsupported reply, but with result code 4. The parameter is
+        /// treated as an opcode and gets the reply bit.
+        /// </summary>
+        public static success_failure_t xcmp_msg_send_invalid_xcmp_msg_reply(ushort invalid_xcmp_parameter)
+        {
+            byte[] udata = new byte[3];
+            success_failure_t resp = success_failure_t.FAILURE;
+            try
+            {
+               invalid_xcmp_parameter |= 0x8000;
+                udata[0] = (byte)(invalid_xcmp_parameter >> 8);
+                udata[1] = (byte)invalid_xcmp_parameter;
+                udata[2] = (byte)4;
+                resp = xnl_msg_data_msg.xnl_tx_data_msg(3, udata, 3);
+            }
+            catch (Exception e)
+            {
+                xnl_device.writeLog(e.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + e.StackTrace);
+            }
+            return resp;
+        }
+    }
+}
