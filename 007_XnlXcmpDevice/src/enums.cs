@@ -62,7 +62,19 @@ namespace XnlXcmpDevice
         /// <summary>
         /// The value 4 is set explicitly, so 2 and 3 are unused here.
         /// </summary>
-        REPLY_INVALID_PARA = 4
+        REPLY_INVALID_PARA = 4,
+
+        /* The same codes under the names the XCMP reply handlers use; the further codes follow 4 */
+        XCMP_RESULT_OK = REPLY_SUCCESS,
+        XCMP_RESULT_INVALID_REQUEST = REPLY_FAILURE,
+        XCMP_RESULT_BAD_FORMAT = REPLY_INVALID_PARA,
+        XCMP_RESULT_BUSY,
+        XCMP_RESULT_COND_NOT_REQUIRED,
+        XCMP_RESULT_DATA_NOT_RDY,
+        XCMP_RESULT_EXT_OUTDEV,
+        XCMP_RESULT_INV_MODE,
+        XCMP_RESULT_INV_ZONE,
+        XCMP_RESULT_TX_TIMEOUT
     }
 
     public enum control_button_state_id_t
@@ -126,7 +138,23 @@ namespace XnlXcmpDevice
     {
         FRSM_SW_VERSION = 0x00,    /* Firmware version string */
         FRSM_HW_NAME    = 0xC0,    /* Hardware version name */
-        FRSM_HW_VERSION = 0xC1     /* Hardware version string */
+        FRSM_HW_VERSION = 0xC1,    /* Hardware version string */
+        XCMP_MSG_OPCODE_VERSION_INFORMATION_SOFTWARE_VERSION = FRSM_SW_VERSION,
+        HARDWARE_NAME_TYPE    = FRSM_HW_NAME,
+        HARDWARE_VERSION_TYPE = FRSM_HW_VERSION
+    }
+
+    /* Value bytes carried by a version information reply after its result byte */
+    public enum xcmp_msg_reply_payload_size_t
+    {
+        XCMP_VERSION_INFORMATION_REPLY_SIZE_0,
+        XCMP_VERSION_INFORMATION_REPLY_VAL_1,
+        XCMP_VERSION_INFORMATION_REPLY_SIZE
+    }
+
+    public enum xnl_setup_opcodes_t
+    {
+        XNL_XCMP_MESSAGE = xnl_device.XNL_PROTO_XCMP
     }
 
     public enum multi_mic_selector_t
@@ -185,6 +213,7 @@ namespace XnlXcmpDevice
     {
         RADIO_MIC_CTRL_MIC_TYPE_INTERNAL    = 0x00,  /* The primarily internal microphone. */
         RADIO_MIC_CTRL_MIC_TYPE_EXTERNAL    = 0x01,  /* Accessory microphones (Surface/Earpiece mics, wired microphones, external array microphones, etc.)  */
+        RADIO_MIC_CTRL_MIC_TYPE_RESERVED,
         RADIO_MIC_CTRL_MIC_TYPE_UNSUPPORTED = 0x0F
     }
 
@@ -192,6 +221,8 @@ namespace XnlXcmpDevice
     {
         RADIO_MIC_CTRL_MIC_STATE_DISABLED = 0x00,    /* No audio sampled from the microphone */
         RADIO_MIC_CTRL_MIC_STATE_ENABLED  = 0x01,    /* Standard microphone audio */
+        RADIO_MIC_CTRL_MIC_STATE_BLUETOOTH_CONNECTED,
+        RADIO_MIC_CTRL_MIC_STATE_BLUETOOTH_CONNECTING,
 
         /* In the RADIO_MIC_CTRL_MIC_STATE_NOISE_SUPPRESSED state, the microphone is enabled with
          * the transmit noise suppression feature active.

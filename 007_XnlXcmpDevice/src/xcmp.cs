@@ -53,8 +53,8 @@ namespace XnlXcmpDevice
                 }
                 switch (XnlXcmpDevice.xnl_device.device.xcmp_state)
                 {
-                    case xcmp_states_t.XCMP_IDLE:
-                        // In idle state only a device-initialisation broadcast is accepted;
+                    case xcmp_states_t.WAITING_FOR_XCMP_DEVINIT:
+                        // While waiting for device init only a device-initialisation broadcast is accepted;
                         // anything else is reported as unsupported without advancing the state.
                         if (xcmp_msg_dev_init_status.XCMP_MSG_OPCODE_BROADCAST_DEVICE_INITIALIZATION_STATUS == xcmp_opcode)
                         {
@@ -662,7 +662,7 @@ namespace XnlXcmpDevice
                             // When the reply is OK and value[0] is 0x00, a software version
                             // request is sent next.
                             if (XnlXcmpDevice.xcmp_msg_ver_info.xcmp_msg_tx_version_info_request((byte)XnlXcmpDevice.version_info_type_t.XCMP_MSG_OPCODE_VERSION_INFORMATION_SOFTWARE_VERSION)
-                                == XnlXcmpDevice.xcmp_return_value_t.XCMP_SUCCESS)
+                                == XnlXcmpDevice.success_failure_t.SUCCESS)
                             {
                             }
                         }
@@ -1049,7 +1049,7 @@ namespace XnlXcmpDevice
         }
 
         /// <summary>
-        /// Parses the radio's init broadcast during the idle state. Only a STATUS init type is
+        /// Parses the radio's init broadcast while waiting for device init. Only a STATUS init type is
         /// accepted and stored; any other type gives FAILURE.
         /// </summary>
         public static success_failure_t xcmp_msg_rx_wait_device_init(UInt16 xcmp_payload)

@@ -34,9 +34,10 @@ namespace XnlXcmpDevice
         public static void xnl_schedule_timer(System.Timers.Timer timer, int delay)
         {
             timer.Interval = delay;
-            // Every call adds another Elapsed handler to the same timer, so scheduling one timer N
-            // times makes each expiry call the handler N times.
-            timer.Elapsed += new System.Timers.ElapsedEventHandler((sender, args) => xnlTimer_Elapsed(timer));
+            // The handler is removed before it is added, so each timer keeps one Elapsed handler
+            // however often it is scheduled.
+            timer.Elapsed -= xnlTimer_Elapsed;
+            timer.Elapsed += xnlTimer_Elapsed;
             timer.Start();
 
         }
@@ -47,8 +48,9 @@ namespace XnlXcmpDevice
             timer.Stop();
         }
 
-        private static void xnlTimer_Elapsed(System.Timers.Timer timer)
+        private static void xnlTimer_Elapsed(object sender, ElapsedEventArgs args)
         {
+            System.Timers.Timer timer = (System.Timers.Timer)sender;
             // Stops the timer on expiry so each scheduling fires once, like a one-shot timer.
             timer.Stop();
             xnl_timers.xnl_handle_timers(timer);

@@ -720,7 +720,7 @@ namespace XnlXcmpDevice
                                         // Until XCMP init reports authentication complete,
                                         // payloads go to the init handler. Its failure cancels the
                                         // enumeration timer and restarts the whole link.
-                                        if (xcmp.xcmp_process_init(xcmp_msg, payload_size) != xnl_return_value_t.XNL_FAILURE)
+                                        if (xcmp.xcmp_process_init(xcmp_msg, payload_size) != xcmp_return_value_t.XCMP_FAILURE)
                                         {
                                             if (device.is_xcmp_authentication_complete)
                                             {

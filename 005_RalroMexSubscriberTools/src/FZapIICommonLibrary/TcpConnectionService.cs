@@ -65,6 +65,7 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
             // is done for them.
             switch(selectedPlatform)
             {
+                case Platform.APX:
                 case Platform.APX_Freon:
                 case Platform.APX_Omap:
                     desc = m_apxNetAdapterDescription;

@@ -601,7 +601,7 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
 
         private string ProcessStrings(string str)
         {
-            const string PAD_CHAR = "\0";
+            const char PAD_CHAR = '\0';
             int index = str.IndexOf(PAD_CHAR);
             if (index > -1)
             {

@@ -10,6 +10,15 @@ namespace RalroMex.SubscriberTools.Library
     /// </summary>
     public class Image
     {
+        /// <summary>
+        /// Image types written to boot memory: a zero fill, an 0xFF (erased) fill, an 0xFE fill,
+        /// or the image's own data.
+        /// </summary>
+        public const UInt16 INFTYPE_CLEAR = (UInt16)BBFImageType.Zero_Fill;
+        public const UInt16 INFTYPE_ERASED = (UInt16)BBFImageType.FF_Fill;
+        public const UInt16 INFTYPE_BOOT = (UInt16)BBFImageType.FE_Fill;
+        public const UInt16 INFTYPE_INFOACQ = (UInt16)BBFImageType.Binary_Data;
+
         private string m_secMagicNum;
         private UInt16 m_secHeaderSize;
         private UInt16 m_AUE;

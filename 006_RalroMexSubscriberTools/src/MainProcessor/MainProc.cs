@@ -328,7 +328,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                         if (port != "USB")
                             throw new ArgumentOutOfRangeException("Unsupported Com Type:" + port);
 
-                        blankFlash = new FileSystem.USBBlankFlash_AM335(image, progress, logToForm);
+                        blankFlash = new USBBlankFlash_AM335(image, progress, logToForm);
                     }
                     break;
                 case Platform.MPC111:
@@ -342,7 +342,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                     if (port == "USB")
                         throw new ArgumentOutOfRangeException("Unsupported Com Type:" + port);
 
-                    blankFlash = new FileSystem.UART_BlankFlash_Freon(image, port, progress, logToForm);
+                    blankFlash = new UART_BlankFlash_Freon(image, port, progress, logToForm);
                 }
                     break;
                 case Platform.TPG2200:
@@ -350,7 +350,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                    if (port == "USB")
                         throw new ArgumentOutOfRangeException("Unsupported Com Type:" + port);
             
-                   blankFlash = new FileSystem.UART_BlankFlash_AM335(image, port, progress, logToForm);
+                   blankFlash = new UART_BlankFlash_AM335(image, port, progress, logToForm);
                 }
                     break;
 

@@ -161,8 +161,9 @@ namespace RalroMex.SubscriberTools.MainProcessor
         }
 
         /// <summary>
-        /// Gives the listener 2 s and the queue processor 0.1 s to notice the stop event before
-        /// aborting them. Worker threads are not joined and can outlive the socket shutdown.
+        /// Gives the listener 2 s to notice the stop event, then closes its socket to end a pending
+        /// receive, and waits for both threads. Worker threads are not joined and can outlive the
+        /// socket shutdown.
         /// </summary>
         public void StopTFTPServer()
         {
@@ -175,7 +176,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 m_tftpListenerThread.Join(2000);
                 if (m_tftpListenerThread != null && m_tftpListenerThread.IsAlive)
                 {
-                    m_tftpListenerThread.Abort();
+                    m_listenerSocket.Close();
                     m_tftpListenerThread.Join();
                 }
                 m_tftpListenerThread = null;
@@ -186,7 +187,6 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 m_queueProcessorThread.Join(100);
                 if (m_queueProcessorThread != null && m_queueProcessorThread.IsAlive)
                 {
-                    m_queueProcessorThread.Abort();
                     m_queueProcessorThread.Join();
                 }
                 m_queueProcessorThread = null;
@@ -194,9 +194,8 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
             if (m_listenerSocket != null)
             {
-                // Shutdown happens after both threads are stopped, so no receive is in progress on
-                // this socket.
-                m_listenerSocket.Shutdown(SocketShutdown.Both);
+                // Released after both threads are stopped, so no receive is in progress on this
+                // socket. A UDP socket has no connection to shut down.
                 m_listenerSocket.Dispose();
                 m_listenerSocket = null;
             }

@@ -39,9 +39,8 @@ namespace RalroMex.SubscriberTools.MainProcessor
         /// <returns></returns>
         private void DoPlatformCheck()
         {
-            // Compares only the first character of the version string against 6. For example,
-            // "6.1" passes.
-            if (char.GetNumericValue(System.Environment.OSVersion.Version.ToString().ElementAt(0)) < 6)
+            // Compares the major version against 6. For example, "6.1" and "10.0" pass.
+            if (System.Environment.OSVersion.Version.Major < 6)
             {
                 throw new FZapExceptionClass(Status.FZAPI_UNSPECIFIED_ERROR, "USB BlankFlashing Only Available on Machines with Windows 7 and above", "USB BlankFlashing Only Available on Machines with Windows 7 and above");
             }

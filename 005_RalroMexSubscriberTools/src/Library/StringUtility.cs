@@ -1,0 +1,39 @@
+using System;
+using System.Text;
+
+namespace RalroMex.SubscriberTools.Library
+{
+    public static class StringUtility
+    {
+        /// <summary>
+        /// Two upper-case hex digits per byte, no separators. A length of 0 takes every byte from
+        /// offset to the end of the array.
+        /// </summary>
+        public static string ConvertByteArrayToHexString(byte[] data, int offset, int length)
+        {
+            if (length == 0)
+            {
+                length = data.Length - offset;
+            }
+            StringBuilder hex = new StringBuilder(length * 2);
+            for (int i = offset; i < offset + length; i++)
+            {
+                hex.Append(data[i].ToString("X2"));
+            }
+            return hex.ToString();
+        }
+
+        /// <summary>
+        /// Reads pairs of hex digits (either case) into bytes.
+        /// </summary>
+        public static byte[] ConvertHexStringToByteArray(string hex)
+        {
+            byte[] data = new byte[hex.Length / 2];
+            for (int i = 0; i < data.Length; i++)
+            {
+                data[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            }
+            return data;
+        }
+    }
+}

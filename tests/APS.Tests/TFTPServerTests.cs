@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using RalroMex.SubscriberTools.MainProcessor;
+using Xunit;
+
+namespace APS.Tests
+{
+    /// <summary>
+    /// The TFTP server USBBlankFlash_AM335 starts, on 127.0.0.1 port 69, with the test as the device's
+    /// TFTP client. (Blank flashing lies behind the licence check of FZapProcessor's public calls.)
+    /// </summary>
+    public class TFTPServerTests
+    {
+        private static readonly IPEndPoint Server = new IPEndPoint(IPAddress.Loopback, 69);
+
+        private static byte[] ReadRequest(string file) =>
+            new byte[] { 0, 1 }.Concat(Encoding.ASCII.GetBytes(file + "\0octet\0")).ToArray();
+
+        private static byte[] Ack(int block) => new byte[] { 0, 4, (byte)(block >> 8), (byte)block };
+
+        private static bool WaitFor(Func<bool> condition, int timeoutMs)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < timeoutMs) Thread.Sleep(10);
+            return condition();
+        }
+
+        [Fact]
+        public void ServesItsDataToAReadRequestAndReportsSuccess()
+        {
+            byte[] data = new byte[1300];
+            new Random(1).NextBytes(data);
+            var log = new ConcurrentQueue<string>();
+            var server = new TFTPServer("127.0.0.1", data, msg => log.Enqueue(msg), null);
+            server.StartTFTPServer();
+            try
+            {
+                using (var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                {
+                    client.Client.ReceiveTimeout = 5000;
+                    client.Send(ReadRequest("bootfile.bin"), Server);
+                    var received = new MemoryStream();
+                    for (int block = 1; ; block++)
+                    {
+                        IPEndPoint from = null;
+                        byte[] packet = client.Receive(ref from);
+                        Assert.Equal(new byte[] { 0, 3, (byte)(block >> 8), (byte)block }, packet.Take(4));
+                        received.Write(packet, 4, packet.Length - 4);
+                        client.Send(Ack(block), from);
+                        if (packet.Length < 4 + 512) break;
+                    }
+                    Assert.Equal(data, received.ToArray());
+                }
+                Assert.True(WaitFor(() => log.Any(m => m.Contains("transfered successfully")), 5000));
+            }
+            finally
+            {
+                server.StopTFTPServer();
+            }
+            Assert.True(server.GetTFTPResult());
+        }
+
+        [Fact]
+        public void ClientThatStopsAcknowledgingNewBlocksMakesItReportFailure()
+        {
+            byte[] data = new byte[2000];
+            var log = new ConcurrentQueue<string>();
+            var server = new TFTPServer("127.0.0.1", data, msg => log.Enqueue(msg), null);
+            server.StartTFTPServer();
+            try
+            {
+                using (var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                {
+                    client.Client.ReceiveTimeout = 2000;
+                    client.Send(ReadRequest("bootfile.bin"), Server);
+                    // Block 1 is acknowledged, then every block sent again only gets block 1's ACK.
+                    int sent = 0;
+                    try
+                    {
+                        for (; sent < 10; sent++)
+                        {
+                            IPEndPoint from = null;
+                            client.Receive(ref from);
+                            client.Send(Ack(1), from);
+                        }
+                    }
+                    catch (SocketException) { } // the server has given up: nothing more comes
+                    Assert.Equal(4, sent);
+                }
+                Assert.True(WaitFor(() => !server.GetTFTPResult(), 5000));
+            }
+            finally
+            {
+                server.StopTFTPServer();
+            }
+            Assert.False(server.GetTFTPResult());
+            Assert.Contains(log, m => m.Contains("TFTP Transfer Failed"));
+        }
+    }
+}
