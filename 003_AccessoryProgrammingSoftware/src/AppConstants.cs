@@ -43,6 +43,11 @@ namespace Accessory.Programming.Software
         public const int DATA_BITS = 8;
         public const Parity PARITY = Parity.None;
         public const StopBits STOP_BITS = StopBits.One;
+        /// <summary>
+        /// ACMP log request: payload { ACMP_READ_LOG, offset u16, count u16 }; the reply payload is
+        /// { ACMP_READ_LOG, count log bytes from offset }.
+        /// </summary>
+        public const byte ACMP_READ_LOG = 0x87;
 
         #endregion
 
@@ -63,6 +68,12 @@ namespace Accessory.Programming.Software
         public const int DUMP_PSKEY_TIMEOUT = 10000;
         public const int MERGE_PSKEY_TIMEOUT = 10000;
         public const int CSR_EXIT_TIMEOUT = 10000;
+        public const int TENTH_OF_A_SECOND = 100;
+        public const uint ONE_SECOND = 1000;
+        public const uint TWO_SECONDS = 2000;
+        public const uint FIVE_SECONDS = 5000;
+        public const uint TEN_SECONDS = 10000;
+        public const uint TWENTY_SECONDS = 20000;
 
         #endregion
 

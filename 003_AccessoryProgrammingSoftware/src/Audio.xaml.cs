@@ -276,7 +276,7 @@ namespace Accessory.Programming.Software
                                 // The CRC is seeded with 0xFFFF and covers the 8-byte header plus
                                 // the payload. Example: size 3 checks rmessage[0..10], and the
                                 // received CRC sits in rmessage[11..12] of a 13-byte frame.
-                                crc = AccyUtils.CalculateCRC(rmessage, size + 8, crc);
+                                crc = AccyUtils.CalculateCRC(rmessage, size + 8, 0xFFFF);
                                 if (crc == crcRes)
                                 {
                                     // Only a frame whose CRC matches reaches this point. A CRC

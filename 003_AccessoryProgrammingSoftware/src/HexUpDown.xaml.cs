@@ -71,11 +71,16 @@ namespace Accessory.Programming.Software {
             }
             this.Value = decimal.Zero;
         }
+        /// <summary>
+        /// How typed text is read back: hex here, decimal in NumericUpDown.
+        /// </summary>
+        protected System.Globalization.NumberStyles textStyle = System.Globalization.NumberStyles.AllowHexSpecifier;
+
         private void ValueText_LostFocus(object sender, RoutedEventArgs e) {
             uint parseHexValue = 0;
             // Empty or non-hex text becomes 0, which is then clamped to at least Minimum. For
             // example, "1F" gives 31.
-            if (!uint.TryParse(ValueText.Text, System.Globalization.NumberStyles.AllowHexSpecifier, null, out parseHexValue)) {
+            if (!uint.TryParse(ValueText.Text, textStyle, null, out parseHexValue)) {
                 parseHexValue = 0;
             }
             this.Value = setValue(parseHexValue);

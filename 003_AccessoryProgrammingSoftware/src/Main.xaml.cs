@@ -139,6 +139,8 @@ namespace Accessory.Programming.Software
 
                 deviceInformationWorker.DoWork += new DoWorkEventHandler(deviceInformationWorker_DoWork);
 
+                this.AddHandler(CloseableTabItem.CloseTabEvent, new RoutedEventHandler(CloseTab));
+
                 //create context menu items
                 CreateContextMenuItems();
                 
@@ -3007,7 +3009,7 @@ namespace Accessory.Programming.Software
                         }
                         AccyUtils.buffer_read_u16(message, ref offset, ref remaining, ref rxCrc);
                         AccyUtils.writeUInt16(packet, length + 8, rxCrc);
-                        crc = AccyUtils.CalculateCRC(packet, length + 8, crc);
+                        crc = AccyUtils.CalculateCRC(packet, length + 8, 0xFFFF);
                         if (crc != rxCrc)
                             continue;
 
@@ -3047,6 +3049,10 @@ namespace Accessory.Programming.Software
                                     case 194:
                                         deviceInfo = new byte[packet[9]];
                                         Array.Copy(packet, 10, deviceInfo, 0, packet[9]);
+                                        break;
+                                    case 134:
+                                        deviceInfo = new byte[packet[14]];
+                                        Array.Copy(packet, 15, deviceInfo, 0, packet[14]);
                                         break;
                                     case 132:
                                         byte[] cpData = new byte[packet.Length - 11];
@@ -3344,7 +3350,7 @@ namespace Accessory.Programming.Software
                         {
                             ComboBox cb = (ComboBox)item.Value.control;
                             lbl = (TextBox)item.Value.controlLbl;
-                            if (item.Value.value[0] == 0xDEADBEAD)
+                            if (item.Value.value[0] == accycp.Codeplug.CODEPLUG_UNSET_VALUE)
                             {
                                 for (int i = 0; i < item.Value.itemValues.Length; i++)
                                 {
@@ -3389,7 +3395,7 @@ namespace Accessory.Programming.Software
                         {
                             NumericUpDown nud = (NumericUpDown)item.Value.control;
                             lbl = (TextBox)item.Value.controlLbl;
-                            if ((item.Value.value[0] == 0xDEADBEAD) || (item.Value.value[0] < item.Value.minimum) || (item.Value.value[0] > item.Value.maximum))
+                            if ((item.Value.value[0] == accycp.Codeplug.CODEPLUG_UNSET_VALUE) || (item.Value.value[0] < item.Value.minimum) || (item.Value.value[0] > item.Value.maximum))
                             {
                                 lbl.Foreground = Brushes.Red;
                                 nud.IsEnabled = false;
@@ -3406,7 +3412,7 @@ namespace Accessory.Programming.Software
                         {
                             HexUpDown hud = (HexUpDown)item.Value.control;
                             lbl = (TextBox)item.Value.controlLbl;
-                            if ((item.Value.value[0] == 0xDEADBEAD) || (item.Value.value[0] < item.Value.minimum) || (item.Value.value[0] > item.Value.maximum))
+                            if ((item.Value.value[0] == accycp.Codeplug.CODEPLUG_UNSET_VALUE) || (item.Value.value[0] < item.Value.minimum) || (item.Value.value[0] > item.Value.maximum))
                             {
                                 lbl.Foreground = Brushes.Red;
                                 hud.IsEnabled = false;
@@ -3466,7 +3472,7 @@ namespace Accessory.Programming.Software
                                 chk.IsEnabled = true;
                                 chk.IsChecked = true;
                             }
-                            else if (item.Value.value[0] == 0xDEADBEAD)
+                            else if (item.Value.value[0] == accycp.Codeplug.CODEPLUG_UNSET_VALUE)
                             {
                                 lbl.Foreground = Brushes.Red;
                                 chk.IsEnabled = false;
@@ -3477,17 +3483,17 @@ namespace Accessory.Programming.Software
                         {
                             TextBox tb = (TextBox)item.Value.control;
                             lbl = (TextBox)item.Value.controlLbl;
-                            if (item.Value.value[0] == 0xDEADBEAD)
+                            if (item.Value.value[0] == accycp.Codeplug.CODEPLUG_UNSET_VALUE)
                             {
                                 lbl.Foreground = Brushes.Red;
                                 lbl.IsEnabled = false;
-                                tb.Text = item.Value.defaultValue.ToString();
+                                tb.Text = string.Join(" ", Array.ConvertAll(item.Value.defaultValue, v => "0x" + ((uint)v).ToString("X" + item.Value.size / 4)));
                             }
                             else
                             {
                                 lbl.Foreground = Brushes.Black;
                                 tb.IsEnabled = true;
-                                tb.Text = item.Value.value.ToString();
+                                tb.Text = string.Join(" ", Array.ConvertAll(item.Value.value, v => "0x" + ((uint)v).ToString("X" + item.Value.size / 4)));
                             }
                         }
                     }
@@ -3877,22 +3883,7 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                if (Doc == null)
-                    throw new ArgumentNullException("Doc");
-                if (Alg == null)
-                    throw new ArgumentNullException("Alg");
-
-                XmlElement encryptedElement = Doc.GetElementsByTagName("EncryptedData")[0] as XmlElement;
-                if (encryptedElement == null)
-                {
-                    throw new XmlException("The EncryptedData element was not found.");
-                }
-
-                EncryptedData edElement = new EncryptedData();
-                edElement.LoadXml(encryptedElement);
-                EncryptedXml exml = new EncryptedXml();
-                byte[] rgbOutput = exml.DecryptData(edElement, Alg);
-                exml.ReplaceData(encryptedElement, rgbOutput);
+                LmxFile.Decrypt(Doc, Alg);
             }
             catch (Exception e0)
             {

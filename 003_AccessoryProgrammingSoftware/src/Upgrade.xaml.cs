@@ -455,9 +455,9 @@ namespace Accessory.Programming.Software
 
                     // Start upgrading all devices in group asynchronously
                     overallUpgrading = true;
-                    // BeginInvoke runs upgradeProcess on a thread-pool thread; the selected
-                    // package name is passed as text.
-                    new OneArgDelegate(upgradeProcess).BeginInvoke(fwVersionCbo.SelectedItem.ToString(), null, null);
+                    // upgradeProcess runs on a thread-pool thread; the selected package name is
+                    // passed as text.
+                    ThreadPool.QueueUserWorkItem(upgradeProcess, fwVersionCbo.SelectedItem.ToString(), false);
                 }
                 else // Close button
                 {

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 
 namespace Accessory.Programming.Software
@@ -9,6 +10,12 @@ namespace Accessory.Programming.Software
         /// </summary>
         public App()
         {
+        }
+
+        [STAThread]
+        public static void Main()
+        {
+            new App().Run(new Main());
         }
     } //end class
 }
