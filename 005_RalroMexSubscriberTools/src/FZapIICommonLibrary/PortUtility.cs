@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Management;
 using System.Net.NetworkInformation;
@@ -11,22 +12,20 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
     public static class PortUtility
     {
         /// <summary>
-        /// IPv4 addresses of every network adapter whose description contains adapterDescription;
+        /// IPv4 addresses of the first network adapter whose description contains adapterDescription;
         /// an empty list when there is none.
         /// </summary>
         public static List<string> FindDeviceIPAddresses(string adapterDescription)
         {
             List<string> addresses = new List<string>();
-            foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
+            NetworkInterface adapter = FindNetworkAdapter(adapterDescription);
+            if (adapter != null)
             {
-                if (ni.Description.Contains(adapterDescription))
+                foreach (UnicastIPAddressInformation ip in adapter.GetIPProperties().UnicastAddresses)
                 {
-                    foreach (UnicastIPAddressInformation ip in ni.GetIPProperties().UnicastAddresses)
+                    if (ip.Address.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        if (ip.Address.AddressFamily == AddressFamily.InterNetwork)
-                        {
-                            addresses.Add(ip.Address.ToString());
-                        }
+                        addresses.Add(ip.Address.ToString());
                     }
                 }
             }
@@ -34,23 +33,67 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
         }
 
         /// <summary>
-        /// The port name (COMx) of the first serial port whose PNP device ID holds VID_vid and
-        /// PID_pid; "" when there is none.
+        /// Finds the network adapter whose description contains description (the am335x one: "AM335x USB")
         /// </summary>
-        public static string GetPortNumOfUSBModem(string vid, string pid)
+        /// <returns></returns>
+        public static NetworkInterface FindNetworkAdapter(string description)
         {
-            using (ManagementObjectSearcher search = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort"))
+                   
+            NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+            NetworkInterface niadapter = null;
+            if (networkInterfaces != null)
             {
-                foreach (ManagementObject mObj in search.Get())
+                foreach (NetworkInterface ni in networkInterfaces)
                 {
-                    string pnpid = (string)mObj["PNPDeviceID"];
-                    if (pnpid.Contains("PID_" + pid) && pnpid.Contains("VID_" + vid))
+                    // The first adapter whose description contains description is used.
+                    if (ni.Description.Contains(description))
                     {
-                        return (string)mObj["DeviceID"];
+                        niadapter = ni;
+                        break;
                     }
                 }
             }
-            return "";
+
+            return niadapter;         
+        }
+
+        /// <summary>
+        /// Function to search the available ports and detect the am335 uart-modem. Prefixed
+        /// USB 0CAD 1050  from the AM335x_transfer.ini
+       /// </summary>
+        /// <param name="vid_in"></param>
+        /// <param name="pid_in"></param>
+        /// <returns></returns>
+        public static String GetPortNumOfUSBModem(string vid_in, params string[] pid_in)
+        {
+            string uartPortNum = "";
+
+            using (ManagementObjectSearcher search_win32_SerialPort = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort"))
+            {
+
+                foreach (ManagementObject mObj in search_win32_SerialPort.Get())
+                {
+
+                    string pnpid = (string)mObj["PNPDeviceID"];
+
+                    foreach (string currpid in pid_in)
+                    {
+                        // Both VID_ and PID_ are matched as substrings of PNPDeviceID. The first
+                        // matching port wins.
+                        if (pnpid.Contains("PID_" + currpid) && pnpid.Contains("VID_" + vid_in))
+                        {
+                            uartPortNum = (string)mObj["DeviceID"];
+                            break;
+                        }
+                    }
+
+                    if (uartPortNum != "")
+                    {
+                        break;
+                    }
+                }
+            }
+            return uartPortNum;
         }
     }
 }

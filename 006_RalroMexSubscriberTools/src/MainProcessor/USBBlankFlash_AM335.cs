@@ -56,14 +56,14 @@ namespace RalroMex.SubscriberTools.MainProcessor
             int total = 6 * 4;
            
             m_logToForm("Waiting for Network Interface AM335x");
-            NetworkInterface niAdapter = FindNetworkAdapter();
+            NetworkInterface niAdapter = PortUtility.FindNetworkAdapter("AM335x USB");
           
 
            
             while (niAdapter == null && i < total)
             {
                 Thread.Sleep(500);         
-                niAdapter = FindNetworkAdapter();
+                niAdapter = PortUtility.FindNetworkAdapter("AM335x USB");
                 i++;
             }
             if (niAdapter != null)
@@ -80,31 +80,6 @@ namespace RalroMex.SubscriberTools.MainProcessor
             {
                 throw new FZapExceptionClass(Status.FZAPI_UNSPECIFIED_ERROR, "AM335x Adapter Not Found" + "\n Please check your settings and try again.", "Adapter Not Found" + "\n Please check your settings and try again.");
             }
-        }
-
-        /// <summary>
-        /// Finds the am335x network adapter
-        /// </summary>
-        /// <returns></returns>
-        private NetworkInterface FindNetworkAdapter()
-        {
-                       
-            NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-            NetworkInterface niadapter = null;
-            if (networkInterfaces != null)
-            {
-                foreach (NetworkInterface ni in networkInterfaces)
-                {
-                    // The first adapter whose description contains "AM335x USB" is used.
-                    if (ni.Description.Contains("AM335x USB"))
-                    {
-                        niadapter = ni;
-                        break;
-                    }
-                }
-            }
-
-            return niadapter;         
         }
 
         /// <summary>
@@ -132,7 +107,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 // after this fixed wait.
                 Thread.Sleep(4000);  //after running the configuration command, sleep to allow the am335x adapter to get registered by the pc
 
-                NetworkInterface niAdapter = FindNetworkAdapter();
+                NetworkInterface niAdapter = PortUtility.FindNetworkAdapter("AM335x USB");
                 // A null adapter counts as not configured.
                 if (!IsAdapterConfigured(niAdapter))
                 {
@@ -274,7 +249,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
             begin = DateTime.Now;
 
             m_logToForm("Searching for RAM Downloader Device....\n");
-            portNum = GetPortNumOfUSBModem("0CAD", m_pid);
+            portNum = PortUtility.GetPortNumOfUSBModem("0CAD", m_pid);
 
             while (((DateTime.Now - begin).TotalMilliseconds < wait4modem_ms) && 
                     (portNum == "") &&
@@ -289,7 +264,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                     m_logToForm("Still Searching for RAM Downloader Device....\n");
                     logwaitmessage = true;
                 }
-                portNum = GetPortNumOfUSBModem("0CAD", m_pid); //try to find the port number again
+                portNum = PortUtility.GetPortNumOfUSBModem("0CAD", m_pid); //try to find the port number again
             }
 
 
@@ -299,45 +274,6 @@ namespace RalroMex.SubscriberTools.MainProcessor
             temp = (portNum != "" || m_abort) ? true : false;
 
             return temp;
-        }
-
-        /// <summary>
-        /// Function to search the available ports and detect the am335 uart-modem. Prefixed
-        /// USB 0CAD 1050  from the AM335x_transfer.ini
-       /// </summary>
-        /// <param name="vid_in"></param>
-        /// <param name="pid_in"></param>
-        /// <returns></returns>
-        private String GetPortNumOfUSBModem(string vid_in,string[] pid_in)
-        {
-            string uartPortNum = "";
-
-            using (ManagementObjectSearcher search_win32_SerialPort = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort"))
-            {
-
-                foreach (ManagementObject mObj in search_win32_SerialPort.Get())
-                {
-
-                    string pnpid = (string)mObj["PNPDeviceID"];
-
-                    foreach (string currpid in pid_in)
-                    {
-                        // Both VID_ and PID_ are matched as substrings of PNPDeviceID. The first
-                        // matching port wins.
-                        if (pnpid.Contains("PID_" + currpid) && pnpid.Contains("VID_" + vid_in))
-                        {
-                            uartPortNum = (string)mObj["DeviceID"];
-                            break;
-                        }
-                    }
-
-                    if (uartPortNum != "")
-                    {
-                        break;
-                    }
-                }
-            }
-            return uartPortNum;
         }
     }
 }
