@@ -102,29 +102,24 @@ namespace accyUtils
 
         #region Byte helpers
 
+        /// <summary>
+        /// The big-endian writers are accycp.Codeplug's: they ignore an offset out of range.
+        /// </summary>
+        private static readonly accycp.Codeplug codeplugBytes = new accycp.Codeplug();
+
         public static void writeByte(byte[] byteArr, int offset, byte value)
         {
-            try {
-                byteArr[offset] = value;
-            } catch (Exception) { }
+            codeplugBytes.writeByte(byteArr, offset, value);
         }
 
         public static void writeUInt16(byte[] byteArr, int offset, UInt16 value)
         {
-            try {
-                byteArr[offset] = (byte)(value >> 8);
-                byteArr[offset + 1] = (byte)(value & 0x00FF);
-            } catch (Exception) { }
+            codeplugBytes.writeUInt16(byteArr, offset, value);
         }
 
         public static void writeUInt32(byte[] byteArr, int offset, UInt32 value)
         {
-            try {
-                byteArr[offset] = (byte)(value >> 24);
-                byteArr[offset + 1] = (byte)((value >> 16) & 0x000000FF);
-                byteArr[offset + 2] = (byte)((value >> 8) & 0x000000FF);
-                byteArr[offset + 3] = (byte)(value & 0x000000FF);
-            } catch (Exception) { }
+            codeplugBytes.writeUInt32(byteArr, offset, value);
         }
 
         public static void copyByteArr(byte[] dst, int dstOffset, byte[] src, int srcOffset, int length)
