@@ -305,16 +305,16 @@ namespace accyUtils
         }
 
         /// <summary>
-        /// 0x81 request carrying a text: 81 command length text.
+        /// Request carrying a text: opcode command length text (0x81 test commands, 0xC1 CSR mode).
         /// </summary>
-        private static void SendTestCommand(rs232Device device, byte command, string text)
+        private static void SendTextCommand(rs232Device device, byte type, byte opcode, byte command, string text)
         {
             byte[] payload = new byte[3 + text.Length];
-            writeByte(payload, 0, ACMP_TEST_COMMAND);
+            writeByte(payload, 0, opcode);
             writeByte(payload, 1, command);
             writeByte(payload, 2, (byte)text.Length);
             copyByteArr(payload, 3, StrToByteArray(text), 0, text.Length);
-            SendACMPRequest(device, ACMP_TYPE_TEST, payload);
+            SendACMPRequest(device, type, payload);
         }
 
         /// <summary>
@@ -322,12 +322,12 @@ namespace accyUtils
         /// </summary>
         public static void EnterAtmelTestMode(rs232Device device)
         {
-            SendTestCommand(device, TEST_MODE, "TEST_OEM_MODE");
+            SendTextCommand(device, ACMP_TYPE_TEST, ACMP_TEST_COMMAND, TEST_MODE, "TEST_OEM_MODE");
         }
 
         public static void EnableAccessUSB(rs232Device device, TestCommands.Access_Types type, string password)
         {
-            SendTestCommand(device, (byte)type, password);
+            SendTextCommand(device, ACMP_TYPE_TEST, ACMP_TEST_COMMAND, (byte)type, password);
         }
 
         public static void EnterAtmelDFUMode(rs232Device device)
@@ -345,13 +345,7 @@ namespace accyUtils
         /// </summary>
         public static void EnterCSRMode(rs232Device device)
         {
-            string text = "CSR_OT_MODE";
-            byte[] payload = new byte[3 + text.Length];
-            writeByte(payload, 0, ACMP_MODE_COMMAND);
-            writeByte(payload, 1, MODE_CSR);
-            writeByte(payload, 2, (byte)text.Length);
-            copyByteArr(payload, 3, StrToByteArray(text), 0, text.Length);
-            SendACMPRequest(device, 0, payload);
+            SendTextCommand(device, 0, ACMP_MODE_COMMAND, MODE_CSR, "CSR_OT_MODE");
         }
 
         /// <summary>
