@@ -159,11 +159,12 @@ namespace accyUtils
         {
             try
             {
-                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                    "SELECT DeviceID, Name FROM Win32_PnPEntity WHERE ClassGuid = '" + PORTS_CLASS_GUID + "'"))
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT ClassGuid, DeviceID, Name FROM Win32_PnPEntity"))
                 {
                     foreach (ManagementBaseObject device in searcher.Get())
                     {
+                        if (!string.Equals(device["ClassGuid"] as string, PORTS_CLASS_GUID, StringComparison.OrdinalIgnoreCase))
+                            continue;
                         // USB\VID_03EB&PID_2404\6&1A2B3C4D&0&1, "USB Serial Device (COM5)"
                         string[] idParts = ((device["DeviceID"] as string) ?? string.Empty).ToUpper().Split('\\');
                         Match port = Regex.Match((device["Name"] as string) ?? string.Empty, @"\((COM\d+)\)");
@@ -210,12 +211,12 @@ namespace accyUtils
         {
             try
             {
-                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                    "SELECT DeviceID, Name FROM Win32_PnPEntity WHERE DeviceID LIKE '%" + usbId + "%'"))
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT DeviceID, Name FROM Win32_PnPEntity"))
                 {
                     foreach (ManagementBaseObject device in searcher.Get())
                     {
-                        return ((device["Name"] as string) ?? string.Empty).Trim();
+                        if (((device["DeviceID"] as string) ?? string.Empty).ToUpper().Contains(usbId))
+                            return ((device["Name"] as string) ?? string.Empty).Trim();
                     }
                 }
             }
