@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace RalroMex.SubscriberTools.Library
 {
@@ -15,12 +14,7 @@ namespace RalroMex.SubscriberTools.Library
             {
                 length = data.Length - offset;
             }
-            StringBuilder hex = new StringBuilder(length * 2);
-            for (int i = offset; i < offset + length; i++)
-            {
-                hex.Append(data[i].ToString("X2"));
-            }
-            return hex.ToString();
+            return Convert.ToHexString(data, offset, length);
         }
 
         /// <summary>
