@@ -54,7 +54,6 @@ namespace Accessory.Programming.Software
         private ulong totalTimeElapsed = 0;
         private rs232Device upgradeDevice = null;
         public TextBlock sbControl = null;
-        private delegate void OneArgDelegate(string str);
         private int sbCounter = 0;
         /// <summary>
         /// Written on the serial receive thread and polled by the worker. It is the device's
