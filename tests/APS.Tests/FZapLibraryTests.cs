@@ -12,11 +12,11 @@ namespace APS.Tests
     /// </summary>
     public class FZapLibraryTests
     {
-        private static Image MakeImage(ushort type, ushort flags, uint loadAddr, int size)
+        private static Image MakeImage(ushort type, ushort flags, uint loadAddr, int size, ushort aue = 0)
         {
             byte[] data = new byte[size];
             new Random(size).NextBytes(data);
-            Image image = new Image { IType = type, Flags = flags, LoadAddr = loadAddr, MemSpacePartition = 2, ImageName = "img" + type, ImageVersion = "R01.02.03" };
+            Image image = new Image { AUE = aue, IType = type, Flags = flags, LoadAddr = loadAddr, MemSpacePartition = 2, ImageName = "img" + type, ImageVersion = "R01.02.03" };
             image.Data = data;
             return image;
         }
@@ -26,7 +26,7 @@ namespace APS.Tests
             string file = Path.GetTempFileName();
             try
             {
-                new BBFProcessor().WriteBBF(new[] { MakeImage(3, 0, 0, 300), MakeImage(1, 0x08, 0x1000, 64) }, file);
+                new BBFProcessor().WriteBBF(new[] { MakeImage(3, 0, 0, 300), MakeImage(1, 0x08, 0x1000, 64), MakeImage(2, 0, 0, 1000, 2) }, file);
                 File.WriteAllBytes(file, change(File.ReadAllBytes(file)));
                 return new BBFProcessor().ReadBBF(file);
             }
@@ -41,9 +41,11 @@ namespace APS.Tests
         {
             Image[] read = WriteAndRead(bytes => bytes);
 
-            Assert.Equal(2, read.Length);
+            Assert.Equal(3, read.Length);
             Assert.Equal(MakeImage(3, 0, 0, 300).Data, read[0].Data);
             Assert.Equal(MakeImage(1, 0x08, 0x1000, 64).Data, read[1].Data);
+            // AUE 2: 1000 bytes in 4-byte units, a length that is not a multiple of 16.
+            Assert.Equal(MakeImage(2, 0, 0, 1000, 2).Data, read[2].Data);
             Assert.Equal(new ushort[] { 3, 1 }, new[] { read[0].IType, read[1].IType });
             Assert.Equal(0x1000u, read[1].LoadAddr);
             Assert.True(read[1].EraseReqd);
@@ -55,6 +57,7 @@ namespace APS.Tests
         {
             // Byte 600 lies in the first image's data, which nothing but the CRC covers.
             var ex = Assert.Throws<BBFProcessorException>(() => WriteAndRead(bytes => { bytes[600] ^= 0x01; return bytes; }));
+            Assert.Equal("Invalid BBF CRC", ex.Message);
             Assert.Equal("BBF Parsing Failed", ex.DetailInfoforException);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
 using RalroMex.SubscriberTools.FZapIICommonLibrary;
 using RalroMex.SubscriberTools.Library;
@@ -47,15 +48,21 @@ namespace APS.Tests
                 connection.Open();
                 uint total = 0, value = 0;
                 List<string> log = new List<string>();
-                FlashRadio flash = new FlashRadio(connection, log.Add, (t, v, now, start) => { total = t; value = v; }, () => { });
+                MemoryStream fileLog = new MemoryStream();
+                // One logging service for both images, as FZapProcessor hands it on; each image
+                // disposes it when it ends.
+                LoggingService logService = new LoggingService(new StreamWriter(fileLog));
+                FlashRadio flash = new FlashRadio(connection, log.Add, (t, v, now, start) => { total = t; value = v; }, () => { }, logService);
 
-                flash.WriteRadio(new[] { FileSystemImage(Content()) });
+                flash.WriteRadio(new[] { FileSystemImage(new byte[10]), FileSystemImage(Content()) });
 
                 Assert.Equal(Content(), radio.Files[PATH]);
                 Assert.Empty(radio.Errors);
                 Assert.Equal(4000u, total);
                 Assert.Equal(4000u, value);
                 Assert.Contains("Flash Successful\r\n", log);
+                string logged = Encoding.ASCII.GetString(fileLog.ToArray());
+                Assert.Equal(2, logged.Split("Starting File Sytem Write").Length - 1);
             }
         }
 

@@ -32,10 +32,15 @@ namespace APS.Tests
             return condition();
         }
 
-        [Fact]
-        public void ServesItsDataToAReadRequestAndReportsSuccess()
+        /// <summary>
+        /// 1024 bytes are whole 512-byte blocks, so the transfer ends with an empty third block.
+        /// </summary>
+        [Theory]
+        [InlineData(1300)]
+        [InlineData(1024)]
+        public void ServesItsDataToAReadRequestAndReportsSuccess(int length)
         {
-            byte[] data = new byte[1300];
+            byte[] data = new byte[length];
             new Random(1).NextBytes(data);
             var log = new ConcurrentQueue<string>();
             var server = new TFTPServer("127.0.0.1", data, msg => log.Enqueue(msg), null);
@@ -47,7 +52,8 @@ namespace APS.Tests
                     client.Client.ReceiveTimeout = 5000;
                     client.Send(ReadRequest("bootfile.bin"), Server);
                     var received = new MemoryStream();
-                    for (int block = 1; ; block++)
+                    int block = 1;
+                    for (; ; block++)
                     {
                         IPEndPoint from = null;
                         byte[] packet = client.Receive(ref from);
@@ -57,6 +63,7 @@ namespace APS.Tests
                         if (packet.Length < 4 + 512) break;
                     }
                     Assert.Equal(data, received.ToArray());
+                    Assert.Equal(3, block);
                 }
                 Assert.True(WaitFor(() => log.Any(m => m.Contains("transfered successfully")), 5000));
             }

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Threading;
 using RalroMex.SubscriberTools.Library;
 
 namespace RalroMex.SubscriberTools.FZapIICommonLibrary
@@ -45,38 +43,23 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
     }
 
     /// <summary>
-    /// Writes the frames sent to and received from a radio to a log file, time-stamped, from a
-    /// queue emptied by a background thread. Entries queued after Dispose are dropped.
+    /// Writes the frames sent to and received from a radio to a log file, time-stamped, as they are
+    /// logged. One service is handed to every image of a flash, and each image disposes it when it
+    /// ends, so Dispose writes out what has been logged and the service goes on taking entries.
     /// </summary>
     public class LoggingService : IDisposable
     {
-        private BlockingCollection<PrintStructure> m_queue = new BlockingCollection<PrintStructure>();
         private StreamWriter m_writer;
-        private Thread m_writerThread;
 
         public LoggingService(StreamWriter writer)
         {
             m_writer = writer;
-            m_writerThread = new Thread(WriteEntries);
-            m_writerThread.IsBackground = true;
-            m_writerThread.Start();
         }
 
-        public void EnqueueLogData(PrintStructure data)
-        {
-            try
-            {
-                m_queue.Add(data);
-            }
-            catch (InvalidOperationException)
-            {
-            }
-        }
-
-        private void WriteEntries()
+        public void EnqueueLogData(PrintStructure entry)
         {
             const string timeFormat = "yyyy-MM-dd HH:mm:ss.fff";
-            foreach (PrintStructure entry in m_queue.GetConsumingEnumerable())
+            lock (m_writer)
             {
                 if (entry.description != null)
                 {
@@ -95,11 +78,9 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
 
         public void Dispose()
         {
-            if (!m_queue.IsAddingCompleted)
+            lock (m_writer)
             {
-                m_queue.CompleteAdding();
-                m_writerThread.Join();
-                m_writer.Dispose();
+                m_writer.Flush();
             }
         }
     }

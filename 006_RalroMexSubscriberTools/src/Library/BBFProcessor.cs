@@ -430,11 +430,10 @@ namespace RalroMex.SubscriberTools.Library
         /// <param name="writeOnlyMsg">This field specifics informtion (ex: "BBF Magic Number Invalid") on the reason for the
         /// exception.  This is used internally by Cybertron for troubleshooting.   This field will be populated in the event
         /// log but will not be seen/understood by users.</param>
-        public BBFProcessorException(string msg, string writeOnlyMsg) 
+        public BBFProcessorException(string msg, string writeOnlyMsg) : base(msg)
         {
             m_ExtraMsg = writeOnlyMsg;
-            // An empty detail message is replaced by a generic one; the msg argument is not passed
-            // to the base Exception.
+            // An empty detail message is replaced by a generic one; msg is the exception's Message.
             if(m_ExtraMsg == "")
             {
                 m_ExtraMsg = "Operation Failed";

@@ -134,7 +134,7 @@ namespace RalroMex.SubscriberTools.Library
         /// <summary>
         /// Gets or sets the actual data of the Image (Bootloader, PPA or Application).
         /// Setting the data automatically sizes the image data section, including
-        /// padding to a multiple of 16.
+        /// padding to a multiple of 16 when AUE is 0.
         /// </summary>
         public byte[] Data
         {
@@ -148,9 +148,8 @@ namespace RalroMex.SubscriberTools.Library
                 m_imgDataSize = (UInt32)(Data.Length) / (UInt32)(Math.Pow(2, AUE));
                 m_totalImageSize = (Int32)m_secHeaderSize + Data.Length;
 
-                // Padding to 16 is counted here for every AUE, but PadImageData pads only when AUE
-                // is 0.
-                if (Data.Length % 16 != 0)
+                // Padding to 16 is counted only when AUE is 0, as PadImageData pads.
+                if (AUE == 0 && Data.Length % 16 != 0)
                 {
                     // Example: 100 data bytes give 64 + 100 + 12 = 176 total.
                     m_totalImageSize = m_totalImageSize + (16 - Data.Length % 16);
@@ -421,8 +420,7 @@ namespace RalroMex.SubscriberTools.Library
             Buffer.BlockCopy(PackageImageHeader(), 0, packagedImage, 0, (Int32)m_secHeaderSize);
             BBFCursor += m_secHeaderSize;
                         
-            // This copies TotalImageSize minus 64 bytes. The padded data must be at least that
-            // long, which holds when AUE is 0 or the data length is already a multiple of 16.
+            // This copies TotalImageSize minus 64 bytes, the length of the padded data.
             Buffer.BlockCopy(imageBuffer, 0, packagedImage, (Int32)BBFCursor, (Int32)(TotalImageSize - m_secHeaderSize));
 
             return packagedImage;

@@ -32,7 +32,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
         /// <summary>
         /// Lock guarding the queue of BBF files being flashed.
         /// </summary>
-        public object FlashFileQueueLock { get; set; }
+        public object FlashFileQueueLock { get; set; } = new object();
 
         /// <summary>
         /// Put a radio reachable over TCP into boot mode and flash it over serial.

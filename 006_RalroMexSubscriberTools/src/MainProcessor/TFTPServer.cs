@@ -426,10 +426,9 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
                     //Now start to send the TFTP packets
                     bytesToSend = m_data.Length/*starting the while loop with the whole file size*/;
-                    // An image that is an exact multiple of 512 bytes ends without the empty final
-                    // block, so the client cannot tell from block size that the transfer is
-                    // complete. Empty data sends nothing and counts as a success.
-                    while (bytesToSend > 0)
+                    // The last block is shorter than 512 bytes, an empty one when the image is an
+                    // exact multiple of 512 bytes, so the client can tell the transfer is complete.
+                    while (blockNumber <= m_data.Length / MaxBlockSize + 1)
                     {
                         // For example, 1300 bytes are sent as blocks 1, 2 and 3 of 512, 512 and
                         // 276 bytes.
