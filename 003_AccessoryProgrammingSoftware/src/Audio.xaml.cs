@@ -1891,7 +1891,7 @@ namespace Accessory.Programming.Software
                 // created with.
                 AccyUtils.writeByte(msg, 0, 0xEF);  //XCMP Opcode
                 AccyUtils.writeUInt16(msg, 1, 0xF608);		//group ID
-                AccyUtils.writeUInt16(msg, 3, (ushort)defaultRecordRead.Length);		//Payload Length
+                AccyUtils.writeUInt16(msg, 3, (ushort)(defaultRecordRead.Length - 8));		//Payload Length
                 AccyUtils.copyByteArr(msg, 5, defaultRecordRead, 8, defaultRecordRead.Length - 8);	//CPS Block ID
 
                 // Construct CMP message to send to the xnl layer to pass off to the transceiver...

@@ -1584,11 +1584,12 @@ namespace Accessory.Programming.Software
                                             builder.Add(send_buffer);
 
                                             // A chunk closes after 32 full 128-byte reads (4096
-                                            // bytes) or on a short read at the end of the file.
+                                            // bytes) or when the file has been read to its end.
                                             // Example: a 10,000-byte file closes chunks of 4096,
                                             // 4096 and 1808 bytes; the last one is 14 full reads
-                                            // plus a 16-byte read.
-                                            if (send_chunk == 4096 || (bytesread > 0 && bytesread < buffer.Length))
+                                            // plus a 16-byte read. A 4352-byte file closes 4096
+                                            // and 256 bytes.
+                                            if (send_chunk == 4096 || data_transferred == fileLength)
                                             {
                                                 // Include any bytes that have overflowed the chunk size
                                                 chksm = AccyUtils.CalculateCRC(builder.GetBytes(), send_chunk, chksm);
@@ -1960,7 +1961,7 @@ namespace Accessory.Programming.Software
                                     data_transferred += bytesread;
                                     builder.Add(send_buffer);
 
-                                    if (send_chunk == 4096 || (bytesread > 0 && bytesread < buffer.Length))
+                                    if (send_chunk == 4096 || data_transferred == fileLength)
                                     {
                                         // Include any bytes that have overflowed the chunk size
                                         chksm = AccyUtils.CalculateCRC(builder.GetBytes(), send_chunk, chksm);

@@ -54,7 +54,9 @@ namespace AccessoryStandIn
 
         public StandInAccessory(string portPath)
         {
-            port = new SerialPort(portPath, 115200, Parity.None, 8, StopBits.One) { ReadTimeout = 100 };
+            // No read timeout: a serial read that times out here can drop bytes already received.
+            // Closing the port ends the blocking read.
+            port = new SerialPort(portPath, 115200, Parity.None, 8, StopBits.One);
             port.Open();
             worker = new Thread(Serve) { IsBackground = true };
             worker.Start();
@@ -63,8 +65,8 @@ namespace AccessoryStandIn
         public void Dispose()
         {
             running = false;
-            worker.Join(1000);
             port.Close();
+            worker.Join(1000);
         }
 
         private void Serve()
@@ -76,10 +78,6 @@ namespace AccessoryStandIn
                 try
                 {
                     read = port.Read(buffer, 0, buffer.Length);
-                }
-                catch (TimeoutException)
-                {
-                    continue;
                 }
                 catch (Exception)
                 {
@@ -229,6 +227,9 @@ namespace AccessoryStandIn
                     if (p[1] == 0x03)
                     {
                         transferAddress = (uint)((p[2] << 24) | (p[3] << 16) | (p[4] << 8) | p[5]);
+                        // A transfer begins with its header at address 0; its checksum starts afresh.
+                        if (transferAddress == 0)
+                            transferCrc = 0;
                         rawExpected = (p[6] << 8) | p[7];
                         chunk.Clear();
                         Reply(0, id, ver, new byte[] { 0xFD, 0x00 });

@@ -1,6 +1,7 @@
 // Stand-in: the serial side shared by the stand-in boot ROMs (a device that can't be had here).
 // It opens the device end of a pseudo-terminal pair and runs the ROM's receive loop on a thread.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
@@ -13,11 +14,13 @@ namespace BootRomStandIn
         private readonly Thread thread;
         private readonly ManualResetEvent ended = new ManualResetEvent(false);
         protected volatile bool Stopping;
+        private readonly BlockingCollection<byte> incoming = new BlockingCollection<byte>();
 
         protected SerialBootRom(string portPath)
         {
-            Port = new SerialPort(portPath, 115200, Parity.None, 8, StopBits.One) { ReadTimeout = 100 };
+            Port = new SerialPort(portPath, 115200, Parity.None, 8, StopBits.One);
             Port.Open();
+            new Thread(ReadPort) { IsBackground = true }.Start();
             // A transfer broken off (a read timing out mid-command, the port closing) ends the ROM's loop.
             thread = new Thread(() => { try { Run(); } catch (Exception) { } finally { ended.Set(); } }) { IsBackground = true };
             thread.Start();
@@ -29,6 +32,24 @@ namespace BootRomStandIn
         /// <summary>True once the ROM has finished (or given up) within the timeout.</summary>
         public bool WaitForEnd(int timeoutMs) => ended.WaitOne(timeoutMs);
 
+        /// <summary>
+        /// Reads the port with no timeout, so that no byte is lost (a serial read that times out here
+        /// can drop bytes already received); closing the port ends it.
+        /// </summary>
+        private void ReadPort()
+        {
+            byte[] buf = new byte[4096];
+            try
+            {
+                while (true)
+                {
+                    int read = Port.Read(buf, 0, buf.Length);
+                    for (int i = 0; i < read; i++) incoming.Add(buf[i]);
+                }
+            }
+            catch (Exception) { }
+        }
+
         /// <summary>Reads exactly count bytes, waiting up to timeoutMs in all.</summary>
         protected byte[] ReadExact(int count, int timeoutMs = 2000)
         {
@@ -36,18 +57,14 @@ namespace BootRomStandIn
             DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
             for (int got = 0; got < count;)
             {
-                try { got += Port.Read(buf, got, count - got); }
-                catch (TimeoutException) { if (Stopping || DateTime.Now > end) throw; }
+                if (incoming.TryTake(out buf[got], 100)) got++;
+                else if (Stopping || DateTime.Now > end) throw new TimeoutException();
             }
             return buf;
         }
 
-        /// <summary>One byte, or -1 after the port's short read timeout.</summary>
-        protected int TryReadByte()
-        {
-            try { return Port.ReadByte(); }
-            catch (TimeoutException) { return -1; }
-        }
+        /// <summary>One byte, or -1 when none comes within 100 ms.</summary>
+        protected int TryReadByte() => incoming.TryTake(out byte b, 100) ? b : -1;
 
         protected void Write(byte[] data) => Port.Write(data, 0, data.Length);
 

@@ -59,7 +59,9 @@ namespace XcmpRadioStandIn
         /// <summary>A radio on the device side of a serial link.</summary>
         public StandInRadio(string serialPortPath)
         {
-            serial = new SerialPort(serialPortPath, 115200) { ReadTimeout = 200 };
+            // No read timeout: a serial read that times out here can drop bytes already received.
+            // Closing the port ends the blocking read.
+            serial = new SerialPort(serialPortPath, 115200);
             serial.Open();
             worker = new Thread(ServeSerial) { IsBackground = true };
             worker.Start();
@@ -144,9 +146,6 @@ namespace XcmpRadioStandIn
                     foreach (byte b in reply) check += b;
                     frame[frame.Length - 1] = (byte)(0xFF - (check & 0xFF));
                     serial.Write(frame, 0, frame.Length);
-                }
-                catch (TimeoutException)
-                {
                 }
                 catch (Exception)
                 {
