@@ -323,10 +323,11 @@ namespace apsUtils
                         else
                         {
                             // Parameters fill {0}, {1} and so on in the resource text. The default
-                            // array holds five nulls, which format as empty strings. A placeholder
+                            // array holds five nulls, which format as empty strings; a null array
+                            // leaves the text as it is. A placeholder
                             // beyond the array makes Format throw, and the UNKNOWN text is shown
                             // instead.
-                            if (CustomException.exParameter.Length > 0)
+                            if (CustomException.exParameter != null && CustomException.exParameter.Length > 0)
                             {
                                 try
                                 {
