@@ -67,6 +67,11 @@ namespace Accessory.Programming.Software
         /// Selects plain XCMP (APX) or Nibbler encoding ("Belize") in the Bluetooth paths.
         /// </summary>
         private string radioType = "APX";
+        /// <summary>
+        /// The bytes of a serial reply that has not fully arrived; the next DataReceived event
+        /// completes it.
+        /// </summary>
+        private byte[] usbRxPending = new byte[0];
 
         public event PropertyChangedEventHandler PropertyChanged;
         public TextBlock sbControl;
@@ -186,19 +191,35 @@ namespace Accessory.Programming.Software
 		{
             try
             {
-                // Each DataReceived batch is parsed on its own. message is local, so no bytes
-                // carry over to the next event.
+                // A frame split across DataReceived events is parsed once all its bytes are in:
+                // the bytes from its F8 00 on carry over to the next event.
                 int length = 0;
                 byte[] message = null;
 
                 // Check how many bytes are received...
                 if ((length = ((System.IO.Ports.SerialPort)sender).BytesToRead) > 0)
                 {
-                    // Create message with the exact size...
-                    message = new byte[length];
+                    // Create message with the exact size, after the bytes kept from the last event...
+                    message = new byte[usbRxPending.Length + length];
+                    Array.Copy(usbRxPending, message, usbRxPending.Length);
 
                     // Read the exact bytes...
-                    ((System.IO.Ports.SerialPort)sender).Read(message, 0, length);
+                    ((System.IO.Ports.SerialPort)sender).Read(message, usbRxPending.Length, length);
+
+                    // A frame is 10 + size bytes, size at [6..7] of its header...
+                    int complete = 0;
+                    while (complete < message.Length)
+                    {
+                        if ((message[complete] != 0xF8) || ((complete + 1 < message.Length) && (message[complete + 1] != 0x00)))
+                            complete++;
+                        else if ((complete + 8 > message.Length) || (complete + 10 + ((message[complete + 6] << 8) | message[complete + 7]) > message.Length))
+                            break;
+                        else
+                            complete += 10 + ((message[complete + 6] << 8) | message[complete + 7]);
+                    }
+                    usbRxPending = new byte[message.Length - complete];
+                    Array.Copy(message, complete, usbRxPending, 0, usbRxPending.Length);
+                    Array.Resize(ref message, complete);
 
                     // Make sure the message is not empty...
                     if (message != null)
@@ -944,6 +965,7 @@ namespace Accessory.Programming.Software
                                 UpdateStatusBar(string.Empty, null);
 
                                 // Add the data events for the RS232 device...
+                                usbRxPending = new byte[0];
                                 rs232Device.dataReceivedEvent += new System.IO.Ports.SerialDataReceivedEventHandler(ReadUSBData);
 
                                 // The connect and config buttons are toggled only when this
@@ -1571,6 +1593,8 @@ namespace Accessory.Programming.Software
 		
 		private void uploadBtn_Click(object sender, RoutedEventArgs e)
 		{
+            // The profile file; finally closes it whatever the outcome
+            FileStream file = null;
             try
             {
                 UpdateStatusBar(string.Empty, null);
@@ -1642,7 +1666,7 @@ namespace Accessory.Programming.Software
                 }
 
                 // Open the file...
-                FileStream file = new FileStream(audioProfileName, FileMode.Open, FileAccess.Read);
+                file = new FileStream(audioProfileName, FileMode.Open, FileAccess.Read);
 
                 // Reset local variables...
                 ushort length = 0;
@@ -1872,12 +1896,13 @@ namespace Accessory.Programming.Software
                     }
 
                     // Calculate percentage...
-                    ushort percentage = (ushort)((((double)addr - defaultRecord.Length - 0xF600) / (double)fileSize) * 100);
+                    ushort percentage = (ushort)((((double)(ushort)(addr - defaultRecord.Length - 0xF600)) / (double)fileSize) * 100);
 
                     // The percentage leaves out the first record, which is not sent until the
                     // commit. Example for a 1024-byte file: after the second body record addr =
                     // 0xF780, and (0xF780 - 128 - 0xF600) / 1024 = 25%. The last body record gives
-                    // 87%, and 100% is shown only after the commit.
+                    // 87%, and 100% is shown only after the commit. The distance is taken in 16
+                    // bits, so a 2560-byte file, whose last record wraps addr to 0, shows 95%.
                     UpdateStatusBar("UPLOADING CUSTOM AUDIO PROFILE ... " + percentage.ToString() + "%", Brushes.Green);
                 }
 
@@ -1983,6 +2008,10 @@ namespace Accessory.Programming.Software
                 // Access is dropped after every upload, whatever the outcome, so the next
                 // operation requests it again.
                 accessGranted = false;
+                if (file != null)
+                {
+                    file.Close();
+                }
             }
         }
 
@@ -2140,10 +2169,11 @@ namespace Accessory.Programming.Software
                     }
 
                     // Calculate percentage...
-                    ushort percentage = (ushort)((((double)addr - 0xF600) / 2560) * 100);
+                    ushort percentage = (ushort)((((double)(ushort)(addr - 0xF600)) / 2560) * 100);
 
                     // Example: after the fifth block addr = 0xF880, and (0xF880 - 0xF600) / 2560 =
-                    // 25%.
+                    // 25%. After the last block addr wraps to 0, which is 2560 past 0xF600 in 16
+                    // bits: 100%.
                     UpdateStatusBar("ERASING CUSTOM AUDIO PROFILE... " + percentage.ToString() + "%", Brushes.Green);
                 }
 

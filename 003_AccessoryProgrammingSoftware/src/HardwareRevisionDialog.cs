@@ -11,15 +11,18 @@ namespace Accessory.Programming.Software {
         }
 
         private string revision = string.Empty;
+        private string checkedRevision = string.Empty;
         public string Revision {
             get { return revision; }
             set { revision = value; }
         }
 
         /// <summary>
-        /// OK keeps the Tag of the last checked button. It stays empty if none was checked.
+        /// OK keeps the Tag of the last checked button. It stays empty if none was checked, and
+        /// so it does when the window is closed without OK.
         /// </summary>
         private void okBtn_Click(object sender, RoutedEventArgs e) {
+            revision = checkedRevision;
             Close();
         }
 
@@ -34,7 +37,7 @@ namespace Accessory.Programming.Software {
         private void RadioButton_Checked(object sender, RoutedEventArgs e) {
             RadioButton rb = sender as RadioButton;
             // The Tag holds "1", "2" or "3".
-            revision = rb.Tag.ToString();
+            checkedRevision = rb.Tag.ToString();
         }
     }
 }

@@ -27,13 +27,14 @@ namespace Accessory.Programming.Software {
                 PreText.Remove(0, PreText.Length);
                 return;
             }
-            if (AccyUtils.IsHex(this.Text)) {
+            if (AccyUtils.IsHex(this.Text) && this.Text.Length <= 8) {
                 e.Handled = false;
                 PreText.Remove(0, PreText.Length);
                 uint v = uint.Parse(this.Text, System.Globalization.NumberStyles.AllowHexSpecifier);
                 string s = String.Format("{0:X8}", v);
                 PreText.Append(s);
             } else {
+                // Text that is not hex, or longer than eight digits (a paste), is put back.
                 // Assigning Text raises TextChanged again. The restored text is hex, so that
                 // second pass ends. It comes back padded, for example "ff" returns as "000000FF".
                 this.Text = PreText.ToString();

@@ -99,6 +99,7 @@ namespace Accessory.Programming.Software
                 {
                     CustomMessageBox.Show(MainHandler.WPFHandler, "Unable to load configuration file!!!  Application will be aborted.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                     Application.Current.Shutdown();
+                    return;
                 }
                 upakList = new List<PackageInfo>[MAX_PRODUCTS];
 
@@ -1915,7 +1916,7 @@ namespace Accessory.Programming.Software
                         CleanUpRightPanel();
                         RetrieveLog retrieveLogUserControl = new RetrieveLog();
                         retrieveLogUserControl.GroupName = "File Name:";
-                        retrieveLogUserControl.LogFileName = AppConstants.DEFAULT_LOG_DIR + "\\" + System.DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml";
+                        retrieveLogUserControl.LogFileName = AppConstants.DEFAULT_LOG_DIR + "\\" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".xml";
                         retrieveLogUserControl.DeviceList = devList;
                         retrieveLogUserControl.sbControl = this.sbTextRight;
                         CloseableTabItem retrieveLogTabItem = new CloseableTabItem(false);
@@ -2346,6 +2347,10 @@ namespace Accessory.Programming.Software
                             currentDevice.dataReceivedEvent -= new SerialDataReceivedEventHandler(ReadUSBData);
                             AccyUtils.DisconnectRS232(ref currentDevice);
                             CustomMessageBox.Show(MainHandler.WPFHandler, "The configuration was written to the device successfully.", "APS", MessageBoxButton.OK, MessageBoxImage.Information);
+                        }
+                        else
+                        {
+                            CustomMessageBox.Show(MainHandler.WPFHandler, "The device did not acknowledge the configuration.  Please reconnect USB cable and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }
                     else
@@ -2855,7 +2860,10 @@ namespace Accessory.Programming.Software
                 dbi.dbcc_name = 0;
                 IntPtr buffer = Marshal.AllocHGlobal(size);
                 Marshal.StructureToPtr(dbi, buffer, true);
-                if (AccyUtils.Win32.RegisterDeviceNotification(new WindowInteropHelper(this).Handle, buffer, 0) == IntPtr.Zero)
+                IntPtr notification = AccyUtils.Win32.RegisterDeviceNotification(new WindowInteropHelper(this).Handle, buffer, 0);
+                // The filter is copied by the call, so its buffer is freed at once
+                Marshal.FreeHGlobal(buffer);
+                if (notification == IntPtr.Zero)
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                     {
@@ -3887,6 +3895,10 @@ namespace Accessory.Programming.Software
             }
             catch (Exception e0)
             {
+                // A document that still holds its EncryptedData was not decrypted: the caller's
+                // catch reports it and nothing is parsed. One with none is parsed as it stands.
+                if (Doc != null && Doc.GetElementsByTagName("EncryptedData").Count > 0)
+                    throw;
                 CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -752,7 +752,9 @@ namespace Accessory.Programming.Software
                 }
                 else
                 {
-                    if (!File.Exists((string)rk.GetValue("Path") + @"\bin\batchisp.exe"))
+                    string flipPath = (string)rk.GetValue("Path");
+                    rk.Close();
+                    if (!File.Exists(flipPath + @"\bin\batchisp.exe"))
                     {
                         this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                         {
@@ -947,6 +949,9 @@ namespace Accessory.Programming.Software
             int timeKeeper = 0;
 
             int retryCount = 0;
+
+            // The firmware file being sent; the device's catch closes it
+            FileStream fs = null;
 
             // Iterate through group listbox to upgrade
             foreach (DeviceNode device in this.GroupListBox.Items)
@@ -1427,7 +1432,7 @@ namespace Accessory.Programming.Software
                                 }
                                 else // Upgrade using our own programming code
                                 {
-                                    FileStream fs = null;
+                                    fs = null;
                                     byte[] ACMP;
                                     // retryUpgrade stays true after the loop only if the last
                                     // attempt failed or a reconnect gave up. It alone decides the
@@ -1453,26 +1458,21 @@ namespace Accessory.Programming.Software
                                         AccyUtils.EnterAtmelDFUMode(upgradeDevice);
 
                                         // It takes up to 20 seconds for the Atmel CDC device to jump to DFU mode
-                                        this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
+                                        // Check to see if device is into DFUmode
+                                        for (timeKeeper = 0; timeKeeper < AppConstants.ONE_SECOND * 20; timeKeeper += (int)AppConstants.ONE_SECOND)
                                         {
-                                            // Check to see if device is into DFUmode
-                                            for (timeKeeper = 0; timeKeeper < AppConstants.ONE_SECOND * 20; timeKeeper += (int)AppConstants.ONE_SECOND)
+                                            if (transferComplete == true)
                                             {
-                                                if (transferComplete == true)
-                                                {
-                                                    break;
-                                                }
-
-                                                Thread.Sleep((int)AppConstants.ONE_SECOND);
+                                                break;
                                             }
-                                        }));
 
-                                        // timeKeeper is a local captured by the delegate above,
-                                        // and Dispatcher.Invoke runs that delegate synchronously
-                                        // on the UI thread. The value its loop leaves behind is
-                                        // what this test reads. The window does not repaint during
-                                        // the wait of up to 20 s, and transferComplete is still
-                                        // set from the serial receive thread.
+                                            Thread.Sleep((int)AppConstants.ONE_SECOND);
+                                        }
+
+                                        // The wait runs on this worker thread, so the window
+                                        // keeps repainting; transferComplete is set from the
+                                        // serial receive thread. The value the loop leaves in
+                                        // timeKeeper is what this test reads.
                                         if (timeKeeper == AppConstants.ONE_SECOND * 20)
                                         {
                                             retryUpgrade = true;
@@ -1759,6 +1759,8 @@ namespace Accessory.Programming.Software
                                         {
                                             fs.Close();
                                         }
+                                        upgradeDevice.dataReceivedEvent -= new SerialDataReceivedEventHandler(ReadUSBData);
+                                        AccyUtils.DisconnectRS232(ref upgradeDevice);
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
@@ -1881,6 +1883,8 @@ namespace Accessory.Programming.Software
                                 // with 1019.
                                 if (timeKeeper == AppConstants.ONE_SECOND * 5)
                                 {
+                                    upgradeDevice.dataReceivedEvent -= new SerialDataReceivedEventHandler(ReadUSBData);
+                                    AccyUtils.DisconnectRS232(ref upgradeDevice);
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
@@ -1923,6 +1927,8 @@ namespace Accessory.Programming.Software
 
                                 if (idx == AppConstants.ONE_SECOND * 5)
                                 {
+                                    upgradeDevice.dataReceivedEvent -= new SerialDataReceivedEventHandler(ReadUSBData);
+                                    AccyUtils.DisconnectRS232(ref upgradeDevice);
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
@@ -1931,7 +1937,7 @@ namespace Accessory.Programming.Software
                                     continue;
                                 }
 
-                                FileStream fs = new FileStream(fwPath, FileMode.Open, FileAccess.Read);
+                                fs = new FileStream(fwPath, FileMode.Open, FileAccess.Read);
 
                                 byte[] buffer = new byte[128];
                                 byte[] send_buffer;
@@ -2055,6 +2061,8 @@ namespace Accessory.Programming.Software
                                 // File transfer error, continue to next device
                                 if (errorFlag == true)
                                 {
+                                    upgradeDevice.dataReceivedEvent -= new SerialDataReceivedEventHandler(ReadUSBData);
+                                    AccyUtils.DisconnectRS232(ref upgradeDevice);
                                     continue;
                                 }
 
@@ -2079,6 +2087,8 @@ namespace Accessory.Programming.Software
 
                                 if (idx == AppConstants.ONE_SECOND * 5)
                                 {
+                                    upgradeDevice.dataReceivedEvent -= new SerialDataReceivedEventHandler(ReadUSBData);
+                                    AccyUtils.DisconnectRS232(ref upgradeDevice);
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
@@ -2223,11 +2233,16 @@ namespace Accessory.Programming.Software
 
                                 fwPath = AppConstants.DEFAULT_UPGRADE_DIR + @"\" + fwVersion + @"\" + fwUpak.csrFWName;
 
+                                // One handler each, so that the same one is removed again
+                                ElapsedEventHandler csrDriverHandler = (sender, args) => csrDriverTimer_Elapsed(sender);
+                                ElapsedEventHandler manualResetHandler = (sender, args) => csrManualResetTimer_Elapsed(sender, device);
+
                                 // Upgrade the SPI driver if necessary
                                 for (retryCount = 0; retryCount < 5; retryCount++)
                                 {
                                     // Attempt to load the driver wizard
-                                    csrDriverTimer.Elapsed += new ElapsedEventHandler((sender, args) => csrDriverTimer_Elapsed(sender));
+                                    csrDriverTimer.Elapsed -= csrDriverHandler;
+                                    csrDriverTimer.Elapsed += csrDriverHandler;
                                     // While running, csrDriverTimer kills DFUWizard once the
                                     // wizard window reports that no module was found.
                                     csrDriverTimer.Start();
@@ -2235,7 +2250,8 @@ namespace Accessory.Programming.Software
                                     // Wait for reset timer to elapse
                                     if (Main.configInfo[productNode.ProductID].csrManualReset == true)
                                     {
-                                        manualResetTimer.Elapsed += new ElapsedEventHandler((sender, args) => csrManualResetTimer_Elapsed(sender, device));
+                                        manualResetTimer.Elapsed -= manualResetHandler;
+                                        manualResetTimer.Elapsed += manualResetHandler;
                                         // csrManualResetTimer marks the device upgraded and kills
                                         // the wizard once its label shows the return-to-run-time
                                         // text.
@@ -2302,15 +2318,15 @@ namespace Accessory.Programming.Software
                                 if (csrDriverTimer.Enabled == true)
                                 {
                                     csrDriverTimer.Stop();
-                                    csrDriverTimer.Elapsed -= new ElapsedEventHandler((sender, args) => csrDriverTimer_Elapsed(sender));
                                 }
+                                csrDriverTimer.Elapsed -= csrDriverHandler;
 
                                 // Stop the manual reset timer if it is running
                                 if (manualResetTimer.Enabled == true)
                                 {
                                     manualResetTimer.Stop();
-                                    manualResetTimer.Elapsed -= new ElapsedEventHandler((sender, args) => csrManualResetTimer_Elapsed(sender, device));
                                 }
+                                manualResetTimer.Elapsed -= manualResetHandler;
 
                                 // Upgrade failed
                                 if (retryCount == 5 || device.IsDeviceUpgraded == false)
@@ -2370,6 +2386,10 @@ namespace Accessory.Programming.Software
                 catch (Exception ex)
                 {
                     // An exception ends only this device; the loop goes on to the next one.
+                    if (fs != null)
+                    {
+                        fs.Close();
+                    }
                     upgradeTimer.Stop();
                     device.ImagePath = @"Images\Error.png";
                     device.ErrorNumber = 1015;
@@ -2379,7 +2399,8 @@ namespace Accessory.Programming.Software
             }
 
             // overallUpgraded lets upgradeTimer and statusBarTimer stop themselves on their next
-            // tick; neither timer is stopped here.
+            // tick; upgradeTimer, stopped after each device, is started again for that tick,
+            // which updates the tree view.
             this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
             {
                 startBtn.Content = "Close";
@@ -2390,6 +2411,7 @@ namespace Accessory.Programming.Software
                 overallUpgrading = false;
                 Main.EnableClose();
             }));
+            upgradeTimer.Start();
         }
 
         /// <summary>
@@ -2403,42 +2425,37 @@ namespace Accessory.Programming.Software
             {
                 bool connected = false;
 
-                // The whole reconnect runs inside Dispatcher.Invoke on the UI thread, so the
-                // window is blocked for at least TEN_SECONDS + FIVE_SECONDS. connected is written
-                // inside the delegate and read after Invoke returns, which is correct because
-                // Invoke does not return until the delegate has finished.
-                this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
+                // The whole reconnect, at least TEN_SECONDS + FIVE_SECONDS, runs on the calling
+                // worker thread, so the window is not blocked.
+                // Wait a few seconds for the radio to reset
+                Thread.Sleep((int)AppConstants.TEN_SECONDS + (int)AppConstants.FIVE_SECONDS);
+
+                int retryAttempts = 10;
+
+                for (int attempts = 0; attempts < retryAttempts; attempts++)
                 {
-                    // Wait a few seconds for the radio to reset
-                    Thread.Sleep((int)AppConstants.TEN_SECONDS + (int)AppConstants.FIVE_SECONDS);
+                    // Any previous connection is closed first, including one that is still
+                    // open.
+                    AccyUtils.DisconnectRS232(ref upgradeDevice);
 
-                    int retryAttempts = 10;
+                    // Connect to device on serial port
+                    connected = AccyUtils.ConnectRS232(ref upgradeDevice, portName, 115200, 8, Parity.None, StopBits.One);
 
-                    for (int attempts = 0; attempts < retryAttempts; attempts++)
+                    if (connected == true)
                     {
-                        // Any previous connection is closed first, including one that is still
-                        // open.
-                        AccyUtils.DisconnectRS232(ref upgradeDevice);
+                        // Once reconnected, the handler is reattached and the device put back
+                        // in test mode; the caller resends the DFU command next.
+                        upgradeDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
 
-                        // Connect to device on serial port
-                        connected = AccyUtils.ConnectRS232(ref upgradeDevice, portName, 115200, 8, Parity.None, StopBits.One);
+                        // Send Atmel enter test mode command
+                        AccyUtils.EnterAtmelTestMode(upgradeDevice);
 
-                        if (connected == true)
-                        {
-                            // Once reconnected, the handler is reattached and the device put back
-                            // in test mode; the caller resends the DFU command next.
-                            upgradeDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
-
-                            // Send Atmel enter test mode command
-                            AccyUtils.EnterAtmelTestMode(upgradeDevice);
-
-                            break;
-                        }
-
-                        // Time between attempts
-                        Thread.Sleep((int)AppConstants.TWO_SECONDS);
+                        break;
                     }
-                }));
+
+                    // Time between attempts
+                    Thread.Sleep((int)AppConstants.TWO_SECONDS);
+                }
 
                 return connected;
             }
