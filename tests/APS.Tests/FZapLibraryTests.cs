@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using RalroMex.SubscriberTools.FZapIICommonLibrary;
 using RalroMex.SubscriberTools.Library;
 using XcmpRadioStandIn;
@@ -97,6 +100,32 @@ namespace APS.Tests
                 var failed = Assert.Throws<FZapExceptionClass>(() => xp.XCMPAnalyseMsg(xp.ReadXCMPfromTCPConnection(connection)));
                 Assert.Equal((int)Status.ERROR, failed.ErrorCode);
                 Assert.Equal(0, radio.Resets);
+            }
+        }
+
+        [Fact]
+        public void XcmpReadOverTcpFailsWhenTheRadioClosesTheLinkDuringAReply()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (TcpIpConnection connection = new TcpIpConnection("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+                {
+                    connection.Open();
+                    // The radio announces 5 bytes, sends 1 and closes the link.
+                    using (TcpClient radio = listener.AcceptTcpClient())
+                    {
+                        radio.GetStream().Write(new byte[] { 0x00, 0x05, 0x80 }, 0, 3);
+                    }
+                    Task<byte[]> read = Task.Run(() => new XCMPprocessor().ReadXCMPfromTCPConnection(connection));
+                    var ex = Assert.Throws<AggregateException>(() => read.Wait(5000));
+                    Assert.IsType<IOException>(ex.InnerException);
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
 

@@ -198,10 +198,9 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
             int XCMPHeaderLength = 19;
             int headerFilePathSize = 256;
 
-            // Counts characters of the decoded text, so stringLength is a byte count only while
-            // the path is single-byte UTF-8. With no terminator IndexOf gives -1 and the sum is 0,
-            // which is rejected.
-            int stringLength = System.Text.Encoding.UTF8.GetString(data, 0, headerFilePathSize).IndexOf('\0') + 1;
+            // Byte count of the path, terminator included. With no terminator IndexOf gives -1 and
+            // the sum is 0, which is rejected.
+            int stringLength = Array.IndexOf(data, (byte)0, 0, headerFilePathSize) + 1;
             if (stringLength == 0)
             {
                 throw new System.ArgumentException("FilePathName not null Terminated");
@@ -257,7 +256,7 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
             int XCMPHeaderLength = 19;
             // Same 256-byte null-terminated path field as in the write-create image; only the path
             // goes out.
-            int stringLength = System.Text.Encoding.UTF8.GetString(data, 0, 256).IndexOf('\0') + 1;
+            int stringLength = Array.IndexOf(data, (byte)0, 0, 256) + 1;
             if (stringLength == 0)
             {
                 throw new System.ArgumentException("FilePathName not null Terminated");
@@ -291,9 +290,7 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
         {
             System.Diagnostics.Debug.Print("XCMPMsg_CreateFileAccess_Read fileName: " + fileName);
             int XCMPHeaderLength = 19;
-            // Length counts UTF-16 characters; the path is copied as UTF-8, so a non-ASCII name
-            // produces more bytes than reserved and the copy throws.
-            int stringLength = fileName.Length + 1; //One extra for \0;
+            int stringLength = Encoding.UTF8.GetByteCount(fileName) + 1; //One extra for \0;
             byte[] XCMPMsg = new byte[XCMPHeaderLength + stringLength];
             XCMPMsg[0] = (byte)(((int)XCMPOpcodes.FileAccess >> 8) & 0xFF);
             XCMPMsg[1] = (byte)((int)XCMPOpcodes.FileAccess & 0xFF);
@@ -328,7 +325,7 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
         {
             System.Diagnostics.Debug.Print("XCMPMsg_CreateFileAccess_ReadDirectory dirName: " + dirName);
             int XCMPHeaderLength = 19;
-            int stringLength = dirName.Length + 1; //One extra for \0;
+            int stringLength = Encoding.UTF8.GetByteCount(dirName) + 1; //One extra for \0;
             byte[] XCMPMsg = new byte[XCMPHeaderLength + stringLength];
             XCMPMsg[0] = (byte)(((int)XCMPOpcodes.FileAccess >> 8) & 0xFF);
             XCMPMsg[1] = (byte)((int)XCMPOpcodes.FileAccess & 0xFF);
@@ -664,16 +661,16 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
 
             while (stopCondn == false)
             {
-                // A Read returning 0 adds nothing, so a closed link keeps this loop running.
+                // A link closed by the radio makes Read throw an IOException, never return 0.
                 index = index + dataPipe.Read(buff, index, TCP_DATA_SIZE - index);
                 if (index > m_xcmpMessageLengthFieldSize)
                 {
                     sizeOfTCPdata = (uint)((buff[0] << 8) + buff[1]);
                     int expectedSize = (int)(sizeOfTCPdata + m_xcmpMessageLengthFieldSize);
 
-                    // sizeOfTCPdata is built from two bytes and cannot exceed 65535, but
-                    // expectedSize can reach 65537, past the 65535-byte buffer.
-                    if (sizeOfTCPdata > 65535)
+                    // expectedSize counts the two length bytes too, so it can reach 65537, past
+                    // the 65535-byte buffer.
+                    if (expectedSize > TCP_DATA_SIZE)
                     {
                         throw new FZapExceptionClass(Status.ERROR, "Error In Tcp Receive, Expected Size exceeds buffer", "Error In Tcp Receive, Expected Size exceeds buffer");
                     }
