@@ -35,6 +35,8 @@ namespace accyBluetooth
             try
             {
 
+                currentMessage = String.Empty;
+
                 // The authentication handler must exist before Connect, because pairing can be
                 // triggered during the connect. It stays in the field until cleanup so that it
                 // remains registered.
@@ -80,11 +82,15 @@ namespace accyBluetooth
                         break;
                 }
 
-                // The message is built here but is not passed on to the caller.
-                err = err + " " + "(" + ex.ErrorCode + ") -- ";
+                // The message is kept in currentMessage, and the cleanup leaves Client null, which
+                // the caller takes as a failed connect.
+                currentMessage = err + " " + "(" + ex.ErrorCode + ") -- ";
+                BTConnectionCleanup();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                currentMessage = ex.Message;
+                BTConnectionCleanup();
             }
 
         }
@@ -147,6 +153,7 @@ namespace accyBluetooth
 
             catch (Exception)
             {
+                BTConnectionCleanup();
             }
         }
 
@@ -164,9 +171,10 @@ namespace accyBluetooth
        
 
         /// <summary>
-        /// Can run both from the reader thread and from the caller, so every field is null-checked
-        /// and cleared after it is disposed.
+        /// Can run both from the reader thread and from the caller, so it runs under a lock and
+        /// every field is null-checked and cleared after it is disposed.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public  void BTConnectionCleanup()
         {
 
@@ -239,7 +247,7 @@ namespace accyBluetooth
         public static List<BluetoothDeviceInfo> DiscoverDevices(bool authenticated,bool remembered,bool unknown,bool discovered_only)
         {
 
-            BluetoothClient client = new BluetoothClient();
+            using BluetoothClient client = new BluetoothClient();
 
             // The first argument caps discovery at 255 devices.
             return client.DiscoverDevices(255, authenticated, remembered, unknown, discovered_only ).ToList();

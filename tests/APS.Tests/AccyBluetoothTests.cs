@@ -74,12 +74,21 @@ namespace APS.Tests
             probe.Start();
             int freePort = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            Environment.SetEnvironmentVariable(Setting, "00A1B2C3D4E5,APX Radio," + freePort + ",paired;0A1B2C3D4E5F,Gone Radio," + freePort + ",paired");
+            List<BluetoothDeviceInfo> devices = AccyBluetooth.DiscoverDevices(true, true, false, false);
             Environment.SetEnvironmentVariable(Setting, "00A1B2C3D4E5,APX Radio," + freePort + ",paired");
 
             AccyBluetooth bt = new AccyBluetooth();
-            bt.BluetoothConnect(AccyBluetooth.DiscoverDevices(true, true, false, false)[0].DeviceAddress, data => { });
-            Assert.False(bt.Client.Connected);
+            bt.BluetoothConnect(devices[0].DeviceAddress, data => { });
+            Assert.Null(bt.Client);
             Assert.Null(bt.Writer);
+            Assert.StartsWith("No error code returned. (", bt.currentMessage);
+
+            bt.BluetoothConnect(devices[1].DeviceAddress, data => { });
+            Assert.Null(bt.Client);
+            // The message carries the platform's code: 10049 on Windows, where the text is "The device
+            // is not available.".
+            Assert.EndsWith(" (" + new SocketException((int)SocketError.AddressNotAvailable).ErrorCode + ") -- ", bt.currentMessage);
         }
 
         [Fact]
