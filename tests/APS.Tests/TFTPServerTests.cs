@@ -33,12 +33,14 @@ namespace APS.Tests
         }
 
         /// <summary>
-        /// 1024 bytes are whole 512-byte blocks, so the transfer ends with an empty third block.
+        /// 1024 bytes are whole 512-byte blocks, so the transfer ends with an empty third block. A
+        /// client that sends its request twice before the first block arrives still gets one transfer.
         /// </summary>
         [Theory]
-        [InlineData(1300)]
-        [InlineData(1024)]
-        public void ServesItsDataToAReadRequestAndReportsSuccess(int length)
+        [InlineData(1300, 1)]
+        [InlineData(1024, 1)]
+        [InlineData(1300, 2)]
+        public void ServesItsDataToAReadRequestAndReportsSuccess(int length, int requests)
         {
             byte[] data = new byte[length];
             new Random(1).NextBytes(data);
@@ -50,13 +52,22 @@ namespace APS.Tests
                 using (var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 {
                     client.Client.ReceiveTimeout = 5000;
-                    client.Send(ReadRequest("bootfile.bin"), Server);
+                    for (int i = 0; i < requests; i++) client.Send(ReadRequest("bootfile.bin"), Server);
                     var received = new MemoryStream();
+                    IPEndPoint transferId = null;
                     int block = 1;
                     for (; ; block++)
                     {
                         IPEndPoint from = null;
                         byte[] packet = client.Receive(ref from);
+                        transferId ??= from;
+                        if (!from.Equals(transferId))
+                        {
+                            // Another port than the transfer's: answered "unknown transfer ID".
+                            client.Send(new byte[] { 0, 5, 0, 5, 0 }, from);
+                            block--;
+                            continue;
+                        }
                         Assert.Equal(new byte[] { 0, 3, (byte)(block >> 8), (byte)block }, packet.Take(4));
                         received.Write(packet, 4, packet.Length - 4);
                         client.Send(Ack(block), from);
@@ -72,6 +83,25 @@ namespace APS.Tests
                 server.StopTFTPServer();
             }
             Assert.True(server.GetTFTPResult());
+        }
+
+        /// <summary>
+        /// Tftpd32 writes its settings file before it starts the external server, which is absent here.
+        /// </summary>
+        [Fact]
+        public void Tftpd32StartNamesTheGivenBootFileInItsSettings()
+        {
+            string ini = Directory.GetCurrentDirectory() + "\\tftpd32.ini";
+            File.WriteAllLines(ini, new[] { "[DHCP]", "BootFile=bootfile.bin" });
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => new Tftpd32("127.0.0.1", "ramdl.bin", null, false).StartTftpd32App());
+                Assert.Contains("BootFile=ramdl.bin", File.ReadAllLines(ini));
+            }
+            finally
+            {
+                File.Delete(ini);
+            }
         }
 
         [Fact]

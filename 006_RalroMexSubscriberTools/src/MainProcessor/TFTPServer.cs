@@ -34,7 +34,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
         private LogFxnDelegate m_logToGUI;
 
-        private StreamWriter m_logFile;
+        private TextWriter m_logFile;
         private DateTime currentTime;
         private string datePatt = @"M/d/yyyy hh:mm:ss tt";
 
@@ -48,7 +48,9 @@ namespace RalroMex.SubscriberTools.MainProcessor
             m_dataTransferDetailsQueue = new Queue<TFTPTransferInformation>();
             m_queueLock = new object();
             m_logToGUI = logFxn;
-            m_logFile = logFileHandle;
+            // The listener, queue processor and worker threads all write to it, so each write is
+            // synchronized.
+            m_logFile = logFileHandle == null ? null : TextWriter.Synchronized(logFileHandle);
             // The result starts as true and is only ever cleared. Read it after StopTFTPServer,
             // because a worker may still clear it up to that point.
             m_tftpResult = true;
@@ -246,6 +248,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
             if (!exitRetryLoop)
             {
                 m_tftpResult = false;
+                m_listenerSocket.Dispose();
                 throw new FZapExceptionClass(Status.FAILURE, "Socket.Bind Exception: IPAddress " + IPAddress.Parse(srvEndpoint.Address.ToString())
                     + " Port: 69", "Flashing Failed");
             }
@@ -269,6 +272,8 @@ namespace RalroMex.SubscriberTools.MainProcessor
             int read = 0;
             bool modemRequestReceived = false;
             byte[] rxBuffer = null;
+            Dictionary<EndPoint, Thread> workers = new Dictionary<EndPoint, Thread>();
+            Thread runningWorker;
 
             try
             {
@@ -281,7 +286,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 if (m_logFile != null)
                 {
                     m_logFile.WriteLine("[TFTP Listener] TFTP Remote Endpoint Information\n" + "IPAddress: " + IPAddress.Parse(((IPEndPoint)endPoint).Address.ToString())
-                        + " Port: " + IPAddress.Parse(((IPEndPoint)endPoint).Port.ToString()));
+                        + " Port: " + ((IPEndPoint)endPoint).Port.ToString());
                 }
                 DateTime startTime = DateTime.Now;
                 while (true)
@@ -310,7 +315,10 @@ namespace RalroMex.SubscriberTools.MainProcessor
                     }
                     currentTime = DateTime.Now;
 
-                    if (read > 0)
+                    // A request repeated by a client whose transfer is still running is that client
+                    // retransmitting its request while it waits for the first block, not a new
+                    // transfer.
+                    if (read > 0 && !(workers.TryGetValue(endPoint, out runningWorker) && runningWorker.IsAlive))
                     {
                         m_logToGUI("TFTP request received from device.");
                         modemRequestReceived = true;
@@ -324,15 +332,15 @@ namespace RalroMex.SubscriberTools.MainProcessor
                         {
                             m_logFile.WriteLine("\n[" + currentTime.ToString(datePatt) + "] - Received Connection Request From:");
                             m_logFile.WriteLine("[TFTP Listener] TFTP Remote Endpoint Information\n" + "IPAddress: " + IPAddress.Parse(((IPEndPoint)endPoint).Address.ToString())
-                          + " Port: " + IPAddress.Parse(((IPEndPoint)endPoint).Port.ToString()));
+                          + " Port: " + ((IPEndPoint)endPoint).Port.ToString());
                         }
 
-                        // Every datagram that reaches port 69 starts a new transfer, including a
-                        // repeated request from the same client.
+                        // Every other datagram that reaches port 69 starts a new transfer.
                         Thread worker = new Thread(ProcessTransferRequest);
                         worker.Name = "workerthread" + threadCounter.ToString();
                         worker.IsBackground = true;
                         worker.Start(requestInfo);
+                        workers[endPoint] = worker;
                         threadCounter++;
                         // A fresh endpoint is needed so the worker keeps its own copy of the
                         // sender rather than sharing one that the next ReceiveFrom would
@@ -369,7 +377,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
         /// <summary>
         /// Sends m_data to one client in 512-byte DATA blocks from a new ephemeral port, with
         /// stop-and-wait: each block must be acknowledged before the next is sent. Three timeouts
-        /// or unexpected replies over the whole transfer abort it. The outcome is always queued in
+        /// or unexpected replies in a row abort it. The outcome is always queued in
         /// finally.
         /// </summary>
         private void ProcessTransferRequest(object information)
@@ -421,7 +429,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                     {
                         m_logFile.WriteLine("\n[TFTP Thread " + Thread.CurrentThread.ManagedThreadId + "] Received Read Request:");
                         m_logFile.WriteLine("From- IPAddress: " + IPAddress.Parse(((IPEndPoint)requestInfo.tftpClientEndPoint).Address.ToString())
-                        + " Port: " + IPAddress.Parse(((IPEndPoint)requestInfo.tftpClientEndPoint).Port.ToString()));
+                        + " Port: " + ((IPEndPoint)requestInfo.tftpClientEndPoint).Port.ToString());
                     }
 
                     //Now start to send the TFTP packets
@@ -459,9 +467,8 @@ namespace RalroMex.SubscriberTools.MainProcessor
                         }
                         catch
                         {
-                            // The counter is never reset after a good acknowledgement, so three
-                            // losses anywhere in the file end the transfer. Continuing resends the
-                            // same block.
+                            // The counter is reset after each good acknowledgement, so three losses
+                            // in a row end the transfer. Continuing resends the same block.
                             timeoutCounter++;
                             if (timeoutCounter == 3)
                             {
@@ -476,14 +483,14 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
                         // A duplicate or stale acknowledgement does not match the block number, so
                         // it counts as a loss and the block is resent.
-                        if (expectedOpcode == ackPacketInfo.receivedOpcode && ackPacketInfo.BlockNo == blockNumber)
+                        if (expectedOpcode == ackPacketInfo.receivedOpcode && ackPacketInfo.BlockNo == (Int16)blockNumber)
                         {
                             index += bytesToRead;
                             bytesToSend -= bytesToRead;
                             // blockNumber is an int while BlockNo is an Int16 and packets carry 16
-                            // bits. Images larger than 32767 blocks (about 16 MB) therefore cannot
-                            // be acknowledged as matching.
+                            // bits, so the comparison above uses the block number's low 16 bits.
                             blockNumber++;
+                            timeoutCounter = 0;
                         }
                         else
                         {
@@ -596,9 +603,9 @@ namespace RalroMex.SubscriberTools.MainProcessor
         private string ExtractStringFromPacket(byte[] sourcePacket, int startPos, out int nextStartPos)
         {
             int pos = startPos;
-            // The zero test comes before the bound test, so a buffer with no zero after startPos
-            // can be read past its end.
-            while (!(sourcePacket[pos] == 0x00 || pos >= sourcePacket.Length - startPos))
+            // The bound test comes before the zero test, so a buffer with no zero after startPos
+            // is not read past its end.
+            while (!(pos >= sourcePacket.Length || sourcePacket[pos] == 0x00))
             {
                 pos += 1;
             }

@@ -50,7 +50,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 }
                 else if (temp.Contains("BootFile"))
                 {
-                    line = "BootFile=bootfile.bin";
+                    line = "BootFile=" + m_bootFileName;
                     lines[count] = line;
                     line = "";
                 }
@@ -142,7 +142,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
         /// <summary>
         /// WaitForExit makes sure the process has ended before Dispose releases its handle. Kill
-        /// throws if the process was never started or has already exited.
+        /// throws if the process was never started; a process that has already exited is left as is.
         /// </summary>
         public void KillTftpd32App()
         {
