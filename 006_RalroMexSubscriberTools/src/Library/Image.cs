@@ -250,7 +250,7 @@ namespace RalroMex.SubscriberTools.Library
             cursor += 16;
 
             //New Reserved Fields Used by IVE Z or IVE Master
-            m_imageNameCounter = BitConverter.ToUInt16(bbfContents, cursor);
+            m_imageNameCounter = BitConverter.ToUInt32(bbfContents, cursor);
             cursor += 4;
 
             m_imgReserved = BitConverter.ToUInt32(bbfContents, cursor);
@@ -323,12 +323,12 @@ namespace RalroMex.SubscriberTools.Library
 
             msg += "\n\n";
 
-            // Data is printed as text only for image type 1.
-            if (m_IType == 1)
+            // Data is printed as hex only for image type 1, once it is set.
+            if (m_IType == 1 && Data != null)
             {
                 msg += "Data: \n";
 
-                string data = Encoding.UTF8.GetString(Data).Replace("-", "");
+                string data = BitConverter.ToString(Data).Replace("-", "");
 
                 msg += data;
                 msg += "\n";

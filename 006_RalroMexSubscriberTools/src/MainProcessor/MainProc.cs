@@ -5,6 +5,7 @@ using RalroMex.SubscriberTools.FZapIICommonLibrary;
 using RalroMex.SubscriberTools;
 using System.Diagnostics;
 using System.ServiceProcess;
+using System.Threading.Tasks;
 using RalroMex.SubscriberTools.Library;
 
 namespace RalroMex.SubscriberTools.MainProcessor
@@ -128,10 +129,12 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
         private void ConfirmDHCPServerIsRunning()
         {
-            ServiceController dhcpServerService = new ServiceController("DHCPServer");
-            if (dhcpServerService.Status != System.ServiceProcess.ServiceControllerStatus.Running)
+            using (ServiceController dhcpServerService = new ServiceController("DHCPServer"))
             {
-                dhcpServerService.Start();
+                if (dhcpServerService.Status != System.ServiceProcess.ServiceControllerStatus.Running)
+                {
+                    dhcpServerService.Start();
+                }
             }
         }
 
@@ -142,8 +145,9 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
             using (Process process = Process.Start(m_startInfo))
             {
-                // The default of -1 waits with no time limit for the service tool to exit.
-                process.WaitForExit(timeToWait);
+                // Both streams are read, stderr alongside stdout, before the wait, so the service
+                // tool cannot block on a full pipe.
+                Task<string> errorRead = process.StandardError.ReadToEndAsync();
 
                 using (StreamReader reader = process.StandardOutput)
                 {
@@ -152,8 +156,11 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
                 using (StreamReader errorReader = process.StandardError)
                 {
-                    errorOutput = errorReader.ReadToEnd();
+                    errorOutput = errorRead.Result;
                 }
+
+                // The default of -1 waits with no time limit for the service tool to exit.
+                process.WaitForExit(timeToWait);
             }
             // The elevation message is checked before stderr, so the Administrator hint wins. Any
             // stderr text at all is treated as failure.

@@ -250,7 +250,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 watch.Start();
                 previousTm = watch.ElapsedMilliseconds;
 
-                // Up to 10 reads for the handshake. C selects CRC mode, ACK keeps checksum mode,
+                // Up to 10 reads for the handshake. C selects CRC mode, NAK keeps checksum mode,
                 // and any other byte is ignored. A read timeout leaves this loop through the
                 // exception.
                 for (i = 0; i < 10; i++)
@@ -265,14 +265,14 @@ namespace RalroMex.SubscriberTools.MainProcessor
                         break;
                     }
 
-                    else if (m_recvdByte == (byte)xmodem_transfer_status.send_next_chunk)
+                    else if (m_recvdByte == (byte)xmodem_msgtype.nak)
                     {
                         returnValue = Status.FZAPI_OPERATION_SUCCESSFUL;
                         break;
                     }
                 }
 
-                // Reached when none of the 10 bytes was C or ACK.
+                // Reached when none of the 10 bytes was C or NAK.
                 if (returnValue != Status.FZAPI_OPERATION_SUCCESSFUL)
                 {
                     throw new FZapExceptionClass(Status.FZAPI_UNSPECIFIED_ERROR, "Boot Rom did not Initiate Transfer.\n FZAP Client Timed Out", m_writeOnlyErrorString);
