@@ -115,9 +115,9 @@ namespace XnlXcmpDevice
             }
             catch (Exception e)
             {
-                // An exception from a read or the handler is logged, but the method still returns
-                // SUCCESS.
+                // An exception from a read or the handler is logged and gives FAILURE.
                 xnl_device.writeLog(e.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + e.StackTrace);
+                micCntrlResp = success_failure_t.FAILURE;
             }
             return micCntrlResp;
         }

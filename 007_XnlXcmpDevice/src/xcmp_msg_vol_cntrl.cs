@@ -152,8 +152,9 @@ namespace XnlXcmpDevice
             }
             catch (Exception ex)
             {
-                // An exception is logged but ret stays SUCCESS.
+                // An exception is logged and gives FAILURE.
                 xnl_device.writeLog(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
+                ret = success_failure_t.FAILURE;
             }
 
             return ret;

@@ -249,13 +249,19 @@ namespace XnlXcmpDevice
                     switch (device.hw_state)
                     {
                         // A frame start needs a zero high opcode byte, since every accepted opcode
-                        // is below 0x100. Other bytes stay in hw_complete_msg but do not advance
-                        // the framer.
+                        // is below 0x100. Other bytes are dropped from hw_complete_msg and do not
+                        // advance the framer.
                         case device_state_t.WAITING_FOR_XNL_OPCODE_HI:
                             if (temp_byte == 0)
                                 device.hw_state = device_state_t.WAITING_FOR_XNL_OPCODE_LO;
                             else
+                            {
+                                lock (device.hw_complete_msg)
+                                {
+                                    device.hw_complete_msg.Clear();
+                                }
                                 break;
+                            }
                             device.hw_message_size = 1;
                             // If the rest of the frame is not seen within 250 ms,
                             // xnl_parsing_timer_expiry resets the framer and drops the partial
@@ -264,8 +270,8 @@ namespace XnlXcmpDevice
                             break;
                         case device_state_t.WAITING_FOR_XNL_OPCODE_LO:
                             // The low opcode byte is checked against the opcodes a device accepts.
-                            // On a mismatch the framer returns to hunting for a frame start and
-                            // cancels the parse timer.
+                            // On a mismatch the framer drops both bytes, returns to hunting for a
+                            // frame start and cancels the parse timer.
                             if (xnl_is_valid_opcode(temp_byte) == success_failure_t.SUCCESS)
                             {
                                 device.hw_state = device_state_t.WAITING_FOR_XNL_ADDRESSES;
@@ -277,6 +283,10 @@ namespace XnlXcmpDevice
                                 xnl_config.xnl_cancel_timer(xnl_config.XNL_MSG_PARSE_COMPLETE_TIMER);
                                 device.hw_state = device_state_t.WAITING_FOR_XNL_OPCODE_HI;                                
                                 device.hw_message_size = 0;
+                                lock (device.hw_complete_msg)
+                                {
+                                    device.hw_complete_msg.Clear();
+                                }
                             }
                             break;
                         case device_state_t.WAITING_FOR_XNL_ADDRESSES:
@@ -323,7 +333,10 @@ namespace XnlXcmpDevice
                             }
                             else if (device.payload_size >= 243)
                             {
+                                // The payload is still counted off, so that it is dropped whole
+                                // instead of being framed as the next message.
                                 writeLog(System.Reflection.MethodBase.GetCurrentMethod().Name + ": Error happened while copying data");
+                                device.hw_state = device_state_t.WAITING_FOR_XNL_COMPLETE_PAYLOAD;
                             }
                             else
                             {
@@ -337,7 +350,14 @@ namespace XnlXcmpDevice
                             if (device.payload_counter == 0)
                             {
                                 device.hw_state = device_state_t.WAITING_FOR_XNL_OPCODE_HI;
-                                if (n_msgs < device.received_message_size.Length)
+                                if (device.payload_size >= 243)
+                                {
+                                    lock (device.hw_complete_msg)
+                                    {
+                                        device.hw_complete_msg.Clear();
+                                    }
+                                }
+                                else if (n_msgs < device.received_message_size.Length)
                                 {
                                     device.received_message_size[n_msgs++] = device.hw_message_size;
                                     xnl_buffer_transfer_to_receive();
@@ -814,10 +834,19 @@ namespace XnlXcmpDevice
                         break;
                     case XNL_DEVICE_SYSMAP_BRDCAST_OPCODE_0009:
                         // The system map is appended to sysmap_info and never replaced, so
-                        // repeated broadcasts accumulate entries. It is accepted in any state.
+                        // repeated broadcasts accumulate entries. It is saved in any state, but
+                        // counts as success only where it is expected, so no handshake step
+                        // advances or restarts on it.
                         save_sysmap_info();
                         bytes_processed += (ushort)payload_size;
-                        retval = xnl_return_value_t.XNL_SUCCESS;
+                        if (opcode == expected_opcode)
+                        {
+                            retval = xnl_return_value_t.XNL_SUCCESS;
+                        }
+                        else
+                        {
+                            retval = xnl_return_value_t.XNL_UNUSUAL_REQ;
+                        }
                         break;
                 }
                 if (bytes_processed < bytes_to_check)
@@ -879,6 +908,10 @@ namespace XnlXcmpDevice
                 device.hw_state = device_state_t.WAITING_FOR_XNL_OPCODE_HI;                
                 device.payload_counter = 0;
                 device.payload_size = 0;
+                lock (device.hw_complete_msg)
+                {
+                    device.hw_complete_msg.Clear();
+                }
                 xnl_config.xnl_drop_parser_bytes();
             }
             catch (Exception ex)

@@ -1,5 +1,5 @@
 // Stand-in for a radio, the XNL master at the far end of the XnlXcmpDevice link, which can't be had here.
-// It plays the radio's side of the XNL handshake (master status broadcast, authentication key, connection with
+// It plays the radio's side of the XNL handshake (master status broadcast, system map, authentication key, connection with
 // a check of the encrypted key) and of the XCMP device init, and answers version requests (0x000F) from its
 // Versions; other XCMP requests get the unsupported reply. It moves frames the way the Audio tab does
 // (Audio.xaml.cs:425-448): frames go in through xnl_xcmp_data_parser, and the device's frames are taken from
@@ -46,6 +46,20 @@ namespace XnlRadioStandIn
             byte[] payload = new byte[7];
             payload[3] = xnl_device.XNL_PROTOCOL_VERSION_NUMBER;
             return Frame(xnl_device.XNL_MASTER_STATUS_BRDCAST_OPCODE_0002, xnl_device.XNL_PROTO_XNL_CTRL, 0,
+                         xnl_device.XNL_BROADCAST_ADDRESS, MasterAddress, 0, payload);
+        }
+
+        /// <summary>The system map the radio broadcasts when a device connects: per entry logical id, XNL address, level.</summary>
+        public byte[] SystemMapBroadcast(int entries)
+        {
+            byte[] payload = new byte[2 + 5 * entries];
+            Put16(payload, 0, (ushort)entries);
+            for (int i = 0; i < entries; i++)
+            {
+                Put16(payload, 2 + 5 * i, (ushort)(i + 1));
+                Put16(payload, 4 + 5 * i, (ushort)(AssignedAddress + i));
+            }
+            return Frame(xnl_device.XNL_DEVICE_SYSMAP_BRDCAST_OPCODE_0009, xnl_device.XNL_PROTO_XNL_CTRL, 0,
                          xnl_device.XNL_BROADCAST_ADDRESS, MasterAddress, 0, payload);
         }
 
