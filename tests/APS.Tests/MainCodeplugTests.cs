@@ -16,7 +16,7 @@ namespace APS.Tests
     {
         private static decimal[] MainUnsetMarkers([CallerFilePath] string here = "")
         {
-            string main = File.ReadAllText(Path.Combine(Path.GetDirectoryName(here), "..", "..", "003_AccessoryProgrammingSoftware", "src", "Main.xaml.cs"));
+            string main = File.ReadAllText(Path.Combine(Path.GetDirectoryName(here), "..", "..", "AccessoryProgrammingSoftware", "src", "Main.xaml.cs"));
             int start = main.IndexOf("public void UpdateCodeplugControls()");
             string body = main.Substring(start, main.IndexOf("catch (Exception", start) - start);
             return Regex.Matches(body, @"item\.Value\.value\[0\] == ([^)\s]+)").Select(m => m.Groups[1].Value)

@@ -37,12 +37,12 @@ namespace APS.Tests
         private static string ProgramOutput([CallerFilePath] string thisFile = "")
         {
             DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "003_AccessoryProgrammingSoftware")))
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "AccessoryProgrammingSoftware")))
                 dir = dir.Parent;
             string root = dir != null ? dir.FullName : Path.GetFullPath(Path.Combine(Path.GetDirectoryName(thisFile), "..", ".."));
             string configuration = typeof(ProgramDataTests).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>().Configuration;
             string framework = new DirectoryInfo(AppContext.BaseDirectory).Name;
-            return Path.Combine(root, "003_AccessoryProgrammingSoftware", "bin", configuration, framework);
+            return Path.Combine(root, "AccessoryProgrammingSoftware", "bin", configuration, framework);
         }
 
         /// <summary>An AppConstants path (Windows form) in the program's output.</summary>
