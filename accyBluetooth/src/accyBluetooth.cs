@@ -95,13 +95,11 @@ namespace accyBluetooth
 
         }
 
-        void ReadBluetoothData(object stream, Action<byte[]> ProcessBluetoothDataRef)
+        void ReadBluetoothData(Stream stream, Action<byte[]> ProcessBluetoothDataRef)
         {
             
             byte[] data = new byte[1024];
             int len = 0;
-
-            Stream inner = (Stream)stream;
 
             try
             {
@@ -110,7 +108,7 @@ namespace accyBluetooth
 
                     try
                     {
-                        len = inner.Read(data, 0, data.Length);
+                        len = stream.Read(data, 0, data.Length);
                         if (len > 0)
                         {
                             // Only the filled part of the buffer is copied, and each callback gets
