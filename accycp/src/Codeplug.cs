@@ -31,12 +31,12 @@ namespace accycp
                 Element el;
                 // Maps each item index to its tag; cpItemsCount for the product must exceed every
                 // index, or the assignment throws and the method returns false.
-                string[] sCheckArr = new string[cpItemsCount[prodID]];
+                string[] tagByIndex = new string[cpItemsCount[prodID]];
 
                 foreach (KeyValuePair<string, Element> keyValue in cpDict) {
                     el = keyValue.Value;
                     if (el.product == prodID) {
-                        sCheckArr[el.index] = el.tag.Trim();
+                        tagByIndex[el.index] = el.tag.Trim();
                     }
                 }
 
@@ -45,17 +45,17 @@ namespace accycp
                     value = (decimal)readUInt32(cpData, pos + 1);
                     // An id with no tag in the table makes TryGetValue throw on a null key, which
                     // ends the method with false.
-                    if (cpDict.TryGetValue(sCheckArr[id], out el)) {
+                    if (cpDict.TryGetValue(tagByIndex[id], out el)) {
                         if (el.size == 32) {
                             el.value = new decimal[1];
-                            el.value[0] = (decimal)value;
+                            el.value[0] = value;
                         }
                     }
                 }
                 // Starts after the id of the last record only, so gaps between earlier ids keep
                 // their old values. With no records, id is 0 and index 0 is skipped.
-                for (pos = id + 1; pos < sCheckArr.Length; pos++) {
-                    if (cpDict.TryGetValue(sCheckArr[pos], out el)) {
+                for (pos = id + 1; pos < tagByIndex.Length; pos++) {
+                    if (cpDict.TryGetValue(tagByIndex[pos], out el)) {
                         if (el.size == 32) {
                             el.value = new decimal[1];
                             el.value[0] = CODEPLUG_UNSET_VALUE;
@@ -74,7 +74,7 @@ namespace accycp
         public bool unpackCodeplugData_Ver1(byte prodID, byte[] cpData)
         {
             try {
-                ushort pos;
+                ushort index;
                 ushort length;
                 ushort k;
 
@@ -89,10 +89,10 @@ namespace accycp
                     }
                 }
 
-                pos = readUInt16(cpData, 0);
+                index = readUInt16(cpData, 0);
                 length = readUInt16(cpData, 2);
 
-                if (cpDict.TryGetValue(dictIndex[(int)pos], out el)) {
+                if (cpDict.TryGetValue(dictIndex[index], out el)) {
                     if (el.type == "TextBox") {
                         int size = el.size / 8;
                         // Example: a 16-bit TextBox with length 6 gets 3 values; leftover bytes
@@ -161,7 +161,7 @@ namespace accycp
         public void writeByte(byte[] byteArr, int offset, byte value)
         {
             try {
-                byteArr[offset] = (byte)value;
+                byteArr[offset] = value;
             } catch (Exception) { }
         }
 
@@ -188,7 +188,7 @@ namespace accycp
         public UInt32 readUInt32(byte[] byteArr, int offset)
         {
             try {
-                return (UInt32)(((UInt32)byteArr[offset] << 24) |
+                return (((UInt32)byteArr[offset] << 24) |
                                  ((UInt32)byteArr[offset + 1] << 16) |
                                  ((UInt32)byteArr[offset + 2] << 8) |
                                    byteArr[offset + 3]);
