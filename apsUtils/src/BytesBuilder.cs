@@ -223,30 +223,30 @@ namespace apsUtils
                 return;
             }
 
-            string tmpData = data;
-            int byteCountInString = tmpData.Length / 2;
+            string paddedData = data;
+            int byteCountInString = paddedData.Length / 2;
 
-            if (tmpData.Length % 2 != 0)
+            if (paddedData.Length % 2 != 0)
             {
                 byteCountInString++;
-                tmpData = "0" + tmpData;
+                paddedData = "0" + paddedData;
             }
 
-            string temp;
+            string pair;
             if (isLittleEndian)
             {
                 for (int i = 0; i < byteCountInString; i++)
                 {
-                    temp = tmpData.Substring(tmpData.Length - (2 + i * 2), 2);
+                    pair = paddedData.Substring(paddedData.Length - (2 + i * 2), 2);
 
                     if (IsHexString)
                     {
-                        byte result = byte.Parse(temp, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture);
+                        byte result = byte.Parse(pair, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture);
                         byteList.Add(result);
                     }
                     else
                     {
-                        byteList.Add(byte.Parse(temp, System.Globalization.CultureInfo.InvariantCulture));
+                        byteList.Add(byte.Parse(pair, System.Globalization.CultureInfo.InvariantCulture));
                     }
                 }
             }
@@ -254,15 +254,15 @@ namespace apsUtils
             {
                 for (int i = 0; i < byteCountInString; i++)
                 {
-                    temp = tmpData.Substring(i * 2, 2);
+                    pair = paddedData.Substring(i * 2, 2);
                     if (IsHexString)
                     {
-                        byte result = byte.Parse(temp, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture);
+                        byte result = byte.Parse(pair, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture);
                         byteList.Add(result);
                     }
                     else
                     {
-                        byteList.Add(byte.Parse(temp, System.Globalization.CultureInfo.InvariantCulture));
+                        byteList.Add(byte.Parse(pair, System.Globalization.CultureInfo.InvariantCulture));
                     }
                 }
             }
@@ -370,17 +370,17 @@ namespace apsUtils
         {
             if (IsLittleEndian)
             {
-                Int32 v1 = byteList[idx] | byteList[idx + 1] << 8 | byteList[idx + 2] << 16 | byteList[idx + 3] << 24;
-                Int32 v2 = byteList[idx + 4] | byteList[idx + 5] << 8 | byteList[idx + 6] << 16 | byteList[idx + 7] << 24;
+                Int32 low = byteList[idx] | byteList[idx + 1] << 8 | byteList[idx + 2] << 16 | byteList[idx + 3] << 24;
+                Int32 high = byteList[idx + 4] | byteList[idx + 5] << 8 | byteList[idx + 6] << 16 | byteList[idx + 7] << 24;
 
-                return ((UInt32)v1) | ((Int64)v2) << 32;
+                return ((UInt32)low) | ((Int64)high) << 32;
             }
             else
             {
-                Int32 v1 = byteList[idx] << 24 | byteList[idx + 1] << 16 | byteList[idx + 2] << 8 | byteList[idx + 3];
-                Int32 v2 = byteList[idx + 4] << 24 | byteList[idx + 5] << 16 | byteList[idx + 6] << 8 | byteList[idx + 7];
+                Int32 high = byteList[idx] << 24 | byteList[idx + 1] << 16 | byteList[idx + 2] << 8 | byteList[idx + 3];
+                Int32 low = byteList[idx + 4] << 24 | byteList[idx + 5] << 16 | byteList[idx + 6] << 8 | byteList[idx + 7];
 
-                return ((UInt32)v2) | ((Int64)v1) << 32;
+                return ((UInt32)low) | ((Int64)high) << 32;
             }
         }
 
@@ -388,17 +388,17 @@ namespace apsUtils
         {
             if (isLittleEndian)
             {
-                Int32 v1 = byteList[idx] | byteList[idx + 1] << 8 | byteList[idx + 2] << 16 | byteList[idx + 3] << 24;
-                Int32 v2 = byteList[idx + 4] | byteList[idx + 5] << 8 | byteList[idx + 6] << 16 | byteList[idx + 7] << 24;
+                Int32 low = byteList[idx] | byteList[idx + 1] << 8 | byteList[idx + 2] << 16 | byteList[idx + 3] << 24;
+                Int32 high = byteList[idx + 4] | byteList[idx + 5] << 8 | byteList[idx + 6] << 16 | byteList[idx + 7] << 24;
 
-                return ((UInt32)v1) | ((Int64)v2) << 32;
+                return ((UInt32)low) | ((Int64)high) << 32;
             }
             else
             {
-                Int32 v1 = byteList[idx] << 24 | byteList[idx + 1] << 16 | byteList[idx + 2] << 8 | byteList[idx + 3];
-                Int32 v2 = byteList[idx + 4] << 24 | byteList[idx + 5] << 16 | byteList[idx + 6] << 8 | byteList[idx + 7];
+                Int32 high = byteList[idx] << 24 | byteList[idx + 1] << 16 | byteList[idx + 2] << 8 | byteList[idx + 3];
+                Int32 low = byteList[idx + 4] << 24 | byteList[idx + 5] << 16 | byteList[idx + 6] << 8 | byteList[idx + 7];
 
-                return ((UInt32)v2) | ((Int64)v1) << 32;
+                return ((UInt32)low) | ((Int64)high) << 32;
             }
         }
 

@@ -23,8 +23,8 @@ namespace apsUtils
         #region Application Log Define
 
         /// <summary>
-        /// The parameterless CustomExceptionHandler uses this as both the event resource name and
-        /// the source path.
+        /// The parameterless CustomExceptionHandler uses this as both the product and the log
+        /// name.
         /// </summary>
         public const string STREVENTRESOURCENAME = "APS";
         public const string STRREGPATHERRORLEVEL = @"Software\Pritatro Solutions\APS";

@@ -239,9 +239,7 @@ namespace apsUtils
 
         public CustomExceptionHandler()
         {
-            string strEventResourceName = Constant.STREVENTRESOURCENAME;
-            string strSourcePath = Constant.STREVENTRESOURCENAME;
-            logApplicationError = new CLogApplicationError(strEventResourceName, strSourcePath);
+            logApplicationError = new CLogApplicationError(Constant.STREVENTRESOURCENAME, Constant.STREVENTRESOURCENAME);
         }
 
         ~CustomExceptionHandler()
@@ -295,22 +293,22 @@ namespace apsUtils
             {
                 // Set only for a CCustomException. It decides between the resource text keyed by
                 // the error ID and the raw ex.Message.
-                Boolean isST = false;
+                Boolean isCustomException = false;
                 UInt32 dwErrorID = (UInt32)(HRESULT.UNKNOWN);
                 CCustomException CustomException = ex as CCustomException;
                 if (CustomException != null)
                 {
                     dwErrorID = CustomException.ErrorID;
-                    isST = true;
+                    isCustomException = true;
                 }
 
                 logApplicationError.LogApplicationError(dwErrorID, ex);
                 if (hasMessageBox)
                 {
-                    InvokeProxy dlgt = new InvokeProxy(CustomMessageBox.Show);
+                    InvokeProxy showMessageBox = new InvokeProxy(CustomMessageBox.Show);
                     string title = Utils.GetResourceString(Constant.MESSAGEBOX_TITLE);
                     string message = string.Empty;
-                    if (isST)
+                    if (isCustomException)
                     {
                         // The resource key is the HRESULT member name for the ID; an ID with no
                         // named member uses its number as the key. An empty lookup result falls
@@ -347,7 +345,7 @@ namespace apsUtils
                     // Invoke is synchronous, so the calling thread, worker or UI, waits until the
                     // box is closed. Application.Current must exist for this call.
                     Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
-                                                         dlgt, owner, message, title,
+                                                         showMessageBox, owner, message, title,
                                                           MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
 

@@ -49,21 +49,21 @@ namespace apsUtils
 
         private void MaskedTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            Regex R;
+            Regex mask;
             if (this.MaskRegex != string.Empty)
             {
                 // IsMatch is not anchored, so the mask passes if any part of the text matches; use
                 // ^ and $ to constrain the whole text. The pattern is rebuilt on every change, and
                 // an invalid pattern throws here.
-                R = new Regex(this.MaskRegex);
+                mask = new Regex(this.MaskRegex);
             }
             else
             {
                 // An empty mask accepts any text.
-                R = new Regex(".*");
+                mask = new Regex(".*");
             }
 
-            if (R.IsMatch(this.Text))
+            if (mask.IsMatch(this.Text))
             {
                 e.Handled = false;
                 PreText.Remove(0, PreText.Length);
