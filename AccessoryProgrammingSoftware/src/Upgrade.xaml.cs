@@ -167,7 +167,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -327,7 +327,7 @@ namespace Accessory.Programming.Software
                 {
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                     {
-                        CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                        CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                     }));
                 }
             }
@@ -423,7 +423,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -467,7 +467,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -494,7 +494,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -543,7 +543,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -585,7 +585,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -626,7 +626,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception ex)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -674,7 +674,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception ex)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         #endregion
@@ -737,7 +737,7 @@ namespace Accessory.Programming.Software
                     {
                         CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Atmel Flip is not installed. \nPlease rerun the installation to install Atmel Flip and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                        selectedDevice.ErrorNumber = 1000;
+                        selectedDevice.ErrorNumber = (int)Errors.FLIP_NOT_INSTALLED;
                         selectedDevice.ImagePath = @"Images\Error.png";
                         selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Atmel Flip is not installed. \nPlease rerun the installation to install Atmel Flip and try again.";
                         startBtn.Content = "Close";
@@ -760,7 +760,7 @@ namespace Accessory.Programming.Software
                         {
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Atmel Flip is not installed. \nPlease rerun the installation to install Atmel Flip and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                            selectedDevice.ErrorNumber = 1000;
+                            selectedDevice.ErrorNumber = (int)Errors.FLIP_NOT_INSTALLED;
                             selectedDevice.ImagePath = @"Images\Error.png";
                             selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Atmel Flip is not installed. \nPlease rerun the installation to install Atmel Flip and try again.";
                             startBtn.Content = "Close";
@@ -809,7 +809,7 @@ namespace Accessory.Programming.Software
                         {
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Selected upgrade package contains invalid files!!!\nPlease reinstall the upgrade package, restart the application, and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                            selectedDevice.ErrorNumber = 1002;
+                            selectedDevice.ErrorNumber = (int)Errors.UPGRADE_PACKAGE_NOT_VALID;
                             selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Selected upgrade package was not found!!!\nPlease reinstall the upgrade package, restart the application, and try again.";
                             startBtn.Content = "Close";
                             startBtn.ToolTip = "Close the current window";
@@ -835,7 +835,7 @@ namespace Accessory.Programming.Software
                         {
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Firmware file is either corrupted or in the wrong format!!!\nPlease reinstall the upgrade package, restart the application, and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                            selectedDevice.ErrorNumber = 1004;
+                            selectedDevice.ErrorNumber = (int)Errors.ATMEL_FIRMWARE_INVALID;
                             selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Firmware file is either corrupted or in the wrong format!!!\nPlease reinstall the upgrade package, restart the application, and try again.";
                             startBtn.Content = "Close";
                             startBtn.ToolTip = "Close the current window";
@@ -861,7 +861,7 @@ namespace Accessory.Programming.Software
                         {
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Selected upgrade package contains invalid files!!!\nPlease reinstall the upgrade package, restart the application, and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                            selectedDevice.ErrorNumber = 1002;
+                            selectedDevice.ErrorNumber = (int)Errors.UPGRADE_PACKAGE_NOT_VALID;
                             selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Selected upgrade package was not found!!!\nPlease reinstall the upgrade package, restart the application, and try again.";
                             startBtn.Content = "Close";
                             startBtn.ToolTip = "Close the current window";
@@ -886,7 +886,7 @@ namespace Accessory.Programming.Software
                         {
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Selected upgrade package contains invalid files!!!\nPlease reinstall the upgrade package, restart the application, and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                            selectedDevice.ErrorNumber = 1002;
+                            selectedDevice.ErrorNumber = (int)Errors.UPGRADE_PACKAGE_NOT_VALID;
                             selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Selected upgrade package was not found!!!\nPlease reinstall the upgrade package, restart the application, and try again.";
                             startBtn.Content = "Close";
                             startBtn.ToolTip = "Close the current window";
@@ -1075,7 +1075,7 @@ namespace Accessory.Programming.Software
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
-                                        device.ErrorNumber = 1023;
+                                        device.ErrorNumber = (int)Errors.NOT_IN_NXP_KU84_DFU_MODE;
                                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                         continue;
                                     }
@@ -1143,7 +1143,7 @@ namespace Accessory.Programming.Software
                                             upgradeTimer.Stop();
                                             device.IsDeviceUpgrading = false;
                                             device.ImagePath = @"Images\Error.png";
-                                            device.ErrorNumber = 1021;
+                                            device.ErrorNumber = (int)Errors.NXP_KU84_NOT_SUCCESSFULLY_UPGRADED;
                                             device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.If the device is not recognized by the APS, then it's unrecoverable and in need of repair.";
                                             continue;
                                         }
@@ -1173,7 +1173,7 @@ namespace Accessory.Programming.Software
                                 upgradeTimer.Stop();
                                 device.IsDeviceUpgrading = false;
                                 device.ImagePath = @"Images\Error.png";
-                                device.ErrorNumber = 1022;
+                                device.ErrorNumber = (int)Errors.UNABLE_TO_CONNECT_FOR_NXP_KU84_UPGRADE;
                                 device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                 continue;
                             }
@@ -1248,7 +1248,7 @@ namespace Accessory.Programming.Software
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
-                                        device.ErrorNumber = 1016;
+                                        device.ErrorNumber = (int)Errors.UNABLE_TO_DETERMINE_CHECKSUM;
                                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nThe upgrade package is not supported for this device.\nPlease obtain a new upgrade package for this device and try again.";
 
                                         if (upgradeDevice != null)
@@ -1302,7 +1302,7 @@ namespace Accessory.Programming.Software
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
-                                        device.ErrorNumber = 1011;
+                                        device.ErrorNumber = (int)Errors.NOT_IN_ATMEL_DFU_MODE;
                                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                         continue;
                                     }
@@ -1423,7 +1423,7 @@ namespace Accessory.Programming.Software
                                             upgradeTimer.Stop();
                                             device.IsDeviceUpgrading = false;
                                             device.ImagePath = @"Images\Error.png";
-                                            device.ErrorNumber = 1013;
+                                            device.ErrorNumber = (int)Errors.ATMEL_NOT_SUCCESSFULLY_UPGRADED;
                                             device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.If the device is not recognized by the APS, then it's unrecoverable and in need of repair.";
                                             continue;
                                         }
@@ -1764,7 +1764,7 @@ namespace Accessory.Programming.Software
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
-                                        device.ErrorNumber = 1013;
+                                        device.ErrorNumber = (int)Errors.ATMEL_NOT_SUCCESSFULLY_UPGRADED;
                                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                         continue;
                                     }
@@ -1813,7 +1813,7 @@ namespace Accessory.Programming.Software
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
-                                        device.ErrorNumber = 1013;
+                                        device.ErrorNumber = (int)Errors.ATMEL_NOT_SUCCESSFULLY_UPGRADED;
                                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                         continue;
                                     }
@@ -1824,7 +1824,7 @@ namespace Accessory.Programming.Software
                                 upgradeTimer.Stop();
                                 device.IsDeviceUpgrading = false;
                                 device.ImagePath = @"Images\Error.png";
-                                device.ErrorNumber = 1006;
+                                device.ErrorNumber = (int)Errors.UNABLE_TO_CONNECT_FOR_ATMEL_UPGRADE;
                                 device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                 continue;
                             }
@@ -1888,7 +1888,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1018;
+                                    device.ErrorNumber = (int)Errors.NOT_IN_DSP_DFU_MODE;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -1932,7 +1932,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1019;
+                                    device.ErrorNumber = (int)Errors.DSP_NOT_SUCCESSFULLY_UPGRADED;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -2004,7 +2004,7 @@ namespace Accessory.Programming.Software
                                             upgradeTimer.Stop();
                                             device.IsDeviceUpgrading = false;
                                             device.ImagePath = @"Images\Error.png";
-                                            device.ErrorNumber = 1019;
+                                            device.ErrorNumber = (int)Errors.DSP_NOT_SUCCESSFULLY_UPGRADED;
                                             device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                             break;
                                         }
@@ -2045,7 +2045,7 @@ namespace Accessory.Programming.Software
                                                 upgradeTimer.Stop();
                                                 device.IsDeviceUpgrading = false;
                                                 device.ImagePath = @"Images\Error.png";
-                                                device.ErrorNumber = 1019;
+                                                device.ErrorNumber = (int)Errors.DSP_NOT_SUCCESSFULLY_UPGRADED;
                                                 device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                                 break;
                                             }
@@ -2092,7 +2092,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1019;
+                                    device.ErrorNumber = (int)Errors.DSP_NOT_SUCCESSFULLY_UPGRADED;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -2144,7 +2144,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1019;
+                                    device.ErrorNumber = (int)Errors.DSP_NOT_SUCCESSFULLY_UPGRADED;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -2224,7 +2224,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1007;
+                                    device.ErrorNumber = (int)Errors.NOT_IN_CSR_MODE;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -2339,7 +2339,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1012;
+                                    device.ErrorNumber = (int)Errors.CSR_NOT_SUCCESSFULLY_UPGRADED;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -2349,7 +2349,7 @@ namespace Accessory.Programming.Software
                                 upgradeTimer.Stop();
                                 device.IsDeviceUpgrading = false;
                                 device.ImagePath = @"Images\Error.png";
-                                device.ErrorNumber = 1005;
+                                device.ErrorNumber = (int)Errors.UNABLE_TO_CONNECT_FOR_CSR_UPGRADE;
                                 device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                 continue;
                             }
@@ -2378,7 +2378,7 @@ namespace Accessory.Programming.Software
                     {
                         upgradeTimer.Stop();
                         device.ImagePath = @"Images\Error.png";
-                        device.ErrorNumber = 1008;
+                        device.ErrorNumber = (int)Errors.NOT_IN_CDC_MODE_INITIALLY;
                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                         continue;
                     }
@@ -2392,7 +2392,7 @@ namespace Accessory.Programming.Software
                     }
                     upgradeTimer.Stop();
                     device.ImagePath = @"Images\Error.png";
-                    device.ErrorNumber = 1015;
+                    device.ErrorNumber = (int)Errors.EXCEPTION;
                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.\n" + ex.Message;
                     continue;
                 }
