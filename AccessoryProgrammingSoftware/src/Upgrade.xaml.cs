@@ -931,7 +931,7 @@ namespace Accessory.Programming.Software
             upgradeTimer.Elapsed += new ElapsedEventHandler(upgradeTimer_Elapsed);
 
             Timer statusBarTimer = new System.Timers.Timer();
-            statusBarTimer.Interval = 1000;
+            statusBarTimer.Interval = AppConstants.ONE_SECOND;
             statusBarTimer.Elapsed += new ElapsedEventHandler(statusBarTimer_Elapsed);
 
             Timer csrDriverTimer = new System.Timers.Timer();
@@ -981,7 +981,7 @@ namespace Accessory.Programming.Software
                     AccyUtils.GetUSBDevicesList(Main.supDevicesDict, ref portsListBefore);
 
                     // Wait for holding down back button to timeout
-                    Thread.Sleep(1000);
+                    Thread.Sleep((int)AppConstants.ONE_SECOND);
 
                     // If device is in atmel mode, start upgrading device
                     // For multiple devices, the atmap device may not have switched to ATMEL CDC Mode yet.
@@ -1031,7 +1031,7 @@ namespace Accessory.Programming.Software
                             Queue<string> fwPaths = new Queue<string>();
 
                             // Connect to device on serial port
-                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, 115200, 8, Parity.None, StopBits.One);
+                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, Parity.None, StopBits.One);
                             Thread.Sleep((int)AppConstants.TWO_SECONDS);
 
                             if (connected == true)
@@ -1089,7 +1089,7 @@ namespace Accessory.Programming.Software
                                         // FlashRadio returns 0 on success. A failed attempt is
                                         // retried only while the device is still in DFU mode,
                                         // after a 5 s pause.
-                                        for (retryCount = 0; retryCount < 5; retryCount++)
+                                        for (retryCount = 0; retryCount < AppConstants.MAX_UPGRADE_RETRIES; retryCount++)
                                         {
                                             // Create FZapProcessor for upgrading
                                             FZapProcessor fProcessor = new FZapProcessor(Platform.LogicalChannelCOM, device.PortName, null, null);
@@ -1138,7 +1138,7 @@ namespace Accessory.Programming.Software
                                         // device still in DFU mode. Leaving early because the
                                         // device dropped out of DFU mode shows up as
                                         // IsDeviceUpgraded false instead.
-                                        if (retryCount == 5 || device.IsDeviceUpgraded == false)
+                                        if (retryCount == AppConstants.MAX_UPGRADE_RETRIES || device.IsDeviceUpgraded == false)
                                         {
                                             upgradeTimer.Stop();
                                             device.IsDeviceUpgrading = false;
@@ -1185,7 +1185,7 @@ namespace Accessory.Programming.Software
                             upgradeDevice = null;
 
                             // Connect to device on serial port
-                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, 115200, 8, Parity.None, StopBits.One);
+                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, Parity.None, StopBits.One);
                             Thread.Sleep((int)AppConstants.TWO_SECONDS);
 
                             if (connected == true)
@@ -1313,7 +1313,7 @@ namespace Accessory.Programming.Software
                                         device.TimeElapsed = totalTimeElapsed;
 
                                         //Run upgrading process 5 times before giving up
-                                        for (retryCount = 0; retryCount < 5; retryCount++)
+                                        for (retryCount = 0; retryCount < AppConstants.MAX_UPGRADE_RETRIES; retryCount++)
                                         {
                                             bool atmelResult = AccyUtils.UpgradeAtmel(fwPath, Main.configInfo[device.Product.ProductID].memSize, Main.configInfo[productNode.ProductID].atmelUpgradeTime);
                                             Thread.Sleep((int)AppConstants.TWO_SECONDS);
@@ -1412,7 +1412,7 @@ namespace Accessory.Programming.Software
                                             }
                                         }
 
-                                        if (retryCount == 5 || device.IsDeviceUpgraded == false)
+                                        if (retryCount == AppConstants.MAX_UPGRADE_RETRIES || device.IsDeviceUpgraded == false)
                                         {
                                             // Kills the upgrade process if it's running 
                                             foreach (Process ps in Process.GetProcessesByName("batchisp"))
@@ -1446,7 +1446,7 @@ namespace Accessory.Programming.Software
                                     // restarts from the DFU command. The fifth failure, or a
                                     // reconnect that gives up, leaves the loop with retryUpgrade
                                     // still true.
-                                    while (retryCount < 5)
+                                    while (retryCount < AppConstants.MAX_UPGRADE_RETRIES)
                                     {
                                         retryUpgrade = false;
 
@@ -1479,7 +1479,7 @@ namespace Accessory.Programming.Software
 
                                             retryCount++;
 
-                                            if (retryCount < 5)
+                                            if (retryCount < AppConstants.MAX_UPGRADE_RETRIES)
                                             {
                                                 // Reset the connection to the radio
                                                 if (!ResetConnection(device.PortName))
@@ -1520,14 +1520,14 @@ namespace Accessory.Programming.Software
                                         upgradeDevice.writeData(message);
 
                                         int idx = 0;
-                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                         {
                                             if (transferComplete == true)
                                             {
                                                 transferComplete = false;
                                                 break;
                                             }
-                                            Thread.Sleep(100);
+                                            Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                         }
 
                                         // Each reply wait polls every 100 ms and only reaches idx
@@ -1540,7 +1540,7 @@ namespace Accessory.Programming.Software
                                         {
                                             retryUpgrade = true;
                                             retryCount++;
-                                            if (retryCount < 5)
+                                            if (retryCount < AppConstants.MAX_UPGRADE_RETRIES)
                                             {
                                                 // Reset the connection to the radio
                                                 if (!ResetConnection(device.PortName))
@@ -1609,7 +1609,7 @@ namespace Accessory.Programming.Software
 
                                                 upgradeDevice.writeData(message);
 
-                                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                                 {
                                                     if (transferComplete == true)
                                                     {
@@ -1622,7 +1622,7 @@ namespace Accessory.Programming.Software
                                                         builder.Clear();
                                                         break;
                                                     }
-                                                    Thread.Sleep(100);
+                                                    Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                                 }
 
                                                 if (idx == AppConstants.ONE_SECOND * 5)
@@ -1657,14 +1657,14 @@ namespace Accessory.Programming.Software
 
                                                     upgradeDevice.writeData(message);
 
-                                                    for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                                    for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                                     {
                                                         if (transferComplete == true)
                                                         {
                                                             transferComplete = false;
                                                             break;
                                                         }
-                                                        Thread.Sleep(100);
+                                                        Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                                     }
 
                                                     if (idx == AppConstants.ONE_SECOND * 5)
@@ -1685,7 +1685,7 @@ namespace Accessory.Programming.Software
                                         if (retryUpgrade == true)
                                         {
                                             retryCount++;
-                                            if (retryCount < 5)
+                                            if (retryCount < AppConstants.MAX_UPGRADE_RETRIES)
                                             {
                                                 // Reset the connection to the radio
                                                 if (!ResetConnection(device.PortName))
@@ -1711,14 +1711,14 @@ namespace Accessory.Programming.Software
 
                                         upgradeDevice.writeData(message);
 
-                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                         {
                                             if (transferComplete == true)
                                             {
                                                 transferComplete = false;
                                                 break;
                                             }
-                                            Thread.Sleep(100);
+                                            Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                         }
 
                                         // If performing multiple retries, then we can't exit on first retry
@@ -1726,7 +1726,7 @@ namespace Accessory.Programming.Software
                                         {
                                             retryUpgrade = true;
                                             retryCount++;
-                                            if (retryCount < 5)
+                                            if (retryCount < AppConstants.MAX_UPGRADE_RETRIES)
                                             {
                                                 // Reset the connection to the radio
                                                 if (!ResetConnection(device.PortName))
@@ -1786,7 +1786,7 @@ namespace Accessory.Programming.Software
                                             break;
                                         }
                                         Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
-                                        timeKeeper += (int)AppConstants.TENTH_OF_A_SECOND;
+                                        timeKeeper += AppConstants.TENTH_OF_A_SECOND;
                                     }
 
                                     // Check to see if device is back in run mode
@@ -1836,7 +1836,7 @@ namespace Accessory.Programming.Software
                         if (Main.configInfo[productNode.ProductID].dsp == true)
                         {
                             // Connect to device on serial port
-                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, 115200, 8, Parity.None, StopBits.One);
+                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, Parity.None, StopBits.One);
                             Thread.Sleep((int)AppConstants.TWO_SECONDS);
 
                             if (connected == true)
@@ -1915,14 +1915,14 @@ namespace Accessory.Programming.Software
                                 upgradeDevice.writeData(message);
 
                                 int idx = 0;
-                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                 {
                                     if (transferComplete == true)
                                     {
                                         transferComplete = false;
                                         break;
                                     }
-                                    Thread.Sleep(100);
+                                    Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                 }
 
                                 if (idx == AppConstants.ONE_SECOND * 5)
@@ -1982,7 +1982,7 @@ namespace Accessory.Programming.Software
 
                                         upgradeDevice.writeData(message);
 
-                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                         {
                                             if (transferComplete == true)
                                             {
@@ -1993,7 +1993,7 @@ namespace Accessory.Programming.Software
 
                                                 break;
                                             }
-                                            Thread.Sleep(100);
+                                            Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                         }
 
                                         if (idx == AppConstants.ONE_SECOND * 5)
@@ -2029,14 +2029,14 @@ namespace Accessory.Programming.Software
 
                                             upgradeDevice.writeData(message);
 
-                                            for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                            for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                             {
                                                 if (transferComplete == true)
                                                 {
                                                     transferComplete = false;
                                                     break;
                                                 }
-                                                Thread.Sleep(100);
+                                                Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                             }
 
                                             if (idx == AppConstants.ONE_SECOND * 5)
@@ -2075,14 +2075,14 @@ namespace Accessory.Programming.Software
 
                                 upgradeDevice.writeData(message);
 
-                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                 {
                                     if (transferComplete == true)
                                     {
                                         transferComplete = false;
                                         break;
                                     }
-                                    Thread.Sleep(100);
+                                    Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                 }
 
                                 if (idx == AppConstants.ONE_SECOND * 5)
@@ -2119,7 +2119,7 @@ namespace Accessory.Programming.Software
                                         break;
                                     }
                                     Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
-                                    timeKeeper += (int)AppConstants.TENTH_OF_A_SECOND;
+                                    timeKeeper += AppConstants.TENTH_OF_A_SECOND;
                                 }
 
                                 // Check to see if device is back in run mode
@@ -2167,7 +2167,7 @@ namespace Accessory.Programming.Software
                             device.IsDeviceUpgraded = false;
 
                             // Connect to device on serial port
-                            bool connected = accyUtils.AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, 115200, 8, Parity.None, StopBits.One);
+                            bool connected = accyUtils.AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, Parity.None, StopBits.One);
 
                             // Wait for device to switch over from atmel before enabling serial data handler
                             Thread.Sleep((int)AppConstants.TWO_SECONDS);
@@ -2182,7 +2182,7 @@ namespace Accessory.Programming.Software
                                 deviceInfo = null;
 
                                 // Send CSR enter DFU mode command
-                                for (retryCount = 0; retryCount < 5; retryCount++)
+                                for (retryCount = 0; retryCount < AppConstants.MAX_DFU_RETRIES; retryCount++)
                                 {
                                     accyUtils.AccyUtils.EnterCSRMode(upgradeDevice);
                                     Thread.Sleep((int)AppConstants.TWO_SECONDS);
@@ -2238,7 +2238,7 @@ namespace Accessory.Programming.Software
                                 ElapsedEventHandler manualResetHandler = (sender, args) => csrManualResetTimer_Elapsed(sender, device);
 
                                 // Upgrade the SPI driver if necessary
-                                for (retryCount = 0; retryCount < 5; retryCount++)
+                                for (retryCount = 0; retryCount < AppConstants.MAX_UPGRADE_RETRIES; retryCount++)
                                 {
                                     // Attempt to load the driver wizard
                                     csrDriverTimer.Elapsed -= csrDriverHandler;
@@ -2329,7 +2329,7 @@ namespace Accessory.Programming.Software
                                 manualResetTimer.Elapsed -= manualResetHandler;
 
                                 // Upgrade failed
-                                if (retryCount == 5 || device.IsDeviceUpgraded == false)
+                                if (retryCount == AppConstants.MAX_UPGRADE_RETRIES || device.IsDeviceUpgraded == false)
                                 {
                                     // Kill Driver Wizard if upgrade fails after 5 times
                                     foreach (Process ps in Process.GetProcessesByName("DFUWizard"))
@@ -2439,7 +2439,7 @@ namespace Accessory.Programming.Software
                     AccyUtils.DisconnectRS232(ref upgradeDevice);
 
                     // Connect to device on serial port
-                    connected = AccyUtils.ConnectRS232(ref upgradeDevice, portName, 115200, 8, Parity.None, StopBits.One);
+                    connected = AccyUtils.ConnectRS232(ref upgradeDevice, portName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, Parity.None, StopBits.One);
 
                     if (connected == true)
                     {
