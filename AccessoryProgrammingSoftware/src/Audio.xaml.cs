@@ -960,7 +960,7 @@ namespace Accessory.Programming.Software
                         {
                             // The serial link is 115200 baud, 8 data bits, no parity, one stop
                             // bit.
-                            if (AccyUtils.ConnectRS232(ref rs232Device, usbNode.PortName, 115200, 8, System.IO.Ports.Parity.None, System.IO.Ports.StopBits.One) == true)
+                            if (AccyUtils.ConnectRS232(ref rs232Device, usbNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, System.IO.Ports.Parity.None, System.IO.Ports.StopBits.One) == true)
                             {
                                 UpdateStatusBar(string.Empty, null);
 
@@ -1033,7 +1033,7 @@ namespace Accessory.Programming.Software
                                 }
                                 else
                                 {
-                                    Thread.Sleep(100);
+                                    Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                 }
                             }
 
@@ -1510,7 +1510,7 @@ namespace Accessory.Programming.Software
                         else if (deviceInfo[10] >= 0x00 && deviceInfo[10] <= 0x06)
                         {
                             // Find item and set it accordingly...
-                            string[] profile = audioProfileCbo.Items[(int)deviceInfo[10]].ToString().Split("{}:".ToCharArray(),
+                            string[] profile = audioProfileCbo.Items[deviceInfo[10]].ToString().Split("{}:".ToCharArray(),
                                 StringSplitOptions.RemoveEmptyEntries);
 
                             // ComboBoxItem.ToString() gives the type name, ": ", and the content.
@@ -1538,7 +1538,7 @@ namespace Accessory.Programming.Software
                         else if (deviceInfo[28] >= 0x00 && deviceInfo[28] <= 0x06)
                         {
                             // Find item and set it accordingly...
-                            string[] profile = audioProfileCbo.Items[(int)deviceInfo[28]].ToString().Split("{}:".ToCharArray(),
+                            string[] profile = audioProfileCbo.Items[deviceInfo[28]].ToString().Split("{}:".ToCharArray(),
                                 StringSplitOptions.RemoveEmptyEntries);
 
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "The current audio profile is: " + System.Environment.NewLine + profile[1].Trim() + ".", "APS", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -2268,7 +2268,7 @@ namespace Accessory.Programming.Software
                     }
                     else
                     {
-                        Thread.Sleep(100);
+                        Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                     }
                 }
 
