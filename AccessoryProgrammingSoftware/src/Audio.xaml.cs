@@ -600,7 +600,7 @@ namespace Accessory.Programming.Software
                                         byte[] data = new byte[message.Length - 15];
                                         System.Buffer.BlockCopy(message, 15, data, 0, data.Length);
 
-                                        string tmpProduct = string.Empty;
+                                        string productName = string.Empty;
 
                                         // make a copy of the product info and try to match it with the list of known product...
                                         foreach (var product in AccyUtils.Bluetooth.ProductNamesDict)
@@ -610,13 +610,13 @@ namespace Accessory.Programming.Software
                                             // dictionary's enumeration order.
                                             if (data.Length >= product.Key.Length && AccyUtils.ByteArrayToString(data, 0, product.Key.Length) == product.Key)
                                             {
-                                                tmpProduct = product.Value;
+                                                productName = product.Value;
                                                 break;
                                             }
                                         }
 
-                                        if (tmpProduct != string.Empty)
-                                            accyInfo.info.Add(infoItem.Value, tmpProduct);
+                                        if (productName != string.Empty)
+                                            accyInfo.info.Add(infoItem.Value, productName);
                                         else
                                         {
                                             // If we can't find the product and item string is matches. then just use it...
@@ -1251,16 +1251,16 @@ namespace Accessory.Programming.Software
                     }
                 }
 
-                byte[] tmpMessage = new byte[3];
-                AccyUtils.writeByte(tmpMessage, 0, 0xFB);
-                AccyUtils.writeByte(tmpMessage, 1, 0x01);
+                byte[] payload = new byte[3];
+                AccyUtils.writeByte(payload, 0, 0xFB);
+                AccyUtils.writeByte(payload, 1, 0x01);
                 // The profile index is 0 to 6, taken straight from the seven combo items.
-                AccyUtils.writeByte(tmpMessage, 2, (byte)audioProfileCbo.SelectedIndex);
+                AccyUtils.writeByte(payload, 2, (byte)audioProfileCbo.SelectedIndex);
 
                 // ConstructACMPRequest needs 9 bytes around the payload. Example: the 3-byte set
                 // payload gives a 12-byte request.
-                byte[] message = new byte[9 + tmpMessage.Length];
-                AccyUtils.ConstructACMPRequest(message, 0x00, 0x00, 0x00, tmpMessage);
+                byte[] message = new byte[9 + payload.Length];
+                AccyUtils.ConstructACMPRequest(message, 0x00, 0x00, 0x00, payload);
 
                 // Cleared after the access step, so the access reply cannot be taken as the answer
                 // to this request.
@@ -1274,19 +1274,19 @@ namespace Accessory.Programming.Software
                 {
                     // The Bluetooth wrapper is a 6-byte header (0xB41D, mode, 0x00, 16-bit length)
                     // plus the request. Example: a 12-byte request gives 18 bytes.
-                    byte[] tmpMessageBt = new byte[6 + message.Length];
+                    byte[] btMessage = new byte[6 + message.Length];
 
-                    AccyUtils.writeUInt16(tmpMessageBt, 0, 0xB41D);
-                    AccyUtils.writeByte(tmpMessageBt, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
-                    AccyUtils.writeByte(tmpMessageBt, 3, 0x00);
-                    AccyUtils.writeUInt16(tmpMessageBt, 4, (ushort)message.Length);
-                    AccyUtils.copyByteArr(tmpMessageBt, 6, message, 0, message.Length);
+                    AccyUtils.writeUInt16(btMessage, 0, 0xB41D);
+                    AccyUtils.writeByte(btMessage, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
+                    AccyUtils.writeByte(btMessage, 3, 0x00);
+                    AccyUtils.writeUInt16(btMessage, 4, (ushort)message.Length);
+                    AccyUtils.copyByteArr(btMessage, 6, message, 0, message.Length);
 
                     // Replies in COMM are kept only when their hex contains B41D.
                     currentMessage = "B41D";
 
                     // Construct CMP message to send to the xnl layer to pass off to the transceiver...
-                    xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, tmpMessageBt, (ushort)tmpMessageBt.Length, xnlAddress);
+                    xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, btMessage, (ushort)btMessage.Length, xnlAddress);
 
                     // Send the tx data to the radio...
                     lock (xnl_device.device.hw_tx_buffer)
@@ -1444,12 +1444,12 @@ namespace Accessory.Programming.Software
 
                 // The get request is FB 00. The reply repeats 0xFB and carries the profile in its
                 // third payload byte.
-                byte[] tmpMessage = new byte[2];
-                AccyUtils.writeByte(tmpMessage, 0, 0xFB);
-                AccyUtils.writeByte(tmpMessage, 1, 0x00);
+                byte[] payload = new byte[2];
+                AccyUtils.writeByte(payload, 0, 0xFB);
+                AccyUtils.writeByte(payload, 1, 0x00);
 
-                byte[] message = new byte[9 + tmpMessage.Length];
-                AccyUtils.ConstructACMPRequest(message, 0x00, 0x00, 0x00, tmpMessage);
+                byte[] message = new byte[9 + payload.Length];
+                AccyUtils.ConstructACMPRequest(message, 0x00, 0x00, 0x00, payload);
 
                 deviceInfo = null;
 
@@ -1459,18 +1459,18 @@ namespace Accessory.Programming.Software
                 }
                 else
                 {
-                    byte[] tmpMessageBt = new byte[6 + message.Length];
+                    byte[] btMessage = new byte[6 + message.Length];
 
-                    AccyUtils.writeUInt16(tmpMessageBt, 0, 0xB41D);
-                    AccyUtils.writeByte(tmpMessageBt, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
-                    AccyUtils.writeByte(tmpMessageBt, 3, 0x00);
-                    AccyUtils.writeUInt16(tmpMessageBt, 4, (ushort)message.Length);
-                    AccyUtils.copyByteArr(tmpMessageBt, 6, message, 0, message.Length);
+                    AccyUtils.writeUInt16(btMessage, 0, 0xB41D);
+                    AccyUtils.writeByte(btMessage, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
+                    AccyUtils.writeByte(btMessage, 3, 0x00);
+                    AccyUtils.writeUInt16(btMessage, 4, (ushort)message.Length);
+                    AccyUtils.copyByteArr(btMessage, 6, message, 0, message.Length);
 
                     currentMessage = "B41D";
 
                     // Construct CMP message to send to the xnl layer to pass off to the transceiver...
-                    xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, tmpMessageBt, (ushort)tmpMessageBt.Length, xnlAddress);
+                    xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, btMessage, (ushort)btMessage.Length, xnlAddress);
 
                     // Send the tx data to the radio...
                     lock (xnl_device.device.hw_tx_buffer)
@@ -1710,18 +1710,18 @@ namespace Accessory.Programming.Software
                     }
                     else
                     {
-                        byte[] tmpMessageBt = new byte[6 + psidMsg.Length];
+                        byte[] btMessage = new byte[6 + psidMsg.Length];
 
-                        AccyUtils.writeUInt16(tmpMessageBt, 0, 0xB41D);
-                        AccyUtils.writeByte(tmpMessageBt, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
-                        AccyUtils.writeByte(tmpMessageBt, 3, 0x00);
-                        AccyUtils.writeUInt16(tmpMessageBt, 4, (ushort)psidMsg.Length);
-                        AccyUtils.copyByteArr(tmpMessageBt, 6, psidMsg, 0, psidMsg.Length);
+                        AccyUtils.writeUInt16(btMessage, 0, 0xB41D);
+                        AccyUtils.writeByte(btMessage, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
+                        AccyUtils.writeByte(btMessage, 3, 0x00);
+                        AccyUtils.writeUInt16(btMessage, 4, (ushort)psidMsg.Length);
+                        AccyUtils.copyByteArr(btMessage, 6, psidMsg, 0, psidMsg.Length);
 
                         currentMessage = "B41D";
 
                         // Construct CMP message to send to the xnl layer to pass off to the transceiver...
-                        xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, tmpMessageBt, (ushort)tmpMessageBt.Length, xnlAddress);
+                        xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, btMessage, (ushort)btMessage.Length, xnlAddress);
 
                         // Send the tx data to the radio...
                         lock (xnl_device.device.hw_tx_buffer)
@@ -1828,18 +1828,18 @@ namespace Accessory.Programming.Software
                     }
                     else
                     {
-                        byte[] tmpMessageBt = new byte[6 + psidMsg.Length];
+                        byte[] btMessage = new byte[6 + psidMsg.Length];
 
-                        AccyUtils.writeUInt16(tmpMessageBt, 0, 0xB41D);
-                        AccyUtils.writeByte(tmpMessageBt, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
-                        AccyUtils.writeByte(tmpMessageBt, 3, 0x00);
-                        AccyUtils.writeUInt16(tmpMessageBt, 4, (ushort)psidMsg.Length);
-                        AccyUtils.copyByteArr(tmpMessageBt, 6, psidMsg, 0, psidMsg.Length);
+                        AccyUtils.writeUInt16(btMessage, 0, 0xB41D);
+                        AccyUtils.writeByte(btMessage, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
+                        AccyUtils.writeByte(btMessage, 3, 0x00);
+                        AccyUtils.writeUInt16(btMessage, 4, (ushort)psidMsg.Length);
+                        AccyUtils.copyByteArr(btMessage, 6, psidMsg, 0, psidMsg.Length);
 
                         currentMessage = "B41D";
 
                         // Construct CMP message to send to the xnl layer to pass off to the transceiver...
-                        xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, tmpMessageBt, (ushort)tmpMessageBt.Length, xnlAddress);
+                        xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, btMessage, (ushort)btMessage.Length, xnlAddress);
 
                         // Send the tx data to the radio...
                         lock (xnl_device.device.hw_tx_buffer)
@@ -1931,18 +1931,18 @@ namespace Accessory.Programming.Software
                 }
                 else
                 {
-                    byte[] tmpMessageBt = new byte[6 + finalMsg.Length];
+                    byte[] btMessage = new byte[6 + finalMsg.Length];
 
-                    AccyUtils.writeUInt16(tmpMessageBt, 0, 0xB41D);
-                    AccyUtils.writeByte(tmpMessageBt, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
-                    AccyUtils.writeByte(tmpMessageBt, 3, 0x00);
-                    AccyUtils.writeUInt16(tmpMessageBt, 4, (ushort)finalMsg.Length);
-                    AccyUtils.copyByteArr(tmpMessageBt, 6, finalMsg, 0, finalMsg.Length);
+                    AccyUtils.writeUInt16(btMessage, 0, 0xB41D);
+                    AccyUtils.writeByte(btMessage, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
+                    AccyUtils.writeByte(btMessage, 3, 0x00);
+                    AccyUtils.writeUInt16(btMessage, 4, (ushort)finalMsg.Length);
+                    AccyUtils.copyByteArr(btMessage, 6, finalMsg, 0, finalMsg.Length);
 
                     currentMessage = "B41D";
 
                     // Construct CMP message to send to the xnl layer to pass off to the transceiver...
-                    xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, tmpMessageBt, (ushort)tmpMessageBt.Length, xnlAddress);
+                    xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, btMessage, (ushort)btMessage.Length, xnlAddress);
 
                     // Send the tx data to the radio...
                     lock (xnl_device.device.hw_tx_buffer)
@@ -2109,18 +2109,18 @@ namespace Accessory.Programming.Software
                     }
                     else
                     {
-                        byte[] tmpMessageBt = new byte[6 + psidMsg.Length];
+                        byte[] btMessage = new byte[6 + psidMsg.Length];
 
-                        AccyUtils.writeUInt16(tmpMessageBt, 0, 0xB41D);
-                        AccyUtils.writeByte(tmpMessageBt, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
-                        AccyUtils.writeByte(tmpMessageBt, 3, 0x00);
-                        AccyUtils.writeUInt16(tmpMessageBt, 4, (ushort)psidMsg.Length);
-                        AccyUtils.copyByteArr(tmpMessageBt, 6, psidMsg, 0, psidMsg.Length);
+                        AccyUtils.writeUInt16(btMessage, 0, 0xB41D);
+                        AccyUtils.writeByte(btMessage, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
+                        AccyUtils.writeByte(btMessage, 3, 0x00);
+                        AccyUtils.writeUInt16(btMessage, 4, (ushort)psidMsg.Length);
+                        AccyUtils.copyByteArr(btMessage, 6, psidMsg, 0, psidMsg.Length);
 
                         currentMessage = "B41D";
 
                         // Construct CMP message to send to the xnl layer to pass off to the transceiver...
-                        xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, tmpMessageBt, (ushort)tmpMessageBt.Length, xnlAddress);
+                        xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, btMessage, (ushort)btMessage.Length, xnlAddress);
 
                         // Send the tx data to the radio...
                         lock (xnl_device.device.hw_tx_buffer)
@@ -2206,9 +2206,9 @@ namespace Accessory.Programming.Software
         /// </summary>
         private void EnableAccess(ushort xnl_address)
         {
-            byte[] tempMessage = null;
+            byte[] payload = null;
             byte[] message = null;
-            byte[] timmMessage = null;
+            byte[] btMessage = null;
             byte[] response = null;
 
             try
@@ -2217,21 +2217,21 @@ namespace Accessory.Programming.Software
 
                 // The payload is 0x81, 0x03, a length byte and the ASCII string. For "Public" that
                 // is 9 bytes, then 18 as a request, then 24 with the Bluetooth wrapper.
-                tempMessage = new byte[3 + accessStr.Length];
-                AccyUtils.writeByte(tempMessage, 0, 0x81);
-                AccyUtils.writeByte(tempMessage, 1, 0x03);
-                AccyUtils.writeByte(tempMessage, 2, (byte)accessStr.Length);
-                AccyUtils.copyByteArr(tempMessage, 3, AccyUtils.StrToByteArray(accessStr), 0, accessStr.Length);
+                payload = new byte[3 + accessStr.Length];
+                AccyUtils.writeByte(payload, 0, 0x81);
+                AccyUtils.writeByte(payload, 1, 0x03);
+                AccyUtils.writeByte(payload, 2, (byte)accessStr.Length);
+                AccyUtils.copyByteArr(payload, 3, AccyUtils.StrToByteArray(accessStr), 0, accessStr.Length);
 
-                message = new byte[9 + tempMessage.Length];
-                AccyUtils.ConstructACMPRequest(message, 0x03, 0x00, 0x00, tempMessage);
+                message = new byte[9 + payload.Length];
+                AccyUtils.ConstructACMPRequest(message, 0x03, 0x00, 0x00, payload);
 
-                timmMessage = new byte[6 + message.Length];
-                AccyUtils.writeUInt16(timmMessage, 0, 0xB41D);
-                AccyUtils.writeByte(timmMessage, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
-                AccyUtils.writeByte(timmMessage, 3, 0x00);
-                AccyUtils.writeUInt16(timmMessage, 4, (ushort)message.Length);
-                AccyUtils.copyByteArr(timmMessage, 6, message, 0, message.Length);
+                btMessage = new byte[6 + message.Length];
+                AccyUtils.writeUInt16(btMessage, 0, 0xB41D);
+                AccyUtils.writeByte(btMessage, 2, (byte)AccyUtils.Mode.MODE_ACCY_RW);
+                AccyUtils.writeByte(btMessage, 3, 0x00);
+                AccyUtils.writeUInt16(btMessage, 4, (ushort)message.Length);
+                AccyUtils.copyByteArr(btMessage, 6, message, 0, message.Length);
 
                 // Reset device information...
                 deviceInfo = null;
@@ -2239,7 +2239,7 @@ namespace Accessory.Programming.Software
                 currentMessage = "B41D";
 
                 // Construct CMP message to send to the xnl layer to pass off to the transceiver...
-                xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, timmMessage, (ushort)timmMessage.Length, xnl_address);
+                xnl_msg_data_msg.xnl_tx_data_msg_to_accy(0x00, btMessage, (ushort)btMessage.Length, xnl_address);
 
                 // Send the tx data to the radio...
                 lock (xnl_device.device.hw_tx_buffer)
