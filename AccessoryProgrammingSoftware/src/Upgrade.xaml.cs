@@ -167,7 +167,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -327,7 +327,7 @@ namespace Accessory.Programming.Software
                 {
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                     {
-                        CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                        CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                     }));
                 }
             }
@@ -423,7 +423,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -467,7 +467,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -494,7 +494,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -543,7 +543,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -585,7 +585,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -626,7 +626,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception ex)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -674,7 +674,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception ex)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         #endregion
@@ -737,7 +737,7 @@ namespace Accessory.Programming.Software
                     {
                         CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Atmel Flip is not installed. \nPlease rerun the installation to install Atmel Flip and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                        selectedDevice.ErrorNumber = 1000;
+                        selectedDevice.ErrorNumber = (int)Errors.FLIP_NOT_INSTALLED;
                         selectedDevice.ImagePath = @"Images\Error.png";
                         selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Atmel Flip is not installed. \nPlease rerun the installation to install Atmel Flip and try again.";
                         startBtn.Content = "Close";
@@ -760,7 +760,7 @@ namespace Accessory.Programming.Software
                         {
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Atmel Flip is not installed. \nPlease rerun the installation to install Atmel Flip and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                            selectedDevice.ErrorNumber = 1000;
+                            selectedDevice.ErrorNumber = (int)Errors.FLIP_NOT_INSTALLED;
                             selectedDevice.ImagePath = @"Images\Error.png";
                             selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Atmel Flip is not installed. \nPlease rerun the installation to install Atmel Flip and try again.";
                             startBtn.Content = "Close";
@@ -809,7 +809,7 @@ namespace Accessory.Programming.Software
                         {
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Selected upgrade package contains invalid files!!!\nPlease reinstall the upgrade package, restart the application, and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                            selectedDevice.ErrorNumber = 1002;
+                            selectedDevice.ErrorNumber = (int)Errors.UPGRADE_PACKAGE_NOT_VALID;
                             selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Selected upgrade package was not found!!!\nPlease reinstall the upgrade package, restart the application, and try again.";
                             startBtn.Content = "Close";
                             startBtn.ToolTip = "Close the current window";
@@ -835,7 +835,7 @@ namespace Accessory.Programming.Software
                         {
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Firmware file is either corrupted or in the wrong format!!!\nPlease reinstall the upgrade package, restart the application, and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                            selectedDevice.ErrorNumber = 1004;
+                            selectedDevice.ErrorNumber = (int)Errors.ATMEL_FIRMWARE_INVALID;
                             selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Firmware file is either corrupted or in the wrong format!!!\nPlease reinstall the upgrade package, restart the application, and try again.";
                             startBtn.Content = "Close";
                             startBtn.ToolTip = "Close the current window";
@@ -861,7 +861,7 @@ namespace Accessory.Programming.Software
                         {
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Selected upgrade package contains invalid files!!!\nPlease reinstall the upgrade package, restart the application, and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                            selectedDevice.ErrorNumber = 1002;
+                            selectedDevice.ErrorNumber = (int)Errors.UPGRADE_PACKAGE_NOT_VALID;
                             selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Selected upgrade package was not found!!!\nPlease reinstall the upgrade package, restart the application, and try again.";
                             startBtn.Content = "Close";
                             startBtn.ToolTip = "Close the current window";
@@ -886,7 +886,7 @@ namespace Accessory.Programming.Software
                         {
                             CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Selected upgrade package contains invalid files!!!\nPlease reinstall the upgrade package, restart the application, and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
 
-                            selectedDevice.ErrorNumber = 1002;
+                            selectedDevice.ErrorNumber = (int)Errors.UPGRADE_PACKAGE_NOT_VALID;
                             selectedDevice.StatusMessage = "Error #" + selectedDevice.ErrorNumber.ToString() + Environment.NewLine + "Selected upgrade package was not found!!!\nPlease reinstall the upgrade package, restart the application, and try again.";
                             startBtn.Content = "Close";
                             startBtn.ToolTip = "Close the current window";
@@ -931,7 +931,7 @@ namespace Accessory.Programming.Software
             upgradeTimer.Elapsed += new ElapsedEventHandler(upgradeTimer_Elapsed);
 
             Timer statusBarTimer = new System.Timers.Timer();
-            statusBarTimer.Interval = 1000;
+            statusBarTimer.Interval = AppConstants.ONE_SECOND;
             statusBarTimer.Elapsed += new ElapsedEventHandler(statusBarTimer_Elapsed);
 
             Timer csrDriverTimer = new System.Timers.Timer();
@@ -981,7 +981,7 @@ namespace Accessory.Programming.Software
                     AccyUtils.GetUSBDevicesList(Main.supDevicesDict, ref portsListBefore);
 
                     // Wait for holding down back button to timeout
-                    Thread.Sleep(1000);
+                    Thread.Sleep((int)AppConstants.ONE_SECOND);
 
                     // If device is in atmel mode, start upgrading device
                     // For multiple devices, the atmap device may not have switched to ATMEL CDC Mode yet.
@@ -1031,7 +1031,7 @@ namespace Accessory.Programming.Software
                             Queue<string> fwPaths = new Queue<string>();
 
                             // Connect to device on serial port
-                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, 115200, 8, Parity.None, StopBits.One);
+                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, Parity.None, StopBits.One);
                             Thread.Sleep((int)AppConstants.TWO_SECONDS);
 
                             if (connected == true)
@@ -1075,7 +1075,7 @@ namespace Accessory.Programming.Software
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
-                                        device.ErrorNumber = 1023;
+                                        device.ErrorNumber = (int)Errors.NOT_IN_NXP_KU84_DFU_MODE;
                                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                         continue;
                                     }
@@ -1089,7 +1089,7 @@ namespace Accessory.Programming.Software
                                         // FlashRadio returns 0 on success. A failed attempt is
                                         // retried only while the device is still in DFU mode,
                                         // after a 5 s pause.
-                                        for (retryCount = 0; retryCount < 5; retryCount++)
+                                        for (retryCount = 0; retryCount < AppConstants.MAX_UPGRADE_RETRIES; retryCount++)
                                         {
                                             // Create FZapProcessor for upgrading
                                             FZapProcessor fProcessor = new FZapProcessor(Platform.LogicalChannelCOM, device.PortName, null, null);
@@ -1138,12 +1138,12 @@ namespace Accessory.Programming.Software
                                         // device still in DFU mode. Leaving early because the
                                         // device dropped out of DFU mode shows up as
                                         // IsDeviceUpgraded false instead.
-                                        if (retryCount == 5 || device.IsDeviceUpgraded == false)
+                                        if (retryCount == AppConstants.MAX_UPGRADE_RETRIES || device.IsDeviceUpgraded == false)
                                         {
                                             upgradeTimer.Stop();
                                             device.IsDeviceUpgrading = false;
                                             device.ImagePath = @"Images\Error.png";
-                                            device.ErrorNumber = 1021;
+                                            device.ErrorNumber = (int)Errors.NXP_KU84_NOT_SUCCESSFULLY_UPGRADED;
                                             device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.If the device is not recognized by the APS, then it's unrecoverable and in need of repair.";
                                             continue;
                                         }
@@ -1173,7 +1173,7 @@ namespace Accessory.Programming.Software
                                 upgradeTimer.Stop();
                                 device.IsDeviceUpgrading = false;
                                 device.ImagePath = @"Images\Error.png";
-                                device.ErrorNumber = 1022;
+                                device.ErrorNumber = (int)Errors.UNABLE_TO_CONNECT_FOR_NXP_KU84_UPGRADE;
                                 device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                 continue;
                             }
@@ -1185,7 +1185,7 @@ namespace Accessory.Programming.Software
                             upgradeDevice = null;
 
                             // Connect to device on serial port
-                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, 115200, 8, Parity.None, StopBits.One);
+                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, Parity.None, StopBits.One);
                             Thread.Sleep((int)AppConstants.TWO_SECONDS);
 
                             if (connected == true)
@@ -1248,7 +1248,7 @@ namespace Accessory.Programming.Software
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
-                                        device.ErrorNumber = 1016;
+                                        device.ErrorNumber = (int)Errors.UNABLE_TO_DETERMINE_CHECKSUM;
                                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nThe upgrade package is not supported for this device.\nPlease obtain a new upgrade package for this device and try again.";
 
                                         if (upgradeDevice != null)
@@ -1302,7 +1302,7 @@ namespace Accessory.Programming.Software
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
-                                        device.ErrorNumber = 1011;
+                                        device.ErrorNumber = (int)Errors.NOT_IN_ATMEL_DFU_MODE;
                                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                         continue;
                                     }
@@ -1313,7 +1313,7 @@ namespace Accessory.Programming.Software
                                         device.TimeElapsed = totalTimeElapsed;
 
                                         //Run upgrading process 5 times before giving up
-                                        for (retryCount = 0; retryCount < 5; retryCount++)
+                                        for (retryCount = 0; retryCount < AppConstants.MAX_UPGRADE_RETRIES; retryCount++)
                                         {
                                             bool atmelResult = AccyUtils.UpgradeAtmel(fwPath, Main.configInfo[device.Product.ProductID].memSize, Main.configInfo[productNode.ProductID].atmelUpgradeTime);
                                             Thread.Sleep((int)AppConstants.TWO_SECONDS);
@@ -1412,7 +1412,7 @@ namespace Accessory.Programming.Software
                                             }
                                         }
 
-                                        if (retryCount == 5 || device.IsDeviceUpgraded == false)
+                                        if (retryCount == AppConstants.MAX_UPGRADE_RETRIES || device.IsDeviceUpgraded == false)
                                         {
                                             // Kills the upgrade process if it's running 
                                             foreach (Process ps in Process.GetProcessesByName("batchisp"))
@@ -1423,7 +1423,7 @@ namespace Accessory.Programming.Software
                                             upgradeTimer.Stop();
                                             device.IsDeviceUpgrading = false;
                                             device.ImagePath = @"Images\Error.png";
-                                            device.ErrorNumber = 1013;
+                                            device.ErrorNumber = (int)Errors.ATMEL_NOT_SUCCESSFULLY_UPGRADED;
                                             device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.If the device is not recognized by the APS, then it's unrecoverable and in need of repair.";
                                             continue;
                                         }
@@ -1446,7 +1446,7 @@ namespace Accessory.Programming.Software
                                     // restarts from the DFU command. The fifth failure, or a
                                     // reconnect that gives up, leaves the loop with retryUpgrade
                                     // still true.
-                                    while (retryCount < 5)
+                                    while (retryCount < AppConstants.MAX_UPGRADE_RETRIES)
                                     {
                                         retryUpgrade = false;
 
@@ -1479,7 +1479,7 @@ namespace Accessory.Programming.Software
 
                                             retryCount++;
 
-                                            if (retryCount < 5)
+                                            if (retryCount < AppConstants.MAX_UPGRADE_RETRIES)
                                             {
                                                 // Reset the connection to the radio
                                                 if (!ResetConnection(device.PortName))
@@ -1520,14 +1520,14 @@ namespace Accessory.Programming.Software
                                         upgradeDevice.writeData(message);
 
                                         int idx = 0;
-                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                         {
                                             if (transferComplete == true)
                                             {
                                                 transferComplete = false;
                                                 break;
                                             }
-                                            Thread.Sleep(100);
+                                            Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                         }
 
                                         // Each reply wait polls every 100 ms and only reaches idx
@@ -1540,7 +1540,7 @@ namespace Accessory.Programming.Software
                                         {
                                             retryUpgrade = true;
                                             retryCount++;
-                                            if (retryCount < 5)
+                                            if (retryCount < AppConstants.MAX_UPGRADE_RETRIES)
                                             {
                                                 // Reset the connection to the radio
                                                 if (!ResetConnection(device.PortName))
@@ -1609,7 +1609,7 @@ namespace Accessory.Programming.Software
 
                                                 upgradeDevice.writeData(message);
 
-                                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                                 {
                                                     if (transferComplete == true)
                                                     {
@@ -1622,7 +1622,7 @@ namespace Accessory.Programming.Software
                                                         builder.Clear();
                                                         break;
                                                     }
-                                                    Thread.Sleep(100);
+                                                    Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                                 }
 
                                                 if (idx == AppConstants.ONE_SECOND * 5)
@@ -1657,14 +1657,14 @@ namespace Accessory.Programming.Software
 
                                                     upgradeDevice.writeData(message);
 
-                                                    for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                                    for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                                     {
                                                         if (transferComplete == true)
                                                         {
                                                             transferComplete = false;
                                                             break;
                                                         }
-                                                        Thread.Sleep(100);
+                                                        Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                                     }
 
                                                     if (idx == AppConstants.ONE_SECOND * 5)
@@ -1685,7 +1685,7 @@ namespace Accessory.Programming.Software
                                         if (retryUpgrade == true)
                                         {
                                             retryCount++;
-                                            if (retryCount < 5)
+                                            if (retryCount < AppConstants.MAX_UPGRADE_RETRIES)
                                             {
                                                 // Reset the connection to the radio
                                                 if (!ResetConnection(device.PortName))
@@ -1711,14 +1711,14 @@ namespace Accessory.Programming.Software
 
                                         upgradeDevice.writeData(message);
 
-                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                         {
                                             if (transferComplete == true)
                                             {
                                                 transferComplete = false;
                                                 break;
                                             }
-                                            Thread.Sleep(100);
+                                            Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                         }
 
                                         // If performing multiple retries, then we can't exit on first retry
@@ -1726,7 +1726,7 @@ namespace Accessory.Programming.Software
                                         {
                                             retryUpgrade = true;
                                             retryCount++;
-                                            if (retryCount < 5)
+                                            if (retryCount < AppConstants.MAX_UPGRADE_RETRIES)
                                             {
                                                 // Reset the connection to the radio
                                                 if (!ResetConnection(device.PortName))
@@ -1764,7 +1764,7 @@ namespace Accessory.Programming.Software
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
-                                        device.ErrorNumber = 1013;
+                                        device.ErrorNumber = (int)Errors.ATMEL_NOT_SUCCESSFULLY_UPGRADED;
                                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                         continue;
                                     }
@@ -1786,7 +1786,7 @@ namespace Accessory.Programming.Software
                                             break;
                                         }
                                         Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
-                                        timeKeeper += (int)AppConstants.TENTH_OF_A_SECOND;
+                                        timeKeeper += AppConstants.TENTH_OF_A_SECOND;
                                     }
 
                                     // Check to see if device is back in run mode
@@ -1813,7 +1813,7 @@ namespace Accessory.Programming.Software
                                         upgradeTimer.Stop();
                                         device.IsDeviceUpgrading = false;
                                         device.ImagePath = @"Images\Error.png";
-                                        device.ErrorNumber = 1013;
+                                        device.ErrorNumber = (int)Errors.ATMEL_NOT_SUCCESSFULLY_UPGRADED;
                                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                         continue;
                                     }
@@ -1824,7 +1824,7 @@ namespace Accessory.Programming.Software
                                 upgradeTimer.Stop();
                                 device.IsDeviceUpgrading = false;
                                 device.ImagePath = @"Images\Error.png";
-                                device.ErrorNumber = 1006;
+                                device.ErrorNumber = (int)Errors.UNABLE_TO_CONNECT_FOR_ATMEL_UPGRADE;
                                 device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                 continue;
                             }
@@ -1836,7 +1836,7 @@ namespace Accessory.Programming.Software
                         if (Main.configInfo[productNode.ProductID].dsp == true)
                         {
                             // Connect to device on serial port
-                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, 115200, 8, Parity.None, StopBits.One);
+                            bool connected = AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, Parity.None, StopBits.One);
                             Thread.Sleep((int)AppConstants.TWO_SECONDS);
 
                             if (connected == true)
@@ -1888,7 +1888,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1018;
+                                    device.ErrorNumber = (int)Errors.NOT_IN_DSP_DFU_MODE;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -1915,14 +1915,14 @@ namespace Accessory.Programming.Software
                                 upgradeDevice.writeData(message);
 
                                 int idx = 0;
-                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                 {
                                     if (transferComplete == true)
                                     {
                                         transferComplete = false;
                                         break;
                                     }
-                                    Thread.Sleep(100);
+                                    Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                 }
 
                                 if (idx == AppConstants.ONE_SECOND * 5)
@@ -1932,7 +1932,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1019;
+                                    device.ErrorNumber = (int)Errors.DSP_NOT_SUCCESSFULLY_UPGRADED;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -1982,7 +1982,7 @@ namespace Accessory.Programming.Software
 
                                         upgradeDevice.writeData(message);
 
-                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                        for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                         {
                                             if (transferComplete == true)
                                             {
@@ -1993,7 +1993,7 @@ namespace Accessory.Programming.Software
 
                                                 break;
                                             }
-                                            Thread.Sleep(100);
+                                            Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                         }
 
                                         if (idx == AppConstants.ONE_SECOND * 5)
@@ -2004,7 +2004,7 @@ namespace Accessory.Programming.Software
                                             upgradeTimer.Stop();
                                             device.IsDeviceUpgrading = false;
                                             device.ImagePath = @"Images\Error.png";
-                                            device.ErrorNumber = 1019;
+                                            device.ErrorNumber = (int)Errors.DSP_NOT_SUCCESSFULLY_UPGRADED;
                                             device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                             break;
                                         }
@@ -2029,14 +2029,14 @@ namespace Accessory.Programming.Software
 
                                             upgradeDevice.writeData(message);
 
-                                            for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                            for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                             {
                                                 if (transferComplete == true)
                                                 {
                                                     transferComplete = false;
                                                     break;
                                                 }
-                                                Thread.Sleep(100);
+                                                Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                             }
 
                                             if (idx == AppConstants.ONE_SECOND * 5)
@@ -2045,7 +2045,7 @@ namespace Accessory.Programming.Software
                                                 upgradeTimer.Stop();
                                                 device.IsDeviceUpgrading = false;
                                                 device.ImagePath = @"Images\Error.png";
-                                                device.ErrorNumber = 1019;
+                                                device.ErrorNumber = (int)Errors.DSP_NOT_SUCCESSFULLY_UPGRADED;
                                                 device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                                 break;
                                             }
@@ -2075,14 +2075,14 @@ namespace Accessory.Programming.Software
 
                                 upgradeDevice.writeData(message);
 
-                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += 100)
+                                for (idx = 0; idx < AppConstants.ONE_SECOND * 5; idx += AppConstants.TENTH_OF_A_SECOND)
                                 {
                                     if (transferComplete == true)
                                     {
                                         transferComplete = false;
                                         break;
                                     }
-                                    Thread.Sleep(100);
+                                    Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                 }
 
                                 if (idx == AppConstants.ONE_SECOND * 5)
@@ -2092,7 +2092,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1019;
+                                    device.ErrorNumber = (int)Errors.DSP_NOT_SUCCESSFULLY_UPGRADED;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -2119,7 +2119,7 @@ namespace Accessory.Programming.Software
                                         break;
                                     }
                                     Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
-                                    timeKeeper += (int)AppConstants.TENTH_OF_A_SECOND;
+                                    timeKeeper += AppConstants.TENTH_OF_A_SECOND;
                                 }
 
                                 // Check to see if device is back in run mode
@@ -2144,7 +2144,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1019;
+                                    device.ErrorNumber = (int)Errors.DSP_NOT_SUCCESSFULLY_UPGRADED;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -2167,7 +2167,7 @@ namespace Accessory.Programming.Software
                             device.IsDeviceUpgraded = false;
 
                             // Connect to device on serial port
-                            bool connected = accyUtils.AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, 115200, 8, Parity.None, StopBits.One);
+                            bool connected = accyUtils.AccyUtils.ConnectRS232(ref upgradeDevice, device.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, Parity.None, StopBits.One);
 
                             // Wait for device to switch over from atmel before enabling serial data handler
                             Thread.Sleep((int)AppConstants.TWO_SECONDS);
@@ -2182,7 +2182,7 @@ namespace Accessory.Programming.Software
                                 deviceInfo = null;
 
                                 // Send CSR enter DFU mode command
-                                for (retryCount = 0; retryCount < 5; retryCount++)
+                                for (retryCount = 0; retryCount < AppConstants.MAX_DFU_RETRIES; retryCount++)
                                 {
                                     accyUtils.AccyUtils.EnterCSRMode(upgradeDevice);
                                     Thread.Sleep((int)AppConstants.TWO_SECONDS);
@@ -2224,7 +2224,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1007;
+                                    device.ErrorNumber = (int)Errors.NOT_IN_CSR_MODE;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -2238,7 +2238,7 @@ namespace Accessory.Programming.Software
                                 ElapsedEventHandler manualResetHandler = (sender, args) => csrManualResetTimer_Elapsed(sender, device);
 
                                 // Upgrade the SPI driver if necessary
-                                for (retryCount = 0; retryCount < 5; retryCount++)
+                                for (retryCount = 0; retryCount < AppConstants.MAX_UPGRADE_RETRIES; retryCount++)
                                 {
                                     // Attempt to load the driver wizard
                                     csrDriverTimer.Elapsed -= csrDriverHandler;
@@ -2329,7 +2329,7 @@ namespace Accessory.Programming.Software
                                 manualResetTimer.Elapsed -= manualResetHandler;
 
                                 // Upgrade failed
-                                if (retryCount == 5 || device.IsDeviceUpgraded == false)
+                                if (retryCount == AppConstants.MAX_UPGRADE_RETRIES || device.IsDeviceUpgraded == false)
                                 {
                                     // Kill Driver Wizard if upgrade fails after 5 times
                                     foreach (Process ps in Process.GetProcessesByName("DFUWizard"))
@@ -2339,7 +2339,7 @@ namespace Accessory.Programming.Software
                                     upgradeTimer.Stop();
                                     device.IsDeviceUpgrading = false;
                                     device.ImagePath = @"Images\Error.png";
-                                    device.ErrorNumber = 1012;
+                                    device.ErrorNumber = (int)Errors.CSR_NOT_SUCCESSFULLY_UPGRADED;
                                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                     continue;
                                 }
@@ -2349,7 +2349,7 @@ namespace Accessory.Programming.Software
                                 upgradeTimer.Stop();
                                 device.IsDeviceUpgrading = false;
                                 device.ImagePath = @"Images\Error.png";
-                                device.ErrorNumber = 1005;
+                                device.ErrorNumber = (int)Errors.UNABLE_TO_CONNECT_FOR_CSR_UPGRADE;
                                 device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                 continue;
                             }
@@ -2378,7 +2378,7 @@ namespace Accessory.Programming.Software
                     {
                         upgradeTimer.Stop();
                         device.ImagePath = @"Images\Error.png";
-                        device.ErrorNumber = 1008;
+                        device.ErrorNumber = (int)Errors.NOT_IN_CDC_MODE_INITIALLY;
                         device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                         continue;
                     }
@@ -2392,7 +2392,7 @@ namespace Accessory.Programming.Software
                     }
                     upgradeTimer.Stop();
                     device.ImagePath = @"Images\Error.png";
-                    device.ErrorNumber = 1015;
+                    device.ErrorNumber = (int)Errors.EXCEPTION;
                     device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.\n" + ex.Message;
                     continue;
                 }
@@ -2439,7 +2439,7 @@ namespace Accessory.Programming.Software
                     AccyUtils.DisconnectRS232(ref upgradeDevice);
 
                     // Connect to device on serial port
-                    connected = AccyUtils.ConnectRS232(ref upgradeDevice, portName, 115200, 8, Parity.None, StopBits.One);
+                    connected = AccyUtils.ConnectRS232(ref upgradeDevice, portName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, Parity.None, StopBits.One);
 
                     if (connected == true)
                     {
