@@ -35,12 +35,12 @@ namespace RalroMex.SubscriberTools.Library
             System.Version appVersion = m_assembly.GetName().Version;
             // The configuration attribute supplies the release-type prefix; it falls back to "D"
             // when missing or empty.
-            AssemblyConfigurationAttribute title = m_assembly.GetCustomAttributes(typeof(AssemblyConfigurationAttribute), false).Cast<AssemblyConfigurationAttribute>().FirstOrDefault();
+            AssemblyConfigurationAttribute configurationAttribute = m_assembly.GetCustomAttributes(typeof(AssemblyConfigurationAttribute), false).Cast<AssemblyConfigurationAttribute>().FirstOrDefault();
             string releasetype = m_defaultReleaseType;
 
-            if (title != null && title.Configuration != "")
+            if (configurationAttribute != null && configurationAttribute.Configuration != "")
             {
-                releasetype = title.Configuration;
+                releasetype = configurationAttribute.Configuration;
             }
 
             // Example: version 1.2.3 with configuration "R" gives "R01.02.03". The revision number
@@ -50,12 +50,12 @@ namespace RalroMex.SubscriberTools.Library
 
         private void ReadCopyright()
         {
-            AssemblyCopyrightAttribute title = m_assembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false).Cast<AssemblyCopyrightAttribute>().FirstOrDefault();
+            AssemblyCopyrightAttribute copyrightAttribute = m_assembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false).Cast<AssemblyCopyrightAttribute>().FirstOrDefault();
             string copyright = m_defaultCopyright;
 
-            if (title != null && title.Copyright != "")
+            if (copyrightAttribute != null && copyrightAttribute.Copyright != "")
             {
-                copyright = title.Copyright;
+                copyright = copyrightAttribute.Copyright;
             }
 
             CopyrightInfo = copyright;
@@ -77,14 +77,14 @@ namespace RalroMex.SubscriberTools.Library
 
         private void ReadCompanyName()
         {
-            AssemblyCompanyAttribute title = m_assembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false).Cast<AssemblyCompanyAttribute>().FirstOrDefault();
+            AssemblyCompanyAttribute companyAttribute = m_assembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false).Cast<AssemblyCompanyAttribute>().FirstOrDefault();
             string companyName = m_defaultCompanyName;
 
-            if (title != null)
+            if (companyAttribute != null)
             {
-                if (title.Company != "")
+                if (companyAttribute.Company != "")
                 {
-                    companyName = title.Company;
+                    companyName = companyAttribute.Company;
                 }
             }
 
