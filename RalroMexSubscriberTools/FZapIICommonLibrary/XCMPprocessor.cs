@@ -316,7 +316,7 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
             Array.Copy(buffer, 0, XCMPMsg, XCMPHeaderLength, buffer.Length);
             // The last byte is set to the terminator; the buffer already holds zero there, so this
             // only fixes the layout.
-            XCMPMsg[XCMPHeaderLength+stringLength-1] = (byte)((int)'\0');
+            XCMPMsg[XCMPHeaderLength+stringLength-1] = (byte)'\0';
 
             return XCMPMsg;
         }
@@ -349,7 +349,7 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
 
             byte[] buffer = Encoding.UTF8.GetBytes(dirName);
             Array.Copy(buffer, 0, XCMPMsg, XCMPHeaderLength, buffer.Length);
-            XCMPMsg[XCMPHeaderLength + stringLength - 1] = (byte)((int)'\0');
+            XCMPMsg[XCMPHeaderLength + stringLength - 1] = (byte)'\0';
 
             return XCMPMsg;
         }
@@ -461,7 +461,7 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
         {
             const int REPLY_CODE_OFFSET = 2;
 
-            byte code = (byte)data[REPLY_CODE_OFFSET];
+            byte code = data[REPLY_CODE_OFFSET];
 
             switch (opcode)
             {
@@ -480,9 +480,7 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
                             return;
                         default:
                             {
-                                int errorCode = (int)Status.ERROR;
-
-                                throw new FZapExceptionClass((Status)errorCode, "Received Error in XCMP Packet\n" + ExtractErrorCode(data[REPLY_CODE_OFFSET]), "");
+                                throw new FZapExceptionClass(Status.ERROR, "Received Error in XCMP Packet\n" + ExtractErrorCode(data[REPLY_CODE_OFFSET]), "");
                             }
                     }
             }
@@ -576,12 +574,10 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
         /// </summary>
         internal string ExtractVersionInfofromXCMP(byte[] dataRecvd)
         {
-            string str;
             int XCMPHeaderLength = 3;
-            byte[] temp = new byte[dataRecvd.Length - 3];
-            Buffer.BlockCopy(dataRecvd, XCMPHeaderLength, temp, 0, dataRecvd.Length - XCMPHeaderLength);
-            str = System.Text.Encoding.ASCII.GetString(temp);
-            return ProcessStrings(str);
+            byte[] versionBytes = new byte[dataRecvd.Length - XCMPHeaderLength];
+            Buffer.BlockCopy(dataRecvd, XCMPHeaderLength, versionBytes, 0, dataRecvd.Length - XCMPHeaderLength);
+            return ProcessStrings(System.Text.Encoding.ASCII.GetString(versionBytes));
         }
 
         /// <summary>
@@ -590,10 +586,8 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
         /// </summary>
         internal string ExtractStringfromXCMPResponse(byte[] dataRecvd)
         {
-            string str;
             int XCMPHeaderLength = 3;
-            str = StringUtility.ConvertByteArrayToHexString(dataRecvd, XCMPHeaderLength, dataRecvd.Length - XCMPHeaderLength);
-            return ProcessStrings(str);
+            return ProcessStrings(StringUtility.ConvertByteArrayToHexString(dataRecvd, XCMPHeaderLength, dataRecvd.Length - XCMPHeaderLength));
         }
 
         private string ProcessStrings(string str)
@@ -715,26 +709,26 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
         /// </summary>
         internal byte[] CreateXcmpCreateSerialNumberWriteCommand(string address, SerialNumberType type)
         {
-            string cfrom16bitOpcodeToAddressType = "0011"; 
-            string fromAddressTypeToEndofHeader = "";
+            string opcodeInHex = "0011"; 
+            string addressTypeInHex = "";
             string addressAndNullTerminationInHex = "";
 
             switch (type)
             {
                 case SerialNumberType.RadioSerialNumber:
-                    fromAddressTypeToEndofHeader = "01"; 
+                    addressTypeInHex = "01"; 
                     if (address.Length != 10)
                     {
                         throw new ArgumentOutOfRangeException("Address: " + address + " is not the correct length");
                     }
                     addressAndNullTerminationInHex = StringUtility.ConvertByteArrayToHexString(
-                        System.Text.Encoding.ASCII.GetBytes((string)(address + '\0'))
+                        System.Text.Encoding.ASCII.GetBytes(address + '\0')
                         ,0,0);
                     break;
                 case SerialNumberType.EthernetMac:
                     throw new NotSupportedException();
                 case SerialNumberType.BlueToothMac:
-                    fromAddressTypeToEndofHeader = "0d";
+                    addressTypeInHex = "0d";
                     if (address.Length != 12)
                     {
                         throw new ArgumentOutOfRangeException("Address: " + address + " is not the correct length");
@@ -742,7 +736,7 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
                     addressAndNullTerminationInHex = address; 
                     break;
                 case SerialNumberType.WifiMac:
-                    fromAddressTypeToEndofHeader = "0b";
+                    addressTypeInHex = "0b";
                     if (address.Length != 12)
                     {
                         throw new ArgumentOutOfRangeException("Address: " + address + " is not the correct length");
@@ -753,8 +747,8 @@ namespace RalroMex.SubscriberTools.FZapIICommonLibrary
                     throw new ArgumentOutOfRangeException("Unknown Serial Number Type: " + type);
             }
             return StringUtility.ConvertHexStringToByteArray(
-                (string)(cfrom16bitOpcodeToAddressType + 
-                fromAddressTypeToEndofHeader +
+                (opcodeInHex + 
+                addressTypeInHex +
                 addressAndNullTerminationInHex));
         }
     }
