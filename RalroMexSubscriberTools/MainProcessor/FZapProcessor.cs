@@ -101,12 +101,12 @@ namespace RalroMex.SubscriberTools.MainProcessor
             int returnValue = 1;
             // A non-empty address means the radio is reachable over TCP, so the reset goes through
             // host mode instead of the serial boot port.
-            var attPortNum = m_tcpConnectService.GetIpAddress(m_currentPlatformType);
+            var ipAddress = m_tcpConnectService.GetIpAddress(m_currentPlatformType);
 
-            if (!string.IsNullOrEmpty(attPortNum))
+            if (!string.IsNullOrEmpty(ipAddress))
             {
                 FZapProcessorBase.VerifyUserAuthorization();
-                ResetRadioInHostMode(attPortNum);
+                ResetRadioInHostMode(ipAddress);
                 // Host-mode reset always reports 0; only the serial path returns the value from
                 // ResetRadio.
                 returnValue = 0;
@@ -125,12 +125,12 @@ namespace RalroMex.SubscriberTools.MainProcessor
         public override string GetBootAppVersionInformation()
         {
             var version = "";
-            var attPortNum = m_tcpConnectService.GetIpAddress(m_currentPlatformType);
+            var ipAddress = m_tcpConnectService.GetIpAddress(m_currentPlatformType);
 
-            if (!string.IsNullOrEmpty(attPortNum))
+            if (!string.IsNullOrEmpty(ipAddress))
             {
                 FZapProcessorBase.VerifyUserAuthorization();
-                version = GetBootVersionInHostMode(attPortNum);
+                version = GetBootVersionInHostMode(ipAddress);
             }
             else
             {
@@ -160,15 +160,15 @@ namespace RalroMex.SubscriberTools.MainProcessor
             // The lock guards the shared BBF queue while files are dequeued, so callers that also
             // touch the queue should pass the same lock.
             this.FlashFileQueueLock = queueLock ?? new object(); //Assign lock if caller did not pass in their own
-            var attPortNum = m_tcpConnectService.GetIpAddress(m_currentPlatformType);
+            var ipAddress = m_tcpConnectService.GetIpAddress(m_currentPlatformType);
 
             // With a TCP address and no automatic boot entry, flashing runs over TCP; with
             // automatic entry the radio is put in boot mode and then flashed over serial.
-            if (!this.AutoEnterBootMode && !string.IsNullOrEmpty(attPortNum))
+            if (!this.AutoEnterBootMode && !string.IsNullOrEmpty(ipAddress))
             {
                 return FlashRadioInHostMode(tempQueue);
             }
-            else if (!string.IsNullOrEmpty(attPortNum))
+            else if (!string.IsNullOrEmpty(ipAddress))
             {
                 this.EnterBootMode();
             }
@@ -285,9 +285,9 @@ namespace RalroMex.SubscriberTools.MainProcessor
             var status = Status.BadParam;
 
             m_logToForm("\r\nEntering Boot Mode\r\n");
-            var attPortNum = m_tcpConnectService.GetIpAddress(m_currentPlatformType);
+            var ipAddress = m_tcpConnectService.GetIpAddress(m_currentPlatformType);
 
-            if (!string.IsNullOrEmpty(attPortNum))
+            if (!string.IsNullOrEmpty(ipAddress))
             {
                 using (var connect = m_tcpConnectService.GetTcpDataConnect(m_currentPlatformType, m_xcmpTcpPort))
                 {
@@ -295,7 +295,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                     // Packet of 0x02 followed by the enter-boot command byte 0x00.
                     byte[] enterBootPacket = { 0x02, enterBootModeCommand };
 
-                    var xcmpProc = new XCMPprocessor((LoggingService)null);
+                    var xcmpProc = new XCMPprocessor(null);
                     xcmpProc.SendXCMPoverTCPConnection(connect, enterBootPacket);
                     // Success means only that the packet was sent; no reply from the radio is
                     // checked.
@@ -520,7 +520,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
         {
             m_currentBBF = new BBFProcessor();
 
-            m_logToForm("Started Processing " + (string)bbfFile);
+            m_logToForm("Started Processing " + bbfFile);
             Image[] imageArray = m_currentBBF.ReadBBF(bbfFile);
             m_logToForm("BBF Parsed Successfully\r\n");
             return imageArray;
@@ -571,27 +571,27 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
         private void OpenUSBCDCSerialConnection()
         {
-            var drvrError = "";
-            var drvrErrorDetection = false;
+            var portName = "";
+            var stillFindingLogged = false;
             // The search polls for up to 18000 ms, logging once after half that time.
             const int maxTimeOut = 18000;
             const int waitInterval = 1;
             var startTime = DateTime.Now;
 
             m_logToForm("\r\nFinding Device. Please Wait...\r\n");
-            drvrError = GetPortNumOfUSBModem("0CAD", m_pid);
+            portName = GetPortNumOfUSBModem("0CAD", m_pid);
 
-            while ((((TimeSpan)(DateTime.Now - startTime)).TotalMilliseconds < maxTimeOut) &&
-                   string.IsNullOrEmpty(drvrError) &&
+            while (((DateTime.Now - startTime).TotalMilliseconds < maxTimeOut) &&
+                   string.IsNullOrEmpty(portName) &&
                    !m_abort)
             {
                 Thread.Sleep(waitInterval);
-                if (((TimeSpan) (DateTime.Now - startTime)).TotalMilliseconds > maxTimeOut/2 && !drvrErrorDetection)
+                if ((DateTime.Now - startTime).TotalMilliseconds > maxTimeOut/2 && !stillFindingLogged)
                 {
                     m_logToForm("Still Finding Device. Please Wait...\r\n");
-                    drvrErrorDetection = true;
+                    stillFindingLogged = true;
                 }
-                drvrError = GetPortNumOfUSBModem("0CAD", m_pid);
+                portName = GetPortNumOfUSBModem("0CAD", m_pid);
             }
             // The abort exception has empty messages so an aborted search is not shown as a device
             // error.
@@ -600,13 +600,13 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 throw new FZapExceptionClass(Status.BadParam, "", "");
             }
 
-            if (String.IsNullOrEmpty(drvrError))
+            if (String.IsNullOrEmpty(portName))
             {
                 throw new FZapExceptionClass(Status.DriverError, "Device Not Detected", "Device Not Detected");
             }
 
             // The found port name becomes the port used for this and later serial openings.
-            m_portString = drvrError;
+            m_portString = portName;
             OpenStdSerialPort(STDBAUDRATE);
         }
 
