@@ -51,14 +51,14 @@ namespace RalroMex.SubscriberTools.MainProcessor
         /// <param name="images">Images to be flashed</param>
         public void WriteRadio(Image[] images)
         {
-            int imageCount = 0;
+            int imageIndex = 0;
 
             // The radio is unlocked once before the first image; each image flasher also gets the
             // unlocker so it can unlock again as needed.
             this.m_unlockRadio();
             // The abort flag is checked only between images; an image already being written is
             // stopped through the current flasher's own AbortFlash.
-            while ((imageCount < images.Length) && !m_abortFlash)
+            while ((imageIndex < images.Length) && !m_abortFlash)
             {
                 m_reportProgress(0, 0, 0, 0);
 
@@ -67,11 +67,11 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 // the previous flasher, or null on the first image, in place.
                 if (m_dataConnection.ConnectionType == "Serial")
                 {
-                    m_currentImageFlasher = new SerialImageFlasher(images[imageCount], m_dataConnection, m_fileLogger);
+                    m_currentImageFlasher = new SerialImageFlasher(images[imageIndex], m_dataConnection, m_fileLogger);
                 }
                 else if (m_dataConnection.ConnectionType == "TcpIP")
                 {
-                    m_currentImageFlasher = new TcpImageFlasher(images[imageCount], m_dataConnection, m_fileLogger);
+                    m_currentImageFlasher = new TcpImageFlasher(images[imageIndex], m_dataConnection, m_fileLogger);
                 }
 
                 m_currentImageFlasher.FormLogger = m_logToForm;
@@ -79,7 +79,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 m_currentImageFlasher.RadioUnlocker = m_unlockRadio;
 
                 m_currentImageFlasher.FlashImage();
-                imageCount++;
+                imageIndex++;
             }
             // The success message is written only when every image ran without an abort.
             if (!m_abortFlash)

@@ -80,9 +80,9 @@ namespace RalroMex.SubscriberTools.MainProcessor
             // An image with bit 0 of Flags set is skipped entirely, with no log and no exception.
             if ((m_image.Flags & 0x1) != 0x1)
             {
-                String tempString = "Flashing Image- " + m_image.ImageName + " " + m_image.ImageVersion;
-                if (m_image.EraseReqd) tempString += " (with Erase)";
-                FormLogger(tempString); 
+                String message = "Flashing Image- " + m_image.ImageName + " " + m_image.ImageVersion;
+                if (m_image.EraseReqd) message += " (with Erase)";
+                FormLogger(message); 
                 producerThread = new Thread(new ThreadStart(this.ProducerThreadMtd));
                 communicatorThread = new Thread(new ThreadStart(this.CommunicatorThreadMtd));
                 producerThread.Name = "XCMPMsgProducer";
@@ -157,8 +157,8 @@ namespace RalroMex.SubscriberTools.MainProcessor
             uint maxDataSizeForXCMPWrite = 256;
             uint dataRemainingToBeWrite;
             uint transactionId = 0;
-            uint i = maxDataSizeForXCMPWrite;
-            uint handle = 3;
+            uint offset = maxDataSizeForXCMPWrite;
+            uint dataType = 3;
             byte[] xcmpMessage;
             int sendMsgCount = 0;
             FZapIICommonLibrary.XcmpMsg msg = new FZapIICommonLibrary.XcmpMsg();  //create an xcmp message
@@ -190,13 +190,13 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 // messages.
                 if (dataRemainingToBeWrite >= m_maxDataSizeForXCMPDataTxfer)
                 {
-                    xcmpMessage = xp.XCMPMsg_CreateTransferData_Write(m_image.Data, handle, i, m_maxDataSizeForXCMPDataTxfer, transactionId);
-                    i = i + m_maxDataSizeForXCMPDataTxfer;
+                    xcmpMessage = xp.XCMPMsg_CreateTransferData_Write(m_image.Data, dataType, offset, m_maxDataSizeForXCMPDataTxfer, transactionId);
+                    offset = offset + m_maxDataSizeForXCMPDataTxfer;
                     dataRemainingToBeWrite = dataRemainingToBeWrite - m_maxDataSizeForXCMPDataTxfer;
                 }
                 else
                 {
-                    xcmpMessage = xp.XCMPMsg_CreateTransferData_Write(m_image.Data, handle, i, dataRemainingToBeWrite, transactionId);
+                    xcmpMessage = xp.XCMPMsg_CreateTransferData_Write(m_image.Data, dataType, offset, dataRemainingToBeWrite, transactionId);
                     dataRemainingToBeWrite = 0;
                 }
                 transactionId++;  //increment transaction id to be used in the next loop
@@ -386,7 +386,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 }
             }
             // This type is erased only, so there is no data to write.
-            if (m_image.IType == 4)
+            if (m_image.IType == (ushort)BBFImageType.NULL_Image)
             {
                 //don't send any data to write
                 return;
