@@ -26,7 +26,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
             // Only images whose low nibble of Flags is 1 carry the RAM downloader; for example
             // 0x21 passes (0x21 & 0x0F = 1) and 0x12 fails (0x02). The check runs before any other
             // field is set, so a rejected image leaves nothing to dispose.
-            if ((ushort)(m_image.Flags & 0x0F) != 1)
+            if ((m_image.Flags & 0x0F) != 1)
                 throw new FZapExceptionClass(Status.INT_ERR, "BBF does not contain Ram Downloader", "Flashing Failed");
 
             m_datasize = (uint)(m_image.Data.Length);

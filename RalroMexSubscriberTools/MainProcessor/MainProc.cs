@@ -20,29 +20,29 @@ namespace RalroMex.SubscriberTools.MainProcessor
         /// </summary>
         public Int16 calcCrc(byte[] data)
         {
-            Int16 CRCsHORT = 0;
+            Int16 crc = 0;
             // Only bytes from index 3 up to Length-3 are covered, so the first three and last two
             // bytes never affect the result, and arrays of five bytes or fewer return 0.
             for (int ind = 3; ind < data.Length - 2; ind++)
             {
-                CRCsHORT ^= (Int16)(data[ind] << 8);
+                crc ^= (Int16)(data[ind] << 8);
 
                 for (int Cntr = 0; Cntr < 8; Cntr++)
                 {
-                    if ((CRCsHORT & 0x8000) != 0)
+                    if ((crc & 0x8000) != 0)
                     {
                         // The cast drops the bit shifted past bit 15, which keeps the register at
                         // 16 bits.
-                        CRCsHORT = (Int16)((CRCsHORT << 1) ^ 0x1021);
+                        crc = (Int16)((crc << 1) ^ 0x1021);
                     }
                     else
                     {
-                        CRCsHORT <<= 1;
+                        crc <<= 1;
                     }
                 }
             }
 
-            return CRCsHORT;
+            return crc;
         }
     }
 
@@ -122,8 +122,8 @@ namespace RalroMex.SubscriberTools.MainProcessor
             {
                 DateTime now = DateTime.Now;
                 // Uses a 12-hour clock with an AM/PM marker.
-                String logTime = "M/d/yyyy hh:mm:ss tt";
-                m_logFile.WriteLine("[" + now.ToString(logTime) + "] - " + logMsg);
+                String timeFormat = "M/d/yyyy hh:mm:ss tt";
+                m_logFile.WriteLine("[" + now.ToString(timeFormat) + "] - " + logMsg);
             }
         }
 

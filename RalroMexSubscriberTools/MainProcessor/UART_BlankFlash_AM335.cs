@@ -181,10 +181,10 @@ namespace RalroMex.SubscriberTools.MainProcessor
             // 0x53.
             if (m_blkNum == 0x53) //if processed S record.. output data from boot rom
             {
-                String temp = m_uartPort.ReadExisting();
+                String bootRomOutput = m_uartPort.ReadExisting();
                 if (m_logFile != null)
                 {
-                    m_logFile.Write(temp);
+                    m_logFile.Write(bootRomOutput);
                 }
 
             }
@@ -201,9 +201,9 @@ namespace RalroMex.SubscriberTools.MainProcessor
            xmodem_transfer_status transfer_status = xmodem_transfer_status.waiting_for_rec;
            
             xmodem_msgtype initial_msg;
-            // temp_datasize (bytes remaining) and data_offset (bytes sent) always sum to
+            // remaining_datasize (bytes remaining) and data_offset (bytes sent) always sum to
             // m_datasize.
-            uint temp_datasize = m_datasize;
+            uint remaining_datasize = m_datasize;
             uint curr_datasize = 0;
             uint data_offset = 0;
 
@@ -214,7 +214,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
             int i = 0;
             
             Stopwatch watch = new Stopwatch();
-            Double previousTm=0;
+            Double startTm=0;
             Double currentTM=0;
             try
             {
@@ -248,7 +248,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
                 m_logToForm("Starting File Transfer\n");
                 watch.Start();
-                previousTm = watch.ElapsedMilliseconds;
+                startTm = watch.ElapsedMilliseconds;
 
                 // Up to 10 reads for the handshake. C selects CRC mode, NAK keeps checksum mode,
                 // and any other byte is ignored. A read timeout leaves this loop through the
@@ -282,19 +282,19 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 //START OF TRANSFER 
                 //-----------------------------------------------------------------
 
-                while ((temp_datasize > 0 && returnValue == Status.FZAPI_OPERATION_SUCCESSFUL))
+                while ((remaining_datasize > 0 && returnValue == Status.FZAPI_OPERATION_SUCCESSFUL))
                 {
                     m_blkNum++;  //start at 0x01 and roll over according to xmodem protocol
 
                     //LOGIC FOR PACKET CREATION
-                    curr_datasize = (temp_datasize <= m_maxMsgLen) ? temp_datasize : m_maxMsgLen;
+                    curr_datasize = (remaining_datasize <= m_maxMsgLen) ? remaining_datasize : m_maxMsgLen;
 
                     CreateXmodemMsg(initial_msg, data_offset, curr_datasize, (int)m_maxMsgLen, m_blkNum);
 
                     // The offsets advance before sending because the packet is already built.
                     // Retries resend the same m_sendMsg.
                     data_offset += curr_datasize;
-                    temp_datasize -= curr_datasize;
+                    remaining_datasize -= curr_datasize;
 
                     //----------------------------------------------------------------------------------
                     //LOGIC FOR SENDING PACKET AND WAITING FOR RESPONSE
@@ -342,16 +342,16 @@ namespace RalroMex.SubscriberTools.MainProcessor
                     }
 
                     currentTM = watch.ElapsedMilliseconds;
-                    // Progress is reported after each acknowledged block. previousTm stays at the
+                    // Progress is reported after each acknowledged block. startTm stays at the
                     // transfer start time.
-                    m_reportprogress( m_datasize , data_offset,currentTM,previousTm);
+                    m_reportprogress( m_datasize , data_offset,currentTM,startTm);
 
                         transfer_status = xmodem_transfer_status.waiting_for_rec;       
              
                 }
 
                 //END OF TRANSFER
-                if((temp_datasize == 0) && (returnValue == Status.FZAPI_OPERATION_SUCCESSFUL))
+                if((remaining_datasize == 0) && (returnValue == Status.FZAPI_OPERATION_SUCCESSFUL))
                 {
                                     
                     // EOT is sent up to 3 times. Unlike data blocks, exhausting the retries does
@@ -402,11 +402,11 @@ namespace RalroMex.SubscriberTools.MainProcessor
                     {
                         // Drains trailing boot ROM output to the form and the log until the port
                         // buffer is empty.
-                        String temp = m_uartPort.ReadExisting();
-                        m_logToForm(temp);
+                        String bootRomOutput = m_uartPort.ReadExisting();
+                        m_logToForm(bootRomOutput);
                          if (m_logFile != null)
                         {
-                            m_logFile.Write(temp);
+                            m_logFile.Write(bootRomOutput);
                         }
                         
                     } while (m_uartPort.BytesToRead != 0);

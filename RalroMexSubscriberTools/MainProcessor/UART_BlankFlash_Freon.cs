@@ -81,12 +81,12 @@ namespace RalroMex.SubscriberTools.MainProcessor
             m_readDelegate = new ReadFxnDelegate(SerialPortRead);
             m_writeDelegate = new WriteFxnDelegate(SerialPortWrite);
 
-            ProgressBarUpdate reportProgresss =  new ProgressBarUpdate(reportProgress);
+            ProgressBarUpdate progressUpdate =  new ProgressBarUpdate(reportProgress);
 
-            m_parse = new AIS_Parser(2, m_logToForm, m_readDelegate, m_writeDelegate, reportProgresss);
+            m_parse = new AIS_Parser(2, m_logToForm, m_readDelegate, m_writeDelegate, progressUpdate);
             m_parse.opcodeDelay = 50;
             m_parse.waitBOOTME = false;
-			m_AISParser = (IAISParse)m_parse;
+			m_AISParser = m_parse;
         }
 
         #endregion
@@ -104,10 +104,10 @@ namespace RalroMex.SubscriberTools.MainProcessor
         /// <summary>
         /// Always returns 0, whatever was actually read.
         /// </summary>
-        private int SerialPortRead(byte[] readData, int start, int sizeToSend, int timeout)
+        private int SerialPortRead(byte[] readData, int start, int sizeToRead, int timeout)
         {
             m_uartPort.ReadTimeOut = timeout;
-            m_uartPort.Read(readData, start, sizeToSend);
+            m_uartPort.Read(readData, start, sizeToRead);
             return 0;
         }
 

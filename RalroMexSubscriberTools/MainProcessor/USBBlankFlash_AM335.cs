@@ -188,7 +188,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
                 // Runs while the TFTP server is serving. It returns when the port appears, the
                 // TFTP result turns false, an abort is requested, or 36 seconds pass.
-                bool AM335XUARTMODEMFOUND= FindUSBCDCPort();
+                bool modemFound= FindUSBCDCPort();
 
                 // Stopped here so the result can be read. The finally block calls StopTFTPServer
                 // again.
@@ -204,7 +204,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 {                    
                     throw new FZapExceptionClass(Status.FZAPI_UNSPECIFIED_ERROR, "", "");
                 }
-                else if (!AM335XUARTMODEMFOUND && !m_abort)
+                else if (!modemFound && !m_abort)
                 {
                     throw new FZapExceptionClass(Status.FZAPI_UNSPECIFIED_ERROR, "RAM Downloader Device not detected", "Flashing Failed");
                 }
@@ -236,8 +236,6 @@ namespace RalroMex.SubscriberTools.MainProcessor
         {
             String portNum = "";
             bool logwaitmessage = false;
-
-            bool temp;
 
             // Total wait of 36 seconds. Each 1 ms poll also runs a WMI query, so the real polling
             // rate is lower.
@@ -271,9 +269,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
 
             // An abort counts as found, so the caller reports the abort rather than "not
             // detected".
-            temp = (portNum != "" || m_abort) ? true : false;
-
-            return temp;
+            return portNum != "" || m_abort;
         }
     }
 }
