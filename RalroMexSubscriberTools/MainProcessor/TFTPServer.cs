@@ -400,7 +400,6 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 int MaxBlockSize = 512;
                 int timeoutCounter = 0;
 
-                byte[] reqPacket;
                 TFTPPacketOpcode expectedOpcode = TFTPPacketOpcode.RRQ;
                 TFTPPacketInfo reqPacketInfo;
 
@@ -578,9 +577,9 @@ namespace RalroMex.SubscriberTools.MainProcessor
             switch (currentPacketInfo.receivedOpcode)
             {
                 case TFTPPacketOpcode.RRQ:
-                    int temp;
-                    currentPacketInfo.Filename = ExtractStringFromPacket(recvdPacket, 2/*start byte to extract filename*/, out temp);
-                    currentPacketInfo.Mode = ExtractStringFromPacket(recvdPacket, temp/*start byte to extract mode*/, out temp);
+                    int nextPos;
+                    currentPacketInfo.Filename = ExtractStringFromPacket(recvdPacket, 2/*start byte to extract filename*/, out nextPos);
+                    currentPacketInfo.Mode = ExtractStringFromPacket(recvdPacket, nextPos/*start byte to extract mode*/, out nextPos);
                     break;
                 case TFTPPacketOpcode.ACK:
                     // The block number is big-endian. For example, bytes 0x01 0x02 give 258.
@@ -588,8 +587,8 @@ namespace RalroMex.SubscriberTools.MainProcessor
                     break;
                 case TFTPPacketOpcode.ERROR:
                     currentPacketInfo.ErrorCode = (short)((recvdPacket[2/*third byte*/] << 8) + recvdPacket[3]);
-                    int temp1;
-                    currentPacketInfo.ErrorMsg = ExtractStringFromPacket(recvdPacket, 4, out temp1);
+                    int errorMsgEnd;
+                    currentPacketInfo.ErrorMsg = ExtractStringFromPacket(recvdPacket, 4, out errorMsgEnd);
                     break;
                 default:
                     break;

@@ -38,48 +38,48 @@ namespace RalroMex.SubscriberTools.MainProcessor
             int count = -1;
             // Lines are matched by substring and rewritten in place. Keys that are not in the file
             // are not added, and every line containing a key is overwritten.
-            foreach (string temp in lines)
+            foreach (string existingLine in lines)
             {
                 count += 1;
 
-                if (temp.Contains("BaseDirectory"))
+                if (existingLine.Contains("BaseDirectory"))
                 {
                     line = "BaseDirectory=" + dirToUse;
                     lines[count] = line;
                     line = "";
                 }
-                else if (temp.Contains("BootFile"))
+                else if (existingLine.Contains("BootFile"))
                 {
                     line = "BootFile=" + m_bootFileName;
                     lines[count] = line;
                     line = "";
                 }
-                else if (temp.Contains("Hide"))
+                else if (existingLine.Contains("Hide"))
                 {
                     line = "Hide=1";
                     lines[count] = line;
                     line = "";
                 }
-                else if (temp.Contains("LocalIP") && !temp.Contains("DHCP LocalIP"))
+                else if (existingLine.Contains("LocalIP") && !existingLine.Contains("DHCP LocalIP"))
                 {
                     line = "LocalIP=" + m_localIP;
                     lines[count] = line;
                     line = "";
                 }
-                else if (temp.Contains("DHCP LocalIP"))
+                else if (existingLine.Contains("DHCP LocalIP"))
                 {
                     line = "DHCP LocalIP=" + m_localIP;
                     lines[count] = line;
                     line = "";
                 }
-                else if (temp.Contains("TftpLogFile="))
+                else if (existingLine.Contains("TftpLogFile="))
                 {
                     // An empty value turns off the external program's own log file.
                     line = "TftpLogFile=";
                     lines[count] = line;
                     line = "";
                 }
-                else if (temp.Contains("ShowProgressBar="))
+                else if (existingLine.Contains("ShowProgressBar="))
                 {
                     line = "ShowProgressBar=0";
                     lines[count] = line;
@@ -107,10 +107,10 @@ namespace RalroMex.SubscriberTools.MainProcessor
                         // This is a relative name, so it resolves against the current directory.
                         // That matches the existence check only while dirToUse is still the
                         // current directory.
-                        FileInfo fno = new FileInfo("TFTPLOG.txt");
-                        if (fno.Length >= (4 * 1024))
+                        FileInfo oldLog = new FileInfo("TFTPLOG.txt");
+                        if (oldLog.Length >= (4 * 1024))
                         {
-                            fno.Delete();
+                            oldLog.Delete();
                         }
                     }
                 }
