@@ -354,19 +354,19 @@ namespace RalroMex.SubscriberTools.Library
 
             Int32 imagePtr = 0;
 
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(Encoding.UTF8.GetBytes(m_headerMagicNum.PadRight(8, '\0')), bbfImage, imagePtr, 8); 
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(m_formatVersion), bbfImage, imagePtr, 4); 
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(m_headerSize), bbfImage, imagePtr, 4); 
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(m_BBFType), bbfImage, imagePtr, 4);
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(Encoding.UTF8.GetBytes(m_headerMagicNum.PadRight(8, '\0')), bbfImage, imagePtr, 8); 
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(m_formatVersion), bbfImage, imagePtr, 4); 
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(m_headerSize), bbfImage, imagePtr, 4); 
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(m_BBFType), bbfImage, imagePtr, 4);
             // The count written is the number of images plus one for the validation block,
             // matching the minus one in ReadBBF.
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(images.Length + 1), bbfImage, imagePtr, 4); 
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(Encoding.UTF8.GetBytes(m_bundleName.PadRight(64, '\0')), bbfImage, imagePtr, 64); 
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(Encoding.UTF8.GetBytes(m_bundleVersion.PadRight(16, '\0')), bbfImage, imagePtr, 16);
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(images.Length + 1), bbfImage, imagePtr, 4); 
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(Encoding.UTF8.GetBytes(m_bundleName.PadRight(64, '\0')), bbfImage, imagePtr, 64); 
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(Encoding.UTF8.GetBytes(m_bundleVersion.PadRight(16, '\0')), bbfImage, imagePtr, 16);
             // The validation block offset equals the file size minus the validation section, so
             // the block sits directly after the last image.
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(totalFileSize - valImage.TotalImageSize), bbfImage, imagePtr, 4); 
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(totalPayloadSize), bbfImage, imagePtr, 4); 
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(totalFileSize - valImage.TotalImageSize), bbfImage, imagePtr, 4); 
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(totalPayloadSize), bbfImage, imagePtr, 4); 
             
             if(m_isCompEnabled)
             {
@@ -375,7 +375,7 @@ namespace RalroMex.SubscriberTools.Library
 
             // The compressed-size field is always written as 0, because compressed output throws
             // above.
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(0), bbfImage, imagePtr, 4);
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(0), bbfImage, imagePtr, 4);
             
             if (m_isEncrypEnabled)
             {
@@ -384,23 +384,23 @@ namespace RalroMex.SubscriberTools.Library
 
             // The encrypted-size field is always written as 0, because encrypted output throws
             // above.
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(0), bbfImage, imagePtr, 4);             
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(0), bbfImage, imagePtr, 4);             
 
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(m_encrypKeyID), bbfImage, imagePtr, 4); 
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(m_eBEK, bbfImage, imagePtr, 0x90);
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(m_reserved, bbfImage, imagePtr, 0xF4);
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(m_encrypKeyID), bbfImage, imagePtr, 4); 
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(m_eBEK, bbfImage, imagePtr, 0x90);
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(m_reserved, bbfImage, imagePtr, 0xF4);
 
             foreach (Image image in images)
             {
-                imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(image.PackageImage(), bbfImage, imagePtr, image.TotalImageSize);
+                imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(image.PackageImage(), bbfImage, imagePtr, image.TotalImageSize);
             }
 
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(valImage.PackageImage(), bbfImage, imagePtr, valImage.TotalImageSize);
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(valImage.PackageImage(), bbfImage, imagePtr, valImage.TotalImageSize);
 
             // The buffer's last 4 bytes are still zero when the CRC is computed; the result then
             // overwrites them. The cursor steps back 4 bytes because those bytes lie inside the
             // validation section.
-            imagePtr = (Int32)BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(CRC.CalculateCRC32_BitInverted_BigEndian_UInt32(bbfImage)), bbfImage, imagePtr - 4, 4);
+            imagePtr = BBFProcessorUtility.CopyAndIncrementPointer(BitConverter.GetBytes(CRC.CalculateCRC32_BitInverted_BigEndian_UInt32(bbfImage)), bbfImage, imagePtr - 4, 4);
             
             File.WriteAllBytes(filename, bbfImage);
         }

@@ -258,7 +258,7 @@ namespace RalroMex.SubscriberTools.Library
 
             // These image types carry no data bytes. The declared size is kept as-is, and Data is
             // set first because its setter would otherwise overwrite the size.
-            if (IType == 0 ||IType == 0xfe || IType == 0xff || IType == 4)
+            if (IType == INFTYPE_CLEAR || IType == INFTYPE_BOOT || IType == INFTYPE_ERASED || IType == (UInt16)BBFImageType.NULL_Image)
             {
                 Data = new byte[0];
                 m_imgDataSize = dataSize;
@@ -324,7 +324,7 @@ namespace RalroMex.SubscriberTools.Library
             msg += "\n\n";
 
             // Data is printed as hex only for image type 1, once it is set.
-            if (m_IType == 1 && Data != null)
+            if (m_IType == INFTYPE_INFOACQ && Data != null)
             {
                 msg += "Data: \n";
 
@@ -441,7 +441,7 @@ namespace RalroMex.SubscriberTools.Library
 
                 // amountToPad is 16 when the length is already aligned; that case returns Data
                 // without copying.
-                int amountToPad = (16 - (int)(Data.Length % 16));
+                int amountToPad = (16 - Data.Length % 16);
 
                 if (amountToPad < 16)
                 {
@@ -719,7 +719,7 @@ namespace RalroMex.SubscriberTools.Library
         {
             AUE = 0;
             Flags = 0;
-            IType = 236;
+            IType = (UInt16)BBFImageType.Validation_Block;
             MemSpacePartition = 0xFFFFFFFF;
             LoadAddr = 0xFFFFFFFF;
             m_validationBlockDataLength = 144;
