@@ -200,7 +200,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
             Status returnValue = Status.FZAPI_UNSPECIFIED_ERROR;
            xmodem_transfer_status transfer_status = xmodem_transfer_status.waiting_for_rec;
            
-            xmodem_msgtype initial_msg;
+            xmodem_msgtype block_msgtype;
             // remaining_datasize (bytes remaining) and data_offset (bytes sent) always sum to
             // m_datasize.
             uint remaining_datasize = m_datasize;
@@ -225,12 +225,12 @@ namespace RalroMex.SubscriberTools.MainProcessor
                 // The block size is chosen once and applies to the whole transfer.
                 if(m_datasize <= 128)
                 {
-                    initial_msg = xmodem_msgtype.soh;
+                    block_msgtype = xmodem_msgtype.soh;
                     m_maxMsgLen = 128;
                 }
                 else
                 {
-                    initial_msg = xmodem_msgtype.stx;
+                    block_msgtype = xmodem_msgtype.stx;
                     m_maxMsgLen = 1024;
                 }
 
@@ -289,7 +289,7 @@ namespace RalroMex.SubscriberTools.MainProcessor
                     //LOGIC FOR PACKET CREATION
                     curr_datasize = (remaining_datasize <= m_maxMsgLen) ? remaining_datasize : m_maxMsgLen;
 
-                    CreateXmodemMsg(initial_msg, data_offset, curr_datasize, (int)m_maxMsgLen, m_blkNum);
+                    CreateXmodemMsg(block_msgtype, data_offset, curr_datasize, (int)m_maxMsgLen, m_blkNum);
 
                     // The offsets advance before sending because the packet is already built.
                     // Retries resend the same m_sendMsg.
