@@ -182,59 +182,59 @@ namespace XnlXcmpDevice
                             }
                         // Version information request; the reply form of the same opcode has bit
                         // 15 set.
-                        case 0x000F:
+                        case XnlXcmpDevice.xcmp_msg_ver_info.XCMP_MSG_OPCODE_REQUEST_VERSION_INFO:
                             {
                                 // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_ver_info.xcmp_msg_rx_version_info_request(payload_length);
                                 break;
                             }
 
-                        case 0x800F:
+                        case XnlXcmpDevice.xcmp_msg_ver_info.XCMP_MSG_OPCODE_REPLY_VERSION_INFO:
                             {
                                 // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_ver_info.xcmp_msg_rx_version_info_reply(payload_length);
                                 break;
                             }
-                        case 0x800E:
+                        case XnlXcmpDevice.xcmp_msg_radio_status.XCMP_MSG_OPCODE_REPLY_RADIO_STATUS:
                             {
                                 // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_radio_status.xcmp_msg_rx_radio_status_reply(payload_length);
                                 break;
                             }
-                        case 0xB406:
+                        case XnlXcmpDevice.xcmp_msg_vol_cntrl.XCMP_MSG_OPCODE_BROADCAST_VOL_CNTRL:
                             {
                                 // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_vol_cntrl.xcmp_msg_rx_volume_control_broadcast(payload_length);
                                 break;
                             }
-                        case 0x8406:
+                        case XnlXcmpDevice.xcmp_msg_vol_cntrl.XCMP_MSG_OPCODE_REPLY_VOL_CNTRL:
                             {
                                 // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_vol_cntrl.xcmp_msg_rx_volume_control_reply(payload_length);
                                 break;
                             }
 
-                        case 0x8409:
+                        case XnlXcmpDevice.xcmp_msg_tone_ctrl.XCMP_MSG_OPCODE_REPLY_TONE_CNTRL:
                             {
                                 // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_tone_ctrl.xcmp_msg_rx_tone_control_reply(payload_length);
                                 break;
                             }
 
-                        case 0xB409:
+                        case XnlXcmpDevice.xcmp_msg_tone_ctrl.XCMP_MSG_OPCODE_BROADCAST_TONE_CNTRL:
                             {
                                 // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_tone_ctrl.xcmp_msg_rx_tone_control_bcast(payload_length);
                                 break;
                             }
 
-                        case 0xB405:
+                        case XnlXcmpDevice.xcmp_msg_pu_input.XCMP_MSG_OPCODE_BROADCAST_PU_INPUT:
                             {
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_pu_input.xcmp_msg_rx_physical_user_input_bcast(payload_length);
                                 break;
                             }
 
-                        case 0xB40E:
+                        case XnlXcmpDevice.xcmp_msg_mic_control.XCMP_MSG_OPCODE_BROADCAST_MIC_CONTROL:
                             {
                                 // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_mic_control.xcmp_msg_rx_mic_control_broadcast(payload_length);
@@ -403,11 +403,11 @@ namespace XnlXcmpDevice
                 {
                     switch (vol_ctl_rep.function)
                     {
-                        case 0x05:
+                        case XnlXcmpDevice.xcmp_msg_vol_cntrl.XCMP_MSG_VOL_CTRL_FUNC_SET_VOLUME:
                             {
                                 break;
                             }
-                        case 0x80:
+                        case XnlXcmpDevice.xcmp_msg_vol_cntrl.XCMP_MSG_VOL_CTRL_FUNC_REPLY_VOLUME:
                             {
                                 break;
                             }
@@ -479,7 +479,7 @@ namespace XnlXcmpDevice
 
                     case 4:
                         {
-                            if (pui_brdcst_msg.type == 3)
+                            if (pui_brdcst_msg.type == xcmp_msg_pu_input.XCMP_MSG_PUI_TYPE_ABSOLUTE_STATIC_SWITCH)
                             {
                                 break;
                             }
