@@ -1037,7 +1037,7 @@ namespace XnlXcmpDevice
                 }
 
                 ret_val = (XnlXcmpDevice.success_failure_t)xnl_msg_data_msg.xnl_tx_data_msg
-                  (0, message.ToByteArray(), xcmp_message_size);
+                  (xnl_device.XNL_DATA_MSG_BRDCST, message.ToByteArray(), xcmp_message_size);
             }
 
             catch (Exception e)

@@ -53,7 +53,7 @@ namespace XnlXcmpDevice
                     }
                 }
 
-                mfrag_state_status = xnl_msg_data_msg.xnl_tx_data_msg(0, xcmp_msg_loc_info_broadcast.ToByteArray(), length);
+                mfrag_state_status = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_BRDCST, xcmp_msg_loc_info_broadcast.ToByteArray(), length);
             }
             catch(Exception e)
             {

@@ -105,7 +105,7 @@ namespace XnlXcmpDevice
                 xcmp_msg_pui_broadcast.state_min = XCMP_MSG_PUI_BUTTON_STATE_MIN;
                 xcmp_msg_pui_broadcast.state_max = state_max;
 
-                mfrag_state_status = xnl_msg_data_msg.xnl_tx_data_msg(0, xcmp_msg_pui_broadcast.ToByteArray(), length);
+                mfrag_state_status = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_BRDCST, xcmp_msg_pui_broadcast.ToByteArray(), length);
             }
             catch (Exception e)
             {

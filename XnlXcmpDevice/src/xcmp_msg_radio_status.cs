@@ -74,7 +74,7 @@ namespace XnlXcmpDevice
                 p25_radio_status_request.opcode = XCMP_MSG_OPCODE_REQUEST_RADIO_STATUS;
                 p25_radio_status_request.condition = condition;
 
-                p25RadioStatusReqM = xnl_msg_data_msg.xnl_tx_data_msg(1, p25_radio_status_request.ToByteArray(), length);
+                p25RadioStatusReqM = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_REQUEST, p25_radio_status_request.ToByteArray(), length);
             }
             catch (Exception e)
             {

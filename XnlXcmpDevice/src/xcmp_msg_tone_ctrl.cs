@@ -156,7 +156,7 @@ namespace XnlXcmpDevice
                        ++length;
                     }
                 }
-                m_state_status = xnl_msg_data_msg.xnl_tx_data_msg(1, tone_control.ToByteArray(), length);
+                m_state_status = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_REQUEST, tone_control.ToByteArray(), length);
             }
             catch (Exception e)
             {

@@ -136,7 +136,7 @@ namespace XnlXcmpDevice
                     xcmp_msg_ver_info_reply.value[length++ - MIN_VER_INFO_MSG_SIZE] = XCMP_MSG_VERSION_INFO_REPLY_NUL;
                 }
 
-                m_state_status = xnl_msg_data_msg.xnl_tx_data_msg(2, xcmp_msg_ver_info_reply.ToByteArray(), length);
+                m_state_status = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_REPLY, xcmp_msg_ver_info_reply.ToByteArray(), length);
             }
             catch(Exception e)
             {
@@ -201,7 +201,7 @@ namespace XnlXcmpDevice
                 xcmp_msg_ver_info_request.opcode = XCMP_MSG_OPCODE_REQUEST_VERSION_INFO;
                 xcmp_msg_ver_info_request.type = type;
 
-                m_state_status = xnl_msg_data_msg.xnl_tx_data_msg(1, xcmp_msg_ver_info_request.ToByteArray(), length);
+                m_state_status = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_REQUEST, xcmp_msg_ver_info_request.ToByteArray(), length);
 
             }
             catch(Exception e)

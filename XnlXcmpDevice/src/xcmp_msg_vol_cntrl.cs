@@ -98,7 +98,7 @@ namespace XnlXcmpDevice
 
                 // Returns FAILURE if building or sending throws, since ret keeps its FAILURE value
                 // until the send returns.
-                ret = xnl_msg_data_msg.xnl_tx_data_msg(1, xcmp_vol_request_msg.ToByteArray(), volume_access_cntl_size);
+                ret = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_REQUEST, xcmp_vol_request_msg.ToByteArray(), volume_access_cntl_size);
 
             }
             catch (Exception ex)

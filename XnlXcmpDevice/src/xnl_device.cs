@@ -134,7 +134,7 @@ namespace XnlXcmpDevice
                 if (sendMasterQueryBroadcast)
                 {
                     xnl_config.xnl_schedule_timer(xnl_config.XNL_DEVICE_MASTER_STATUS_QUERY_TIMER,
-                        500);
+                        xnl_config.XNL_DEVICE_MASTER_STATUS_QUERY_TIMER_VALUE);
                 }
             }
             catch (Exception ex)
@@ -266,7 +266,7 @@ namespace XnlXcmpDevice
                             // If the rest of the frame is not seen within 250 ms,
                             // xnl_parsing_timer_expiry resets the framer and drops the partial
                             // bytes.
-                            xnl_config.xnl_schedule_timer(xnl_config.XNL_MSG_PARSE_COMPLETE_TIMER, 250);
+                            xnl_config.xnl_schedule_timer(xnl_config.XNL_MSG_PARSE_COMPLETE_TIMER, xnl_config.XNL_MSG_PARSE_COMPLETE_TIMER_VALUE);
                             break;
                         case device_state_t.WAITING_FOR_XNL_OPCODE_LO:
                             // The low opcode byte is checked against the opcodes a device accepts.
@@ -295,7 +295,7 @@ namespace XnlXcmpDevice
                             // counter and is zeroed before it counts payload.
                             device.payload_counter++;
                             device.hw_message_size++;
-                            if (device.payload_counter == 8)
+                            if (device.payload_counter == XNL_BODY_BYTE_TOTAL)
                             {
                                 device.payload_counter = 0;
                                 device.hw_state = device_state_t.WAITING_FOR_XNL_PAYLOAD_SIZE_HI;
@@ -467,7 +467,7 @@ namespace XnlXcmpDevice
                             // From here the whole enumeration, including XCMP init, has 7 s to
                             // finish. Otherwise xnl_timer_enum_complete_expiry reinitialises
                             // everything.
-                            xnl_config.xnl_schedule_timer(xnl_config.XNL_ENUM_COMPLETE_TIMER, 7000);
+                            xnl_config.xnl_schedule_timer(xnl_config.XNL_ENUM_COMPLETE_TIMER, xnl_config.XNL_ENUM_COMPLETE_TIMER_VALUE);
                             xnl_msg_device_auth_key.xnl_tx_device_auth_key_request_msg();
                             device.state = xnl_states_t.WAITING_FOR_DEVICE_KEY_REPLY_MSG;
                         }
@@ -536,7 +536,7 @@ namespace XnlXcmpDevice
                             if (!device.is_xnl_authentication_complete)
                             {
                                 xnl_config.xnl_cancel_timer(xnl_config.XNL_MSG_PARSE_COMPLETE_TIMER);
-                                xnl_config.xnl_schedule_timer(xnl_config.XNL_ENUM_COMPLETE_TIMER, 7000);
+                                xnl_config.xnl_schedule_timer(xnl_config.XNL_ENUM_COMPLETE_TIMER, xnl_config.XNL_ENUM_COMPLETE_TIMER_VALUE);
                                 xnl_reauthentication();
                             }
                             break;
@@ -586,7 +586,7 @@ namespace XnlXcmpDevice
                 source = xnl_config.xnl_rx_get_2bytes();
                 transaction_id = xnl_config.xnl_rx_get_2bytes();
                 payload_size = xnl_config.xnl_rx_get_2bytes();
-                bytes_processed = 12;
+                bytes_processed = XNL_HEADER_SIZE;
 
                 switch (opcode)
                 {
@@ -965,7 +965,7 @@ namespace XnlXcmpDevice
                     device.retry_counter++;
                     xnl_config.xnl_tx_send_retry_msg();
                     xnl_config.xnl_cancel_timer(xnl_config.XNL_MSG_ACK_TIMER);
-                    xnl_config.xnl_schedule_timer(xnl_config.XNL_MSG_ACK_TIMER, 500);
+                    xnl_config.xnl_schedule_timer(xnl_config.XNL_MSG_ACK_TIMER, xnl_config.XNL_MSG_ACK_TIMER_VALUE);
                 }
                 else
                 {
@@ -993,7 +993,7 @@ namespace XnlXcmpDevice
                 {
                     xnl_config.xnl_buffer_init();
                     xnl_msg_device_master_query.xnl_tx_device_master_query_msg();
-                    xnl_config.xnl_schedule_timer(xnl_config.XNL_DEVICE_MASTER_STATUS_QUERY_TIMER, 500);
+                    xnl_config.xnl_schedule_timer(xnl_config.XNL_DEVICE_MASTER_STATUS_QUERY_TIMER, xnl_config.XNL_DEVICE_MASTER_STATUS_QUERY_TIMER_VALUE);
                 }
             }
             catch (Exception ex)

@@ -37,20 +37,20 @@ namespace XnlXcmpDevice
                     return success_failure_t.FAILURE;
                 }
 
-                xnl_header_var.opcode = 11;
+                xnl_header_var.opcode = xnl_device.XNL_DATA_MSG_OPCODE_000B;
 
-                xnl_header_var.protocol_id = 1;
+                xnl_header_var.protocol_id = xnl_device.XNL_PROTO_XCMP;
 
                 // The flag cycles 0..7. The wrap check runs before the post-increment, so the
                 // value sent is never above 7 even though the stored counter can briefly reach 8.
-                if(xnl_device.device.tx_flag > 7)
+                if(xnl_device.device.tx_flag > xnl_device.XNL_MAX_FLAG_COUNT)
                 {
                     xnl_device.device.tx_flag = 0;
                 }
 
                 // msg_type 3 echoes the received flag so the peer can match the response to its
                 // request. It does not advance tx_flag.
-                if(msg_type == 3)
+                if(msg_type == xnl_device.XNL_UNSUPPORTED_REQ)
                 {
                     /* Maintaining the same flag value for the responses */
                     xnl_header_var.xnl_flags = xnl_device.device.rx_flag;
@@ -67,8 +67,8 @@ namespace XnlXcmpDevice
                 // For msg_type 0 and 1 the ID is built as base low byte in the high byte plus the
                 // counter in the low byte. For example, base 0x12 and counter 0x05 give 0x1205.
                 // Other types reuse the received transaction ID.
-                if(msg_type == 0 ||
-                   msg_type == 1)
+                if(msg_type == xnl_device.XNL_DATA_MSG_BRDCST ||
+                   msg_type == xnl_device.XNL_DATA_MSG_REQUEST)
                 {
                     xnl_header_var.transaction_id = (UInt16)((xnl_device.device.tx_transaction_id_base & 
                                                      0xFF) << 8 | 
@@ -82,21 +82,21 @@ namespace XnlXcmpDevice
                      * if src address is valid, it indicates that the tx msg is
                      * targeted to the accessory.
                      */
-                    if(xnl_device.device.src_address != 0)
+                    if(xnl_device.device.src_address != xnl_device.XNL_ADDRESS_NOT_ASSIGNED)
                     {
                         xnl_header_var.destination_address = xnl_device.device.src_address;
                     }
 
                     // src_address is cleared after one use so that a later reply is not misrouted
                     // to a stale accessory address.
-                    xnl_device.device.src_address = 0;
+                    xnl_device.device.src_address = xnl_device.XNL_ADDRESS_NOT_ASSIGNED;
                 }
 
                 xnl_header_var.payload_length = payload_length;
 
                 /* Copy XNL header to the output buffer */
                 xnl_config.xnl_tx_buffer(xnl_header_var.ToByteArray(),
-                                         12,
+                                         xnl_device.XNL_HEADER_SIZE,
                                          payload_data_ptr,
                                          (UInt16)payload_length);
 
@@ -110,14 +110,14 @@ namespace XnlXcmpDevice
 
                     // 12 is the fixed header length, so the frame size is 12 plus the payload
                     // length.
-                    xnl_device.device.retry_message_size = (UInt16)(12 + payload_length);
+                    xnl_device.device.retry_message_size = (UInt16)(xnl_device.XNL_HEADER_SIZE + payload_length);
 
                     /* 
                      * Store the XNL message header with the payload into the retry
                      * buffer for subsequent retransmit attempts
                      */
                     xnl_config.xnl_tx_copy_to_retry_buffer(xnl_device.xnl_transmit_array_glb.ToArray(),
-                                                           (UInt16)(12 + payload_length));
+                                                           (UInt16)(xnl_device.XNL_HEADER_SIZE + payload_length));
 
                     // The timer is cancelled before it is rescheduled, so only one 500 ms ACK
                     // timeout is ever active.
@@ -125,7 +125,7 @@ namespace XnlXcmpDevice
 
                     /* Start the ACK timer */
                     xnl_config.xnl_schedule_timer(xnl_config.XNL_MSG_ACK_TIMER,
-                                                  500);
+                                                  xnl_config.XNL_MSG_ACK_TIMER_VALUE);
                 }
 
                 /* Send the XNL message over the COM port */
@@ -174,16 +174,16 @@ namespace XnlXcmpDevice
                     return success_failure_t.FAILURE;
                 }
 
-                xnl_header_var.opcode = 11;
+                xnl_header_var.opcode = xnl_device.XNL_DATA_MSG_OPCODE_000B;
 
-                xnl_header_var.protocol_id = 1;
+                xnl_header_var.protocol_id = xnl_device.XNL_PROTO_XCMP;
 
-                if(xnl_device.device.tx_flag > 7)
+                if(xnl_device.device.tx_flag > xnl_device.XNL_MAX_FLAG_COUNT)
                 {
                     xnl_device.device.tx_flag = 0;
                 }
 
-                if(msg_type == 3)
+                if(msg_type == xnl_device.XNL_UNSUPPORTED_REQ)
                 {
                     /* Maintaining the same flag value for the responses */
                     xnl_header_var.xnl_flags = xnl_device.device.rx_flag;
@@ -199,8 +199,8 @@ namespace XnlXcmpDevice
 
                 xnl_header_var.source_address = xnl_device.device.address;
 
-                if(msg_type == 0 ||
-                   msg_type == 1)
+                if(msg_type == xnl_device.XNL_DATA_MSG_BRDCST ||
+                   msg_type == xnl_device.XNL_DATA_MSG_REQUEST)
                 {
                     xnl_header_var.transaction_id = (UInt16)((xnl_device.device.tx_transaction_id_base & 
                                                      0xFF) << 8 | 
@@ -214,19 +214,19 @@ namespace XnlXcmpDevice
                      * if src address is valid, it indicates that the tx msg is
                      * targeted to the accessory.
                      */
-                    if(xnl_device.device.src_address != 0)
+                    if(xnl_device.device.src_address != xnl_device.XNL_ADDRESS_NOT_ASSIGNED)
                     {
                         xnl_header_var.destination_address = xnl_device.device.src_address;
                     }
 
-                    xnl_device.device.src_address = 0;
+                    xnl_device.device.src_address = xnl_device.XNL_ADDRESS_NOT_ASSIGNED;
                 }
 
                 xnl_header_var.payload_length = payload_length;
 
                 /* Copy XNL header to the output buffer */
                 xnl_config.xnl_tx_buffer(xnl_header_var.ToByteArray(),
-                                         12,
+                                         xnl_device.XNL_HEADER_SIZE,
                                          payload_data_ptr,
                                          (UInt16)payload_length);
 
@@ -236,20 +236,20 @@ namespace XnlXcmpDevice
                 {
                     xnl_device.device.is_ack_pending = true;
 
-                    xnl_device.device.retry_message_size = (UInt16)(12 + payload_length);
+                    xnl_device.device.retry_message_size = (UInt16)(xnl_device.XNL_HEADER_SIZE + payload_length);
 
                     /* 
                      * Store the XNL message header with the payload into the retry
                      * buffer for subsequent retransmit attempts
                      */
                     xnl_config.xnl_tx_copy_to_retry_buffer(xnl_device.xnl_transmit_array_glb.ToArray(),
-                                                           (UInt16)(12 + payload_length));
+                                                           (UInt16)(xnl_device.XNL_HEADER_SIZE + payload_length));
 
                     xnl_config.xnl_cancel_timer(xnl_config.XNL_MSG_ACK_TIMER);
 
                     /* Start the ACK timer */
                     xnl_config.xnl_schedule_timer(xnl_config.XNL_MSG_ACK_TIMER,
-                                                  500);
+                                                  xnl_config.XNL_MSG_ACK_TIMER_VALUE);
                 }
 
                 /* Send the XNL message over the COM port */

@@ -53,26 +53,26 @@ namespace XnlXcmpDevice
             try
             {
                 UInt16[] encrypted_value = new UInt16[4];         
-                byte[] payload = new byte[12];
+                byte[] payload = new byte[xnl_device.XNL_DEVICE_CONN_REQUEST_PAYLOAD];
                 xnl_header_t xnl_header_var = new xnl_header_t();
 
                 xnl_encrypt_auth_key(encrypted_value);
 
-                xnl_header_var.opcode = 6;
+                xnl_header_var.opcode = xnl_device.XNL_DEVICE_CONN_REQUEST_OPCODE_0006;
 
-                xnl_header_var.protocol_id = 0;
+                xnl_header_var.protocol_id = xnl_device.XNL_PROTO_XNL_CTRL;
 
                 // Flag 8 lies outside the 0..7 range used by data messages.
-                xnl_header_var.xnl_flags = 8;
+                xnl_header_var.xnl_flags = xnl_device.XNL_FLAGS_ACK_NOT_REQUIRED;
 
                 xnl_header_var.destination_address = xnl_device.device.master_address;
 
                 // Sent from the temporary address because the device address is not yet assigned.
                 xnl_header_var.source_address = xnl_device.temp_xnl_dev_address;
 
-                xnl_header_var.transaction_id = 0;
+                xnl_header_var.transaction_id = xnl_device.XNL_TRANS_ID_NOT_REQUIRED;
 
-                xnl_header_var.payload_length = 12;
+                xnl_header_var.payload_length = xnl_device.XNL_DEVICE_CONN_REQUEST_PAYLOAD;
 
                 // Payload bytes: two zero bytes, then 0x09 0x00, then four 16-bit encrypted words
                 // in big-endian order, giving 12 bytes.
@@ -90,9 +90,9 @@ namespace XnlXcmpDevice
 
                 /* Copy XNL header to the output buffer */
                 xnl_config.xnl_tx_buffer(xnl_header_var.ToByteArray(),
-                                         12,
+                                         xnl_device.XNL_HEADER_SIZE,
                                          payload,
-                                         12);
+                                         xnl_device.XNL_DEVICE_CONN_REQUEST_PAYLOAD);
 
                 /* Send the XNL message over the COM port */
                 xnl_config.xnl_send_msg(xnl_device.device,

@@ -14,25 +14,25 @@ namespace XnlXcmpDevice
             {
                 xnl_header_t xnl_header_var = new xnl_header_t();
 
-                xnl_header_var.opcode = 3;
+                xnl_header_var.opcode = xnl_device.XNL_DEVICE_MASTER_QUERY_OPCODE_0003;
 
-                xnl_header_var.protocol_id = 0;
+                xnl_header_var.protocol_id = xnl_device.XNL_PROTO_XNL_CTRL;
 
-                xnl_header_var.xnl_flags = 0;
+                xnl_header_var.xnl_flags = xnl_device.XNL_FLAGS_UNUSED;
 
-                xnl_header_var.destination_address = 0;
+                xnl_header_var.destination_address = xnl_device.XNL_ADDRESS_NOT_ASSIGNED;
 
-                xnl_header_var.source_address = 0;
+                xnl_header_var.source_address = xnl_device.XNL_ADDRESS_NOT_ASSIGNED;
 
-                xnl_header_var.transaction_id = 0;
+                xnl_header_var.transaction_id = xnl_device.XNL_TRANS_ID_NOT_REQUIRED;
 
-                xnl_header_var.payload_length = 0;
+                xnl_header_var.payload_length = xnl_device.XNL_NO_PAYLOAD;
 
                 /* Copy XNL header to the output buffer */
                 xnl_config.xnl_tx_buffer(xnl_header_var.ToByteArray(),
-                                         12,
+                                         xnl_device.XNL_HEADER_SIZE,
                                          null,
-                                         0);
+                                         xnl_device.XNL_NO_PAYLOAD);
 
                 /* Send the XNL message over the COM port */
                 xnl_config.xnl_send_msg(xnl_device.device,

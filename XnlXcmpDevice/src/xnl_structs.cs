@@ -21,7 +21,7 @@ namespace XnlXcmpDevice
         /// <summary>
         /// Fixed at five entries when the object is created.
         /// </summary>
-        public UInt16[] received_message_size = new UInt16[5];
+        public UInt16[] received_message_size = new UInt16[xnl_device.MAX_EXPECTED_NUMBER_OF_MESSAGES];
         public UInt16 hw_payload_counter;
         public UInt16 hw_payload_size;
         public UInt16 hw_message_size;
@@ -114,7 +114,7 @@ namespace XnlXcmpDevice
         {
             // Layout: opcode 0-1, protocol id 2, flags 3, destination 4-5, source 6-7, transaction
             // id 8-9, payload length 10-11.
-            byte[] byte_msg = new byte[12];
+            byte[] byte_msg = new byte[xnl_device.XNL_HEADER_SIZE];
 
             accyUtils.AccyUtils.writeUInt16(byte_msg, 0, this.opcode);
             accyUtils.AccyUtils.writeByte(byte_msg, 2, this.protocol_id);
