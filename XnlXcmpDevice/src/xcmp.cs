@@ -60,7 +60,7 @@ namespace XnlXcmpDevice
                         {
                             // Five bytes is the minimum checked before reading: two opcode bytes
                             // already taken plus at least the start of the version field.
-                            if (payload_length >= 5)
+                            if (payload_length >= xcmp_msg_dev_init_status.XCMP_DEVINIT_MSG_MIN_SIZE_CHK)
                             {
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)xcmp_msg_dev_init_status.xcmp_msg_rx_wait_device_init(payload_length);
 
@@ -84,7 +84,7 @@ namespace XnlXcmpDevice
                     case xcmp_states_t.WAITING_FOR_XCMP_DEVINIT_DONE:
                         if (xcmp_msg_dev_init_status.XCMP_MSG_OPCODE_BROADCAST_DEVICE_INITIALIZATION_STATUS == xcmp_opcode)
                         {
-                            if (payload_length >= 5)
+                            if (payload_length >= xcmp_msg_dev_init_status.XCMP_DEVINIT_MSG_MIN_SIZE_CHK)
                             {
                                 // The returned byte is the init type read from the payload, or 0
                                 // if an exception was logged before it was read.
@@ -376,7 +376,7 @@ namespace XnlXcmpDevice
             {
                 // The array length must equal XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_SIZE, which
                 // is passed as desc_size below.
-                byte[] dev_desc_data_status = new byte[6];
+                byte[] dev_desc_data_status = new byte[XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_SIZE];
 
                 dev_desc_data_status[0] = XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_DEVICE_ATTRIB_SPEAKER;
                 dev_desc_data_status[1] = XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_DEVICE_VALUE_SPEAKER_NONE;
@@ -709,7 +709,7 @@ namespace XnlXcmpDevice
         {
             // Layout: opcode in bytes 0-1, then function and type, 4 bytes in all, matching
             // message_size.
-            byte[] message = new byte[4];
+            byte[] message = new byte[message_size];
           
             accyUtils.AccyUtils.writeUInt16(message, 0, opcode);
             accyUtils.AccyUtils.writeByte(message, 2, function);
@@ -731,7 +731,7 @@ namespace XnlXcmpDevice
         public byte[] ToByteArray()
         {
             // Layout: opcode, result, function, type, value; 6 bytes, matching message_size.
-            byte[] message = new byte[6];
+            byte[] message = new byte[message_size];
           
             accyUtils.AccyUtils.writeUInt16(message, 0, opcode);
             accyUtils.AccyUtils.writeByte(message, 2, result);
@@ -753,7 +753,7 @@ namespace XnlXcmpDevice
         public byte[] ToByteArray()
         {
             // Layout: opcode, type, value; 4 bytes, matching message_size.
-            byte[] message = new byte[4];
+            byte[] message = new byte[message_size];
 
             accyUtils.AccyUtils.writeUInt16(message, 0, opcode);
             accyUtils.AccyUtils.writeByte(message, 2, type);
@@ -888,7 +888,7 @@ namespace XnlXcmpDevice
 
         public byte[] ToByteArray()
         {
-            byte[] message = new byte[2];
+            byte[] message = new byte[message_size];
 
             accyUtils.AccyUtils.writeByte(message, 0, attribute_id);
             accyUtils.AccyUtils.writeByte(message, 1, attribute_value);
@@ -911,13 +911,13 @@ namespace XnlXcmpDevice
         public UInt16 device_status { get; set; }
         public byte device_descriptor_size { get; set; }
         
-        public byte[] dev_descriptor_data = new byte[10];
+        public byte[] dev_descriptor_data = new byte[xcmp_msg_dev_init_status.DEVINIT_MSG_DEV_DESCRIPTOR_MAX_DATA];
 
         public byte[] ToByteArray()
         {
             // Layout: opcode 0-1, version 2-5, init type 6, device type 7, status 8-9, descriptor
             // size 10, descriptor data from 11.
-            byte[] message = new byte[21];
+            byte[] message = new byte[message_size];
 
             accyUtils.AccyUtils.writeUInt16(message, 0, opcode);
             accyUtils.AccyUtils.writeUInt32(message, 2, version);
@@ -1153,13 +1153,13 @@ namespace XnlXcmpDevice
         public byte unit_id { get; set; }
         public byte loc_response_type { get; set; }
         public byte payload_type { get; set; }
-        public byte[] payload = new byte[4];
+        public byte[] payload = new byte[xcmp_msg_location_info.LOC_INFO_MAX_DATA];
 
         public byte[] ToByteArray()
         {
             // Layout: opcode, unit id, response type, payload type, then four payload bytes from
             // offset 5; 9 bytes in all.
-            byte[] message = new byte[9];
+            byte[] message = new byte[message_size];
 
             accyUtils.AccyUtils.writeUInt16(message, 0, opcode);
             accyUtils.AccyUtils.writeByte(message, 2, unit_id);

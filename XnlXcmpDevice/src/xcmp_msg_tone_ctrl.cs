@@ -10,7 +10,7 @@ namespace XnlXcmpDevice
     {
         public const byte message_size = 14;
 
-        public byte[] tone_specs = new byte[8];
+        public byte[] tone_specs = new byte[xcmp_msg_tone_ctrl.SPECIFIC_TONE_ARRAY_LENGTH];
 
         public ushort opcode { get; set; }
         public byte tone_ctrl { get; set; }
@@ -63,7 +63,7 @@ namespace XnlXcmpDevice
     {
         public const byte message_size = 14;
 
-        public byte[] tone_specs = new byte[8];
+        public byte[] tone_specs = new byte[xcmp_msg_tone_ctrl.SPECIFIC_TONE_ARRAY_LENGTH];
 
         public ushort opcode { get; set; }
         public byte tone_ctrl { get; set; }

@@ -30,7 +30,7 @@ namespace XnlXcmpDevice
     {
         public const byte message_size = 18;
 
-        public byte[] value = new byte[15];
+        public byte[] value = new byte[xcmp_msg_ver_info.VER_INFO_MAX_DATA];
 
         public UInt16 opcode { get; set; }
         public byte result { get; set; }

@@ -77,7 +77,7 @@ namespace XnlXcmpDevice
                 var xcmp_vol_request_msg = new xcmp_msg_volume_ctrl_request_msg_t();
                 // Fixed frame length handed to the XNL sender; a function value matching neither
                 // case still sends six bytes with the default function and volume fields.
-                byte volume_access_cntl_size = 6;
+                byte volume_access_cntl_size = xcmp_msg_volume_ctrl_request_msg_t.message_size;
 
                 xcmp_vol_request_msg.opcode = XCMP_MSG_OPCODE_REQUEST_VOL_CNTRL;
                 xcmp_vol_request_msg.attenuator_no = ACCY_VOLUME_ATTENUATOR_NUMBER;
