@@ -385,8 +385,8 @@ namespace XnlXcmpDevice
                 dev_desc_data_status[4] = XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_DEVICE_ATTRIB_CONTROL_ID;
                 dev_desc_data_status[5] = XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_DEVICE_VALUE_VOLUME;
 
-                XnlXcmpDevice.xcmp_msg_dev_init_status.xcmp_msg_tx_devinitsts_status (XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_VERSION_NUMBER, (byte)XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_STATUS, (byte)XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_EXTERNAL_MIC,
-                          (ushort)XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_STATUS_NO_ERRORS, (byte)XnlXcmpDevice.xcmp_config.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_SIZE, dev_desc_data_status);
+                XnlXcmpDevice.xcmp_msg_dev_init_status.xcmp_msg_tx_devinitsts_status (XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_VERSION_NUMBER, XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_STATUS, XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_EXTERNAL_MIC,
+                          XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_STATUS_NO_ERRORS, XnlXcmpDevice.xcmp_config.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_SIZE, dev_desc_data_status);
 
                 }
             catch(Exception e)
@@ -555,7 +555,7 @@ namespace XnlXcmpDevice
                 if (audio_filt_rep.result == (byte)xcmp_reply_result_t.XCMP_RESULT_OK)
                 {
                     /* Dinc is on */
-                    if (audio_filt_rep.type == (byte) xcmp_msg_audio_filter.AUDIO_FILTER_TYPE_DINC)
+                    if (audio_filt_rep.type == xcmp_msg_audio_filter.AUDIO_FILTER_TYPE_DINC)
                     {
                         // Stores the filter value plus one; a value of 255 wraps to 0 because of
                         // the byte cast.
@@ -573,7 +573,7 @@ namespace XnlXcmpDevice
         {
             try
             {
-                if (audio_filt_bcast.type == (byte)xcmp_msg_audio_filter.AUDIO_FILTER_TYPE_DINC)
+                if (audio_filt_bcast.type == xcmp_msg_audio_filter.AUDIO_FILTER_TYPE_DINC)
                 {
                     // Same plus-one mapping as the reply handler, with the same wrap at 255.
                     profile_msg = (byte)(audio_filt_bcast.value + 1);
@@ -789,16 +789,16 @@ namespace XnlXcmpDevice
             {
                 XnlXcmpDevice.xcmp_msg_audio_filter_reply_t audio_filt_rep = new xcmp_msg_audio_filter_reply_t();
 
-                if (xcmp_payload >= (byte)xcmp_msg_audio_filter_reply_t.message_size)
+                if (xcmp_payload >= xcmp_msg_audio_filter_reply_t.message_size)
                 {
-                    audio_filt_rep.result = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    audio_filt_rep.function = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    audio_filt_rep.type = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    audio_filt_rep.value = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_rep.result = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_rep.function = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_rep.type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_rep.value = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
                 }
                 else if (xcmp_payload == XnlXcmpDevice.xcmp.UNSUPPORTED_MSG_REPLY_XCMP_PAYLOAD)
                 {
-                    audio_filt_rep.result = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_rep.result = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
                 }
                 else
                 {
@@ -828,10 +828,10 @@ namespace XnlXcmpDevice
 
                 // Four bytes means opcode plus type and value; shorter broadcasts are rejected
                 // without reading.
-                if (xcmp_payload >= (byte)xcmp_msg_audio_filter_broadcast_t.message_size)
+                if (xcmp_payload >= xcmp_msg_audio_filter_broadcast_t.message_size)
                 {
-                    audio_filt_bcast.type = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    audio_filt_bcast.value = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_bcast.type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_bcast.value = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
 
                     XnlXcmpDevice.xcmp_config.received_xcmp_audio_filter_bcast(audio_filt_bcast);
                 }
@@ -862,13 +862,13 @@ namespace XnlXcmpDevice
                 byte xcmp_message_size;
 
                 /*Tx message */
-                xcmp_message_size = (byte)xcmp_msg_audio_filter_request_t.message_size;
+                xcmp_message_size = xcmp_msg_audio_filter_request_t.message_size;
 
                 message.opcode = XnlXcmpDevice.xcmp_msg_audio_filter.XCMP_MSG_OPCODE_REQUEST_AUDIO_FILTER;
                 message.function = function;
                 message.type = filter_type;
 
-                ret_val = (XnlXcmpDevice.success_failure_t)xnl_msg_data_msg.xnl_tx_data_msg
+                ret_val = xnl_msg_data_msg.xnl_tx_data_msg
                   ((byte)XnlXcmpDevice.xnl_setup_opcodes_t.XNL_XCMP_MESSAGE, message.ToByteArray(), xcmp_message_size);
             }
 
@@ -1003,7 +1003,7 @@ namespace XnlXcmpDevice
                 byte cntr;
 
                 /*Tx message */
-                xcmp_message_size = (byte)XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TX_MIN_MSG_SIZE;
+                xcmp_message_size = XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TX_MIN_MSG_SIZE;
 
                 message.opcode = (XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_OPCODE_BROADCAST_DEVICE_INITIALIZATION_STATUS);
                 message.version = version;
@@ -1020,7 +1020,7 @@ namespace XnlXcmpDevice
                 {
                     // The limit matches the 10-byte dev_descriptor_data buffer, so indexing cannot
                     // go past it.
-                    if (desc_size <= (byte)XnlXcmpDevice.xcmp_msg_dev_init_status.DEVINIT_MSG_DEV_DESCRIPTOR_MAX_DATA)
+                    if (desc_size <= XnlXcmpDevice.xcmp_msg_dev_init_status.DEVINIT_MSG_DEV_DESCRIPTOR_MAX_DATA)
                     {
                         for (cntr = 0; cntr < desc_size; cntr++)
                         {
@@ -1036,7 +1036,7 @@ namespace XnlXcmpDevice
                     }
                 }
 
-                ret_val = (XnlXcmpDevice.success_failure_t)xnl_msg_data_msg.xnl_tx_data_msg
+                ret_val = xnl_msg_data_msg.xnl_tx_data_msg
                   (xnl_device.XNL_DATA_MSG_BRDCST, message.ToByteArray(), xcmp_message_size);
             }
 
@@ -1068,7 +1068,7 @@ namespace XnlXcmpDevice
                 init_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
 
                 /* No error */
-                if (init_type == (byte)xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_STATUS)
+                if (init_type == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_STATUS)
                 {
                     temp_var.device_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
                     temp_var.device_status = XnlXcmpDevice.xcmp_config.xcmp_get_2bytes();
@@ -1119,7 +1119,7 @@ namespace XnlXcmpDevice
 
                 init_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
 
-                if (init_type == (byte)xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_UPDATE)
+                if (init_type == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_UPDATE)
                 {
                     temp_var.device_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
                     temp_var.device_status = XnlXcmpDevice.xcmp_config.xcmp_get_2bytes();

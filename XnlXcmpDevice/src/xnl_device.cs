@@ -762,7 +762,7 @@ namespace XnlXcmpDevice
                                         device.src_address = XNL_ADDRESS_NOT_ASSIGNED;
                                     }
                                     xnl_config.xnl_buffer_discard_bytes(payload_size);
-                                    bytes_processed += (ushort)payload_size;
+                                    bytes_processed += payload_size;
                                     retval = xnl_return_value_t.XNL_SUCCESS;
                                     break;
                                 }
@@ -838,7 +838,7 @@ namespace XnlXcmpDevice
                         // counts as success only where it is expected, so no handshake step
                         // advances or restarts on it.
                         save_sysmap_info();
-                        bytes_processed += (ushort)payload_size;
+                        bytes_processed += payload_size;
                         if (opcode == expected_opcode)
                         {
                             retval = xnl_return_value_t.XNL_SUCCESS;

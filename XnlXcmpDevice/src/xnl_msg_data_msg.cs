@@ -98,7 +98,7 @@ namespace XnlXcmpDevice
                 xnl_config.xnl_tx_buffer(xnl_header_var.ToByteArray(),
                                          xnl_device.XNL_HEADER_SIZE,
                                          payload_data_ptr,
-                                         (UInt16)payload_length);
+                                         payload_length);
 
                 /* update the new ACK status  and retry buffer */
                 if(xnl_device.device.is_ack_feature_enabled == true &&
@@ -228,7 +228,7 @@ namespace XnlXcmpDevice
                 xnl_config.xnl_tx_buffer(xnl_header_var.ToByteArray(),
                                          xnl_device.XNL_HEADER_SIZE,
                                          payload_data_ptr,
-                                         (UInt16)payload_length);
+                                         payload_length);
 
                 /* update the new ACK status  and retry buffer */
                 if(xnl_device.device.is_ack_feature_enabled == true &&
