@@ -34,7 +34,7 @@ namespace XnlXcmpDevice
         public static xcmp_return_value_t xcmp_process_init(Queue<byte> payload_data_ptr, UInt16 payload_length)
         {
             xcmp_return_value_t ret_val = xcmp_return_value_t.XCMP_FAILURE;
-            byte devinitstatus;
+            byte init_type;
 
             ptr_to_xcmp_payload_glb = payload_data_ptr;
             UInt16 xcmp_opcode = 0;
@@ -88,17 +88,17 @@ namespace XnlXcmpDevice
                             {
                                 // The returned byte is the init type read from the payload, or 0
                                 // if an exception was logged before it was read.
-                                devinitstatus = xcmp_msg_dev_init_status.xcmp_msg_rx_device_init_done(payload_length);
+                                init_type = xcmp_msg_dev_init_status.xcmp_msg_rx_device_init_done(payload_length);
 
                                 // Only a COMPLETE init type ends the handshake: state returns to
                                 // idle and authentication is flagged complete.
-                                if (devinitstatus == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_COMPLETE)
+                                if (init_type == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_COMPLETE)
                                 {
                                     ret_val = xcmp_return_value_t.XCMP_SUCCESS;
                                     XnlXcmpDevice.xnl_device.device.xcmp_state = xcmp_states_t.XCMP_IDLE;
                                     XnlXcmpDevice.xnl_device.device.is_xcmp_authentication_complete = true;
                                 }
-                                else if (devinitstatus == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_UPDATE)
+                                else if (init_type == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_UPDATE)
                                 {
                                     ret_val = xcmp_return_value_t.XCMP_SUCCESS;
                                 }
@@ -322,25 +322,25 @@ namespace XnlXcmpDevice
         /// </summary>
         public static UInt16 xcmp_get_2bytes()
         {
-            UInt16 payloadcnt_j;
+            UInt16 value;
 
-            payloadcnt_j = 0;
+            value = 0;
             try
             {
                 // two bytes
-                payloadcnt_j = xcmp_get_1byte();
+                value = xcmp_get_1byte();
 
                 // The shift must come before the second read so the first byte ends up in the high
                 // half.
-                payloadcnt_j <<= 8;
-                payloadcnt_j |= xcmp_get_1byte(); // one byte
+                value <<= 8;
+                value |= xcmp_get_1byte(); // one byte
             }
             catch (Exception e)
             {
                 XnlXcmpDevice.xnl_device.writeLog(e.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + e.StackTrace);
             }
 
-            return payloadcnt_j;
+            return value;
         }
 
         /// <summary>
@@ -1058,7 +1058,7 @@ namespace XnlXcmpDevice
             byte init_type;
             byte size_cnt;
 
-            device_status_info_t temp_var = new device_status_info_t();
+            device_status_info_t status_info = new device_status_info_t();
 
             try
             {
@@ -1070,21 +1070,21 @@ namespace XnlXcmpDevice
                 /* No error */
                 if (init_type == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_STATUS)
                 {
-                    temp_var.device_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    temp_var.device_status = XnlXcmpDevice.xcmp_config.xcmp_get_2bytes();
-                    temp_var.dev_descr_size = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    status_info.device_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    status_info.device_status = XnlXcmpDevice.xcmp_config.xcmp_get_2bytes();
+                    status_info.dev_descr_size = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
 
                     // The descriptor length comes from the message. If it exceeds the bytes left,
                     // the extra reads return 0 and no error is raised.
-                    temp_var.device_descriptor = new byte[temp_var.dev_descr_size];
+                    status_info.device_descriptor = new byte[status_info.dev_descr_size];
                     
-                    for (size_cnt = 0; size_cnt < temp_var.dev_descr_size; size_cnt++)
+                    for (size_cnt = 0; size_cnt < status_info.dev_descr_size; size_cnt++)
                     {
-                        temp_var.device_descriptor[size_cnt] = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                        status_info.device_descriptor[size_cnt] = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
                     }
 
                     // Every accepted broadcast adds an entry; the list is never cleared here.
-                    xnl_device.device.device_status_info.Add(temp_var);
+                    xnl_device.device.device_status_info.Add(status_info);
                     ret_val = success_failure_t.SUCCESS;
                 }
                 else
@@ -1110,7 +1110,7 @@ namespace XnlXcmpDevice
         {
             byte init_type = 0;
             byte size_cntr;
-            device_status_info_t temp_var = new device_status_info_t();
+            device_status_info_t status_info = new device_status_info_t();
             
             try
             {
@@ -1121,18 +1121,18 @@ namespace XnlXcmpDevice
 
                 if (init_type == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_UPDATE)
                 {
-                    temp_var.device_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    temp_var.device_status = XnlXcmpDevice.xcmp_config.xcmp_get_2bytes();
-                    temp_var.dev_descr_size = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    status_info.device_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    status_info.device_status = XnlXcmpDevice.xcmp_config.xcmp_get_2bytes();
+                    status_info.dev_descr_size = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
 
-                    temp_var.device_descriptor = new byte[temp_var.dev_descr_size];
+                    status_info.device_descriptor = new byte[status_info.dev_descr_size];
 
-                    for (size_cntr = 0; size_cntr < temp_var.dev_descr_size; size_cntr++)
+                    for (size_cntr = 0; size_cntr < status_info.dev_descr_size; size_cntr++)
                     {
-                        temp_var.device_descriptor[size_cntr] = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                        status_info.device_descriptor[size_cntr] = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
                     }
 
-                    xnl_device.device.device_status_info.Add(temp_var);
+                    xnl_device.device.device_status_info.Add(status_info);
 
                 }
             }

@@ -17,7 +17,7 @@ namespace XnlXcmpDevice
 
         success_failure_t xcmp_msg_tx_location_info_broadcast(byte id, byte response_type, byte resp_payload_type, byte[] payload, byte payload_size)
         {
-            success_failure_t mfrag_state_status = success_failure_t.FAILURE;
+            success_failure_t send_status = success_failure_t.FAILURE;
             
             try
             {
@@ -53,7 +53,7 @@ namespace XnlXcmpDevice
                     }
                 }
 
-                mfrag_state_status = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_BRDCST, xcmp_msg_loc_info_broadcast.ToByteArray(), length);
+                send_status = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_BRDCST, xcmp_msg_loc_info_broadcast.ToByteArray(), length);
             }
             catch(Exception e)
             {
@@ -61,7 +61,7 @@ namespace XnlXcmpDevice
                 // only set after a send.
                 xnl_device.writeLog(e.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + e.StackTrace);
             }
-            return mfrag_state_status;
+            return send_status;
         }
 
 

@@ -90,7 +90,7 @@ namespace XnlXcmpDevice
         /// </summary>
         success_failure_t xcmp_msg_tx_physical_user_input_broadcast(UInt16 puInputID, button_types_t type, byte puInputState, byte state_max)
         {
-            success_failure_t mfrag_state_status = success_failure_t.FAILURE;
+            success_failure_t send_status = success_failure_t.FAILURE;
 
             try
             {
@@ -105,13 +105,13 @@ namespace XnlXcmpDevice
                 xcmp_msg_pui_broadcast.state_min = XCMP_MSG_PUI_BUTTON_STATE_MIN;
                 xcmp_msg_pui_broadcast.state_max = state_max;
 
-                mfrag_state_status = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_BRDCST, xcmp_msg_pui_broadcast.ToByteArray(), length);
+                send_status = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_BRDCST, xcmp_msg_pui_broadcast.ToByteArray(), length);
             }
             catch (Exception e)
             {
                 xnl_device.writeLog(e.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + e.StackTrace);
             }
-            return mfrag_state_status;
+            return send_status;
         }
 
         /// <summary>

@@ -10,15 +10,15 @@ namespace XnlXcmpDevice
         /// </summary>
         public static success_failure_t xcmp_msg_send_unsupported_xcmp_msg_reply(ushort unsupported_xcmp_opcode)
         {
-            byte[] udata = new byte[xcmp.UNSUPPORTED_MSG_REPLY_XCMP_PAYLOAD];
+            byte[] reply = new byte[xcmp.UNSUPPORTED_MSG_REPLY_XCMP_PAYLOAD];
             success_failure_t resp = success_failure_t.FAILURE;
             try
             {
                 unsupported_xcmp_opcode |= xcmp.XCMP_MSG_OPCODE_REPLY;
-                udata[0] = (byte)(unsupported_xcmp_opcode >> 8);
-                udata[1] = (byte)unsupported_xcmp_opcode;
-                udata[2] = xcmp.UNSUPPORTED_MSG_REPLY_RESULT_CODE;
-                resp = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_UNSUPPORTED_REQ, udata , xcmp.UNSUPPORTED_MSG_REPLY_XCMP_PAYLOAD);
+                reply[0] = (byte)(unsupported_xcmp_opcode >> 8);
+                reply[1] = (byte)unsupported_xcmp_opcode;
+                reply[2] = xcmp.UNSUPPORTED_MSG_REPLY_RESULT_CODE;
+                resp = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_UNSUPPORTED_REQ, reply , xcmp.UNSUPPORTED_MSG_REPLY_XCMP_PAYLOAD);
             }
             catch (Exception e)
             {
@@ -33,15 +33,15 @@ namespace XnlXcmpDevice
         /// </summary>
         public static success_failure_t xcmp_msg_send_invalid_xcmp_msg_reply(ushort invalid_xcmp_parameter)
         {
-            byte[] udata = new byte[xcmp.INVALID_MSG_REPLY_XCMP_PAYLOAD];
+            byte[] reply = new byte[xcmp.INVALID_MSG_REPLY_XCMP_PAYLOAD];
             success_failure_t resp = success_failure_t.FAILURE;
             try
             {
                invalid_xcmp_parameter |= xcmp.XCMP_MSG_OPCODE_REPLY;
-                udata[0] = (byte)(invalid_xcmp_parameter >> 8);
-                udata[1] = (byte)invalid_xcmp_parameter;
-                udata[2] = xcmp.INVALID_MSG_REPLY_RESULT_CODE;
-                resp = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_UNSUPPORTED_REQ, udata, xcmp.INVALID_MSG_REPLY_XCMP_PAYLOAD);
+                reply[0] = (byte)(invalid_xcmp_parameter >> 8);
+                reply[1] = (byte)invalid_xcmp_parameter;
+                reply[2] = xcmp.INVALID_MSG_REPLY_RESULT_CODE;
+                resp = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_UNSUPPORTED_REQ, reply, xcmp.INVALID_MSG_REPLY_XCMP_PAYLOAD);
             }
             catch (Exception e)
             {
