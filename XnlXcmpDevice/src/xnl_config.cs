@@ -141,26 +141,26 @@ namespace XnlXcmpDevice
         /// </summary>
         public static UInt16 xnl_rx_get_2bytes()
         {
-            byte temp = 0x00;
-            UInt16 mem = 0;
+            byte next_byte = 0x00;
+            UInt16 value = 0;
 
             try
             {
-                temp = xnl_rx_read_1byte();
-                mem = temp;
+                next_byte = xnl_rx_read_1byte();
+                value = next_byte;
 
-                mem = (ushort)(mem << 8);
+                value = (ushort)(value << 8);
 
 
-                temp = xnl_rx_read_1byte();
-                mem = (ushort)(mem | temp);
+                next_byte = xnl_rx_read_1byte();
+                value = (ushort)(value | next_byte);
             }
             catch (Exception ex)
             {
                 xnl_device.writeLog(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
             }
 
-            return mem;
+            return value;
         }
 
         public static void xnl_buffer_discard_bytes(UInt16 count)

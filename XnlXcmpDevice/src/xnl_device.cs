@@ -566,13 +566,13 @@ namespace XnlXcmpDevice
             ushort transaction_id = 0;
             byte conn_status = 0;
             byte flags = 0;
-            byte tx_transact_id_base = 0;
+            byte last_tx_counter = 0;
             ushort bytes_processed = 0, payload_size=0;
             ushort key_value1 = 0;
             ushort key_value2 = 0;
             ushort key_value3 = 0;
             ushort key_value4 = 0;
-            ushort xnl_addr = 0;
+            ushort tx_id_base = 0;
 
             xnl_return_value_t retval = xnl_return_value_t.XNL_FAILURE;
             Queue<byte> xcmp_msg = new Queue<byte>();
@@ -805,13 +805,13 @@ namespace XnlXcmpDevice
                                     // A normal ack carries (low byte of tx_transaction_id_base <<
                                     // 8) | (counter - 1). For example, base 0x05 and counter 3
                                     // match 0x0502. The byte cast wraps a counter of 0 to 0xFF.
-                                    tx_transact_id_base = (byte)(device.transaction_id_counter - 1);
+                                    last_tx_counter = (byte)(device.transaction_id_counter - 1);
 
-                                    xnl_addr = (ushort)(device.tx_transaction_id_base & 0xFF);
+                                    tx_id_base = (ushort)(device.tx_transaction_id_base & 0xFF);
                                     //Compare the acknowledgement if it has the same transaction id used for transmission
                                     //Normal Ack has my_address+message counter as transaction id
                                     //Critical ack has the traansaction id used in recevd message
-                                    if ((((xnl_addr << 8) | tx_transact_id_base) == transaction_id)
+                                    if ((((tx_id_base << 8) | last_tx_counter) == transaction_id)
                                         || (device.rx_transaction_id == transaction_id))
                                     {
                                         // The ack matched, so the timer, the retry count and the

@@ -18,17 +18,17 @@ namespace XnlXcmpDevice
             try
             {
                 UInt32 val0 = 0, val1 = 0, sum = 0;
-                UInt32 delta = 0x790AB771, num = 0x20, add0 = 0x5A96301D, add1 = 0x0CF2AA55, xor0 = 0xBF936CC6, xor1 = 0xBD5ECD5B;
+                UInt32 delta = 0x790AB771, rounds = 0x20, key0 = 0x5A96301D, key1 = 0x0CF2AA55, key2 = 0xBF936CC6, key3 = 0xBD5ECD5B;
 
                 val0 = xnl_device.unencrypted_auth_value_array_glb[0];
                 val1 = xnl_device.unencrypted_auth_value_array_glb[1];
 
-                // num is unsigned: the post-decrement test runs the loop exactly 32 times.
-                while(num-- > 0)
+                // rounds is unsigned: the post-decrement test runs the loop exactly 32 times.
+                while(rounds-- > 0)
                 {          
                     sum += delta;
-                    val0 += ((val1 << 4) + add0) ^ (val1 + sum) ^ ((val1 >> 5) + add1);
-                    val1 += ((val0 << 4) + xor0) ^ (val0 + sum) ^ ((val0 >> 5) + xor1);
+                    val0 += ((val1 << 4) + key0) ^ (val1 + sum) ^ ((val1 >> 5) + key1);
+                    val1 += ((val0 << 4) + key2) ^ (val0 + sum) ^ ((val0 >> 5) + key3);
                 }
 
                 xnl_device.unencrypted_auth_value_array_glb[0] = val0;
