@@ -170,13 +170,11 @@ namespace XnlXcmpDevice
                     {
                         case XnlXcmpDevice.xcmp_msg_audio_filter.XCMP_MSG_OPCODE_REPLY_AUDIO_FILTER:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_audio_filter.xcmp_msg_rx_audio_filter_reply(payload_length);
                                 break;
                             }
                         case XnlXcmpDevice.xcmp_msg_audio_filter.XCMP_MSG_OPCODE_BROADCAST_AUDIO_FILTER:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_audio_filter.xcmp_msg_rx_audio_filter_broadcast(payload_length);
                                 break;
                             }
@@ -184,46 +182,39 @@ namespace XnlXcmpDevice
                         // 15 set.
                         case XnlXcmpDevice.xcmp_msg_ver_info.XCMP_MSG_OPCODE_REQUEST_VERSION_INFO:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_ver_info.xcmp_msg_rx_version_info_request(payload_length);
                                 break;
                             }
 
                         case XnlXcmpDevice.xcmp_msg_ver_info.XCMP_MSG_OPCODE_REPLY_VERSION_INFO:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_ver_info.xcmp_msg_rx_version_info_reply(payload_length);
                                 break;
                             }
                         case XnlXcmpDevice.xcmp_msg_radio_status.XCMP_MSG_OPCODE_REPLY_RADIO_STATUS:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_radio_status.xcmp_msg_rx_radio_status_reply(payload_length);
                                 break;
                             }
                         case XnlXcmpDevice.xcmp_msg_vol_cntrl.XCMP_MSG_OPCODE_BROADCAST_VOL_CNTRL:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_vol_cntrl.xcmp_msg_rx_volume_control_broadcast(payload_length);
                                 break;
                             }
                         case XnlXcmpDevice.xcmp_msg_vol_cntrl.XCMP_MSG_OPCODE_REPLY_VOL_CNTRL:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_vol_cntrl.xcmp_msg_rx_volume_control_reply(payload_length);
                                 break;
                             }
 
                         case XnlXcmpDevice.xcmp_msg_tone_ctrl.XCMP_MSG_OPCODE_REPLY_TONE_CNTRL:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_tone_ctrl.xcmp_msg_rx_tone_control_reply(payload_length);
                                 break;
                             }
 
                         case XnlXcmpDevice.xcmp_msg_tone_ctrl.XCMP_MSG_OPCODE_BROADCAST_TONE_CNTRL:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_tone_ctrl.xcmp_msg_rx_tone_control_bcast(payload_length);
                                 break;
                             }
@@ -236,7 +227,6 @@ namespace XnlXcmpDevice
 
                         case XnlXcmpDevice.xcmp_msg_mic_control.XCMP_MSG_OPCODE_BROADCAST_MIC_CONTROL:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_mic_control.xcmp_msg_rx_mic_control_broadcast(payload_length);
                                 break;
                             }
@@ -414,7 +404,7 @@ namespace XnlXcmpDevice
                         default:
                             break;
                     }
-                } // last
+                }
             }
             catch (Exception e)
             {
@@ -949,8 +939,8 @@ namespace XnlXcmpDevice
         /*EXTERNAL CONTROL*/
         public const byte XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_EXTERNAL_ACCY = 0x0B;/*TFV_External*/
 
-        public const byte XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_CONTROL_HEAD = 0x02;/*BIC - Bus-based Control Head or Subscriber Head (FerriteParsed.rename: "BUS")*/
-        public const byte XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_VEHICULAR_ADAPTER = 0x06;/*GCAI - General-Purpose Controller Area Network Interface (FerriteParsed.rename: "ADAPTOR")*/
+        public const byte XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_CONTROL_HEAD = 0x02;/*BIC - Bus-based Control Head or Subscriber Head*/
+        public const byte XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_VEHICULAR_ADAPTER = 0x06;/*GCAI - General-Purpose Controller Area Network Interface*/
         /* Device Status Other Bit(0-13) is reserved Zero	*/
         public const UInt16 XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_STATUS_NO_ERRORS = 0x0000;
         public const UInt16 XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_STATUS_FATAL_ERROR = 0x8000;
