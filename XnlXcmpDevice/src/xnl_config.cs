@@ -97,8 +97,7 @@ namespace XnlXcmpDevice
                 lock (hw_device.hw_tx_buffer)
                 {
 
-                    Queue<byte> temp = new Queue<byte>(data_tx_ptr);
-                    hw_device.hw_tx_buffer.Add(temp);
+                    hw_device.hw_tx_buffer.Add(new Queue<byte>(data_tx_ptr));
                 }
                 // The retry queue is kept intact so the same message can be resent; every other
                 // source queue is emptied after sending.
