@@ -34,7 +34,7 @@ namespace XnlXcmpDevice
         public static xcmp_return_value_t xcmp_process_init(Queue<byte> payload_data_ptr, UInt16 payload_length)
         {
             xcmp_return_value_t ret_val = xcmp_return_value_t.XCMP_FAILURE;
-            byte devinitstatus;
+            byte init_type;
 
             ptr_to_xcmp_payload_glb = payload_data_ptr;
             UInt16 xcmp_opcode = 0;
@@ -60,7 +60,7 @@ namespace XnlXcmpDevice
                         {
                             // Five bytes is the minimum checked before reading: two opcode bytes
                             // already taken plus at least the start of the version field.
-                            if (payload_length >= 5)
+                            if (payload_length >= xcmp_msg_dev_init_status.XCMP_DEVINIT_MSG_MIN_SIZE_CHK)
                             {
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)xcmp_msg_dev_init_status.xcmp_msg_rx_wait_device_init(payload_length);
 
@@ -84,21 +84,21 @@ namespace XnlXcmpDevice
                     case xcmp_states_t.WAITING_FOR_XCMP_DEVINIT_DONE:
                         if (xcmp_msg_dev_init_status.XCMP_MSG_OPCODE_BROADCAST_DEVICE_INITIALIZATION_STATUS == xcmp_opcode)
                         {
-                            if (payload_length >= 5)
+                            if (payload_length >= xcmp_msg_dev_init_status.XCMP_DEVINIT_MSG_MIN_SIZE_CHK)
                             {
                                 // The returned byte is the init type read from the payload, or 0
                                 // if an exception was logged before it was read.
-                                devinitstatus = xcmp_msg_dev_init_status.xcmp_msg_rx_device_init_done(payload_length);
+                                init_type = xcmp_msg_dev_init_status.xcmp_msg_rx_device_init_done(payload_length);
 
                                 // Only a COMPLETE init type ends the handshake: state returns to
                                 // idle and authentication is flagged complete.
-                                if (devinitstatus == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_COMPLETE)
+                                if (init_type == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_COMPLETE)
                                 {
                                     ret_val = xcmp_return_value_t.XCMP_SUCCESS;
                                     XnlXcmpDevice.xnl_device.device.xcmp_state = xcmp_states_t.XCMP_IDLE;
                                     XnlXcmpDevice.xnl_device.device.is_xcmp_authentication_complete = true;
                                 }
-                                else if (devinitstatus == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_UPDATE)
+                                else if (init_type == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_UPDATE)
                                 {
                                     ret_val = xcmp_return_value_t.XCMP_SUCCESS;
                                 }
@@ -170,73 +170,63 @@ namespace XnlXcmpDevice
                     {
                         case XnlXcmpDevice.xcmp_msg_audio_filter.XCMP_MSG_OPCODE_REPLY_AUDIO_FILTER:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_audio_filter.xcmp_msg_rx_audio_filter_reply(payload_length);
                                 break;
                             }
                         case XnlXcmpDevice.xcmp_msg_audio_filter.XCMP_MSG_OPCODE_BROADCAST_AUDIO_FILTER:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_audio_filter.xcmp_msg_rx_audio_filter_broadcast(payload_length);
                                 break;
                             }
                         // Version information request; the reply form of the same opcode has bit
                         // 15 set.
-                        case 0x000F:
+                        case XnlXcmpDevice.xcmp_msg_ver_info.XCMP_MSG_OPCODE_REQUEST_VERSION_INFO:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_ver_info.xcmp_msg_rx_version_info_request(payload_length);
                                 break;
                             }
 
-                        case 0x800F:
+                        case XnlXcmpDevice.xcmp_msg_ver_info.XCMP_MSG_OPCODE_REPLY_VERSION_INFO:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_ver_info.xcmp_msg_rx_version_info_reply(payload_length);
                                 break;
                             }
-                        case 0x800E:
+                        case XnlXcmpDevice.xcmp_msg_radio_status.XCMP_MSG_OPCODE_REPLY_RADIO_STATUS:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_radio_status.xcmp_msg_rx_radio_status_reply(payload_length);
                                 break;
                             }
-                        case 0xB406:
+                        case XnlXcmpDevice.xcmp_msg_vol_cntrl.XCMP_MSG_OPCODE_BROADCAST_VOL_CNTRL:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_vol_cntrl.xcmp_msg_rx_volume_control_broadcast(payload_length);
                                 break;
                             }
-                        case 0x8406:
+                        case XnlXcmpDevice.xcmp_msg_vol_cntrl.XCMP_MSG_OPCODE_REPLY_VOL_CNTRL:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_vol_cntrl.xcmp_msg_rx_volume_control_reply(payload_length);
                                 break;
                             }
 
-                        case 0x8409:
+                        case XnlXcmpDevice.xcmp_msg_tone_ctrl.XCMP_MSG_OPCODE_REPLY_TONE_CNTRL:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_tone_ctrl.xcmp_msg_rx_tone_control_reply(payload_length);
                                 break;
                             }
 
-                        case 0xB409:
+                        case XnlXcmpDevice.xcmp_msg_tone_ctrl.XCMP_MSG_OPCODE_BROADCAST_TONE_CNTRL:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_tone_ctrl.xcmp_msg_rx_tone_control_bcast(payload_length);
                                 break;
                             }
 
-                        case 0xB405:
+                        case XnlXcmpDevice.xcmp_msg_pu_input.XCMP_MSG_OPCODE_BROADCAST_PU_INPUT:
                             {
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_pu_input.xcmp_msg_rx_physical_user_input_bcast(payload_length);
                                 break;
                             }
 
-                        case 0xB40E:
+                        case XnlXcmpDevice.xcmp_msg_mic_control.XCMP_MSG_OPCODE_BROADCAST_MIC_CONTROL:
                             {
-                                // processed
                                 ret_val = (XnlXcmpDevice.xcmp_return_value_t)XnlXcmpDevice.xcmp_msg_mic_control.xcmp_msg_rx_mic_control_broadcast(payload_length);
                                 break;
                             }
@@ -322,25 +312,25 @@ namespace XnlXcmpDevice
         /// </summary>
         public static UInt16 xcmp_get_2bytes()
         {
-            UInt16 payloadcnt_j;
+            UInt16 value;
 
-            payloadcnt_j = 0;
+            value = 0;
             try
             {
                 // two bytes
-                payloadcnt_j = xcmp_get_1byte();
+                value = xcmp_get_1byte();
 
                 // The shift must come before the second read so the first byte ends up in the high
                 // half.
-                payloadcnt_j <<= 8;
-                payloadcnt_j |= xcmp_get_1byte(); // one byte
+                value <<= 8;
+                value |= xcmp_get_1byte(); // one byte
             }
             catch (Exception e)
             {
                 XnlXcmpDevice.xnl_device.writeLog(e.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + e.StackTrace);
             }
 
-            return payloadcnt_j;
+            return value;
         }
 
         /// <summary>
@@ -376,7 +366,7 @@ namespace XnlXcmpDevice
             {
                 // The array length must equal XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_SIZE, which
                 // is passed as desc_size below.
-                byte[] dev_desc_data_status = new byte[6];
+                byte[] dev_desc_data_status = new byte[XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_SIZE];
 
                 dev_desc_data_status[0] = XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_DEVICE_ATTRIB_SPEAKER;
                 dev_desc_data_status[1] = XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_DEVICE_VALUE_SPEAKER_NONE;
@@ -385,8 +375,8 @@ namespace XnlXcmpDevice
                 dev_desc_data_status[4] = XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_DEVICE_ATTRIB_CONTROL_ID;
                 dev_desc_data_status[5] = XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_DEVICE_VALUE_VOLUME;
 
-                XnlXcmpDevice.xcmp_msg_dev_init_status.xcmp_msg_tx_devinitsts_status (XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_VERSION_NUMBER, (byte)XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_STATUS, (byte)XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_EXTERNAL_MIC,
-                          (ushort)XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_STATUS_NO_ERRORS, (byte)XnlXcmpDevice.xcmp_config.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_SIZE, dev_desc_data_status);
+                XnlXcmpDevice.xcmp_msg_dev_init_status.xcmp_msg_tx_devinitsts_status (XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_VERSION_NUMBER, XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_STATUS, XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_EXTERNAL_MIC,
+                          XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_STATUS_NO_ERRORS, XnlXcmpDevice.xcmp_config.XCMP_MSG_DEVICE_INIT_STATUS_DESCRIPTOR_SIZE, dev_desc_data_status);
 
                 }
             catch(Exception e)
@@ -403,18 +393,18 @@ namespace XnlXcmpDevice
                 {
                     switch (vol_ctl_rep.function)
                     {
-                        case 0x05:
+                        case XnlXcmpDevice.xcmp_msg_vol_cntrl.XCMP_MSG_VOL_CTRL_FUNC_SET_VOLUME:
                             {
                                 break;
                             }
-                        case 0x80:
+                        case XnlXcmpDevice.xcmp_msg_vol_cntrl.XCMP_MSG_VOL_CTRL_FUNC_REPLY_VOLUME:
                             {
                                 break;
                             }
                         default:
                             break;
                     }
-                } // last
+                }
             }
             catch (Exception e)
             {
@@ -479,7 +469,7 @@ namespace XnlXcmpDevice
 
                     case 4:
                         {
-                            if (pui_brdcst_msg.type == 3)
+                            if (pui_brdcst_msg.type == xcmp_msg_pu_input.XCMP_MSG_PUI_TYPE_ABSOLUTE_STATIC_SWITCH)
                             {
                                 break;
                             }
@@ -555,7 +545,7 @@ namespace XnlXcmpDevice
                 if (audio_filt_rep.result == (byte)xcmp_reply_result_t.XCMP_RESULT_OK)
                 {
                     /* Dinc is on */
-                    if (audio_filt_rep.type == (byte) xcmp_msg_audio_filter.AUDIO_FILTER_TYPE_DINC)
+                    if (audio_filt_rep.type == xcmp_msg_audio_filter.AUDIO_FILTER_TYPE_DINC)
                     {
                         // Stores the filter value plus one; a value of 255 wraps to 0 because of
                         // the byte cast.
@@ -573,7 +563,7 @@ namespace XnlXcmpDevice
         {
             try
             {
-                if (audio_filt_bcast.type == (byte)xcmp_msg_audio_filter.AUDIO_FILTER_TYPE_DINC)
+                if (audio_filt_bcast.type == xcmp_msg_audio_filter.AUDIO_FILTER_TYPE_DINC)
                 {
                     // Same plus-one mapping as the reply handler, with the same wrap at 255.
                     profile_msg = (byte)(audio_filt_bcast.value + 1);
@@ -709,7 +699,7 @@ namespace XnlXcmpDevice
         {
             // Layout: opcode in bytes 0-1, then function and type, 4 bytes in all, matching
             // message_size.
-            byte[] message = new byte[4];
+            byte[] message = new byte[message_size];
           
             accyUtils.AccyUtils.writeUInt16(message, 0, opcode);
             accyUtils.AccyUtils.writeByte(message, 2, function);
@@ -731,7 +721,7 @@ namespace XnlXcmpDevice
         public byte[] ToByteArray()
         {
             // Layout: opcode, result, function, type, value; 6 bytes, matching message_size.
-            byte[] message = new byte[6];
+            byte[] message = new byte[message_size];
           
             accyUtils.AccyUtils.writeUInt16(message, 0, opcode);
             accyUtils.AccyUtils.writeByte(message, 2, result);
@@ -753,7 +743,7 @@ namespace XnlXcmpDevice
         public byte[] ToByteArray()
         {
             // Layout: opcode, type, value; 4 bytes, matching message_size.
-            byte[] message = new byte[4];
+            byte[] message = new byte[message_size];
 
             accyUtils.AccyUtils.writeUInt16(message, 0, opcode);
             accyUtils.AccyUtils.writeByte(message, 2, type);
@@ -789,16 +779,16 @@ namespace XnlXcmpDevice
             {
                 XnlXcmpDevice.xcmp_msg_audio_filter_reply_t audio_filt_rep = new xcmp_msg_audio_filter_reply_t();
 
-                if (xcmp_payload >= (byte)xcmp_msg_audio_filter_reply_t.message_size)
+                if (xcmp_payload >= xcmp_msg_audio_filter_reply_t.message_size)
                 {
-                    audio_filt_rep.result = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    audio_filt_rep.function = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    audio_filt_rep.type = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    audio_filt_rep.value = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_rep.result = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_rep.function = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_rep.type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_rep.value = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
                 }
                 else if (xcmp_payload == XnlXcmpDevice.xcmp.UNSUPPORTED_MSG_REPLY_XCMP_PAYLOAD)
                 {
-                    audio_filt_rep.result = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_rep.result = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
                 }
                 else
                 {
@@ -828,10 +818,10 @@ namespace XnlXcmpDevice
 
                 // Four bytes means opcode plus type and value; shorter broadcasts are rejected
                 // without reading.
-                if (xcmp_payload >= (byte)xcmp_msg_audio_filter_broadcast_t.message_size)
+                if (xcmp_payload >= xcmp_msg_audio_filter_broadcast_t.message_size)
                 {
-                    audio_filt_bcast.type = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    audio_filt_bcast.value = (byte)XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_bcast.type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    audio_filt_bcast.value = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
 
                     XnlXcmpDevice.xcmp_config.received_xcmp_audio_filter_bcast(audio_filt_bcast);
                 }
@@ -862,13 +852,13 @@ namespace XnlXcmpDevice
                 byte xcmp_message_size;
 
                 /*Tx message */
-                xcmp_message_size = (byte)xcmp_msg_audio_filter_request_t.message_size;
+                xcmp_message_size = xcmp_msg_audio_filter_request_t.message_size;
 
                 message.opcode = XnlXcmpDevice.xcmp_msg_audio_filter.XCMP_MSG_OPCODE_REQUEST_AUDIO_FILTER;
                 message.function = function;
                 message.type = filter_type;
 
-                ret_val = (XnlXcmpDevice.success_failure_t)xnl_msg_data_msg.xnl_tx_data_msg
+                ret_val = xnl_msg_data_msg.xnl_tx_data_msg
                   ((byte)XnlXcmpDevice.xnl_setup_opcodes_t.XNL_XCMP_MESSAGE, message.ToByteArray(), xcmp_message_size);
             }
 
@@ -888,7 +878,7 @@ namespace XnlXcmpDevice
 
         public byte[] ToByteArray()
         {
-            byte[] message = new byte[2];
+            byte[] message = new byte[message_size];
 
             accyUtils.AccyUtils.writeByte(message, 0, attribute_id);
             accyUtils.AccyUtils.writeByte(message, 1, attribute_value);
@@ -911,13 +901,13 @@ namespace XnlXcmpDevice
         public UInt16 device_status { get; set; }
         public byte device_descriptor_size { get; set; }
         
-        public byte[] dev_descriptor_data = new byte[10];
+        public byte[] dev_descriptor_data = new byte[xcmp_msg_dev_init_status.DEVINIT_MSG_DEV_DESCRIPTOR_MAX_DATA];
 
         public byte[] ToByteArray()
         {
             // Layout: opcode 0-1, version 2-5, init type 6, device type 7, status 8-9, descriptor
             // size 10, descriptor data from 11.
-            byte[] message = new byte[21];
+            byte[] message = new byte[message_size];
 
             accyUtils.AccyUtils.writeUInt16(message, 0, opcode);
             accyUtils.AccyUtils.writeUInt32(message, 2, version);
@@ -949,8 +939,8 @@ namespace XnlXcmpDevice
         /*EXTERNAL CONTROL*/
         public const byte XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_EXTERNAL_ACCY = 0x0B;/*TFV_External*/
 
-        public const byte XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_CONTROL_HEAD = 0x02;/*BIC - Bus-based Control Head or Subscriber Head (FerriteParsed.rename: "BUS")*/
-        public const byte XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_VEHICULAR_ADAPTER = 0x06;/*GCAI - General-Purpose Controller Area Network Interface (FerriteParsed.rename: "ADAPTOR")*/
+        public const byte XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_CONTROL_HEAD = 0x02;/*BIC - Bus-based Control Head or Subscriber Head*/
+        public const byte XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_TYPE_VEHICULAR_ADAPTER = 0x06;/*GCAI - General-Purpose Controller Area Network Interface*/
         /* Device Status Other Bit(0-13) is reserved Zero	*/
         public const UInt16 XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_STATUS_NO_ERRORS = 0x0000;
         public const UInt16 XCMP_MSG_DEVICE_INIT_STATUS_DEVICE_STATUS_FATAL_ERROR = 0x8000;
@@ -1003,7 +993,7 @@ namespace XnlXcmpDevice
                 byte cntr;
 
                 /*Tx message */
-                xcmp_message_size = (byte)XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TX_MIN_MSG_SIZE;
+                xcmp_message_size = XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TX_MIN_MSG_SIZE;
 
                 message.opcode = (XnlXcmpDevice.xcmp_msg_dev_init_status.XCMP_MSG_OPCODE_BROADCAST_DEVICE_INITIALIZATION_STATUS);
                 message.version = version;
@@ -1020,7 +1010,7 @@ namespace XnlXcmpDevice
                 {
                     // The limit matches the 10-byte dev_descriptor_data buffer, so indexing cannot
                     // go past it.
-                    if (desc_size <= (byte)XnlXcmpDevice.xcmp_msg_dev_init_status.DEVINIT_MSG_DEV_DESCRIPTOR_MAX_DATA)
+                    if (desc_size <= XnlXcmpDevice.xcmp_msg_dev_init_status.DEVINIT_MSG_DEV_DESCRIPTOR_MAX_DATA)
                     {
                         for (cntr = 0; cntr < desc_size; cntr++)
                         {
@@ -1036,8 +1026,8 @@ namespace XnlXcmpDevice
                     }
                 }
 
-                ret_val = (XnlXcmpDevice.success_failure_t)xnl_msg_data_msg.xnl_tx_data_msg
-                  (0, message.ToByteArray(), xcmp_message_size);
+                ret_val = xnl_msg_data_msg.xnl_tx_data_msg
+                  (xnl_device.XNL_DATA_MSG_BRDCST, message.ToByteArray(), xcmp_message_size);
             }
 
             catch (Exception e)
@@ -1058,7 +1048,7 @@ namespace XnlXcmpDevice
             byte init_type;
             byte size_cnt;
 
-            device_status_info_t temp_var = new device_status_info_t();
+            device_status_info_t status_info = new device_status_info_t();
 
             try
             {
@@ -1068,23 +1058,23 @@ namespace XnlXcmpDevice
                 init_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
 
                 /* No error */
-                if (init_type == (byte)xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_STATUS)
+                if (init_type == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_STATUS)
                 {
-                    temp_var.device_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    temp_var.device_status = XnlXcmpDevice.xcmp_config.xcmp_get_2bytes();
-                    temp_var.dev_descr_size = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    status_info.device_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    status_info.device_status = XnlXcmpDevice.xcmp_config.xcmp_get_2bytes();
+                    status_info.dev_descr_size = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
 
                     // The descriptor length comes from the message. If it exceeds the bytes left,
                     // the extra reads return 0 and no error is raised.
-                    temp_var.device_descriptor = new byte[temp_var.dev_descr_size];
+                    status_info.device_descriptor = new byte[status_info.dev_descr_size];
                     
-                    for (size_cnt = 0; size_cnt < temp_var.dev_descr_size; size_cnt++)
+                    for (size_cnt = 0; size_cnt < status_info.dev_descr_size; size_cnt++)
                     {
-                        temp_var.device_descriptor[size_cnt] = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                        status_info.device_descriptor[size_cnt] = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
                     }
 
                     // Every accepted broadcast adds an entry; the list is never cleared here.
-                    xnl_device.device.device_status_info.Add(temp_var);
+                    xnl_device.device.device_status_info.Add(status_info);
                     ret_val = success_failure_t.SUCCESS;
                 }
                 else
@@ -1110,7 +1100,7 @@ namespace XnlXcmpDevice
         {
             byte init_type = 0;
             byte size_cntr;
-            device_status_info_t temp_var = new device_status_info_t();
+            device_status_info_t status_info = new device_status_info_t();
             
             try
             {
@@ -1119,20 +1109,20 @@ namespace XnlXcmpDevice
 
                 init_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
 
-                if (init_type == (byte)xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_UPDATE)
+                if (init_type == xcmp_msg_dev_init_status.XCMP_MSG_DEVICE_INIT_STATUS_TYPE_UPDATE)
                 {
-                    temp_var.device_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
-                    temp_var.device_status = XnlXcmpDevice.xcmp_config.xcmp_get_2bytes();
-                    temp_var.dev_descr_size = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    status_info.device_type = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                    status_info.device_status = XnlXcmpDevice.xcmp_config.xcmp_get_2bytes();
+                    status_info.dev_descr_size = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
 
-                    temp_var.device_descriptor = new byte[temp_var.dev_descr_size];
+                    status_info.device_descriptor = new byte[status_info.dev_descr_size];
 
-                    for (size_cntr = 0; size_cntr < temp_var.dev_descr_size; size_cntr++)
+                    for (size_cntr = 0; size_cntr < status_info.dev_descr_size; size_cntr++)
                     {
-                        temp_var.device_descriptor[size_cntr] = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
+                        status_info.device_descriptor[size_cntr] = XnlXcmpDevice.xcmp_config.xcmp_get_1byte();
                     }
 
-                    xnl_device.device.device_status_info.Add(temp_var);
+                    xnl_device.device.device_status_info.Add(status_info);
 
                 }
             }
@@ -1153,13 +1143,13 @@ namespace XnlXcmpDevice
         public byte unit_id { get; set; }
         public byte loc_response_type { get; set; }
         public byte payload_type { get; set; }
-        public byte[] payload = new byte[4];
+        public byte[] payload = new byte[xcmp_msg_location_info.LOC_INFO_MAX_DATA];
 
         public byte[] ToByteArray()
         {
             // Layout: opcode, unit id, response type, payload type, then four payload bytes from
             // offset 5; 9 bytes in all.
-            byte[] message = new byte[9];
+            byte[] message = new byte[message_size];
 
             accyUtils.AccyUtils.writeUInt16(message, 0, opcode);
             accyUtils.AccyUtils.writeByte(message, 2, unit_id);

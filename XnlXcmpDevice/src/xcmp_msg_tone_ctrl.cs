@@ -10,7 +10,7 @@ namespace XnlXcmpDevice
     {
         public const byte message_size = 14;
 
-        public byte[] tone_specs = new byte[8];
+        public byte[] tone_specs = new byte[xcmp_msg_tone_ctrl.SPECIFIC_TONE_ARRAY_LENGTH];
 
         public ushort opcode { get; set; }
         public byte tone_ctrl { get; set; }
@@ -63,7 +63,7 @@ namespace XnlXcmpDevice
     {
         public const byte message_size = 14;
 
-        public byte[] tone_specs = new byte[8];
+        public byte[] tone_specs = new byte[xcmp_msg_tone_ctrl.SPECIFIC_TONE_ARRAY_LENGTH];
 
         public ushort opcode { get; set; }
         public byte tone_ctrl { get; set; }
@@ -156,7 +156,7 @@ namespace XnlXcmpDevice
                        ++length;
                     }
                 }
-                m_state_status = xnl_msg_data_msg.xnl_tx_data_msg(1, tone_control.ToByteArray(), length);
+                m_state_status = xnl_msg_data_msg.xnl_tx_data_msg(xnl_device.XNL_DATA_MSG_REQUEST, tone_control.ToByteArray(), length);
             }
             catch (Exception e)
             {
