@@ -272,10 +272,10 @@ namespace Accessory.Programming.Software
                                                 {
                                                     switch (columnNum)
                                                     {
-                                                        case 1:
+                                                        case (int)ConfigIndex.ProductName:
                                                             data = txtReader.Value.Trim();
                                                             break;
-                                                        case 2:
+                                                        case (int)ConfigIndex.ProductID:
                                                             //maximum number of products
                                                             if (data == "MAX_PRODUCTS")
                                                             {
@@ -295,10 +295,10 @@ namespace Accessory.Programming.Software
                                                                 configInfo[productID].productName = data;
                                                             }
                                                             break;
-                                                        case 3:
+                                                        case (int)ConfigIndex.MemorySize:
                                                             configInfo[productID].memSize = txtReader.Value;
                                                             break;
-                                                        case 4:
+                                                        case (int)ConfigIndex.USBID:
                                                             string[] flashInfo = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             foreach (string str in flashInfo)
                                                             {
@@ -308,7 +308,7 @@ namespace Accessory.Programming.Software
                                                                 }
                                                             }
                                                             break;
-                                                        case 5:
+                                                        case (int)ConfigIndex.Atmel:
                                                             string[] atmelInfo = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             if (atmelInfo[0] == "N")
                                                             {
@@ -328,7 +328,7 @@ namespace Accessory.Programming.Software
                                                                 configInfo[productID].atmelUpgradeTime = Int32.Parse(atmelInfo[3]);
                                                             }
                                                             break;
-                                                        case 6:
+                                                        case (int)ConfigIndex.CSR:
                                                             string[] csrInfo = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             if (csrInfo[0] == "N")
                                                             {
@@ -344,7 +344,7 @@ namespace Accessory.Programming.Software
                                                                 configInfo[productID].csrUpgradeTime = Int32.Parse(csrInfo[2]);
                                                             }
                                                             break;
-                                                        case 7:
+                                                        case (int)ConfigIndex.DSP:
                                                             string[] dspInfo = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             if (dspInfo[0] == "N")
                                                             {
@@ -356,7 +356,7 @@ namespace Accessory.Programming.Software
                                                                 configInfo[productID].dspUpgradeTime = Int32.Parse(dspInfo[1]);
                                                             }
                                                             break;
-                                                        case 8:
+                                                        case (int)ConfigIndex.NXP_KU84:
                                                             string[] nxpku84Info = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             if (nxpku84Info[0] == "Y")
                                                             {
@@ -368,67 +368,67 @@ namespace Accessory.Programming.Software
                                                                 configInfo[productID].nxpku84 = false;
                                                             }
                                                             break;
-                                                        case 9:
+                                                        case (int)ConfigIndex.SendFactoryTest:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].sendFactoryTest = true;
                                                             else
                                                                 configInfo[productID].sendFactoryTest = false;
                                                             break;
-                                                        case 10:
+                                                        case (int)ConfigIndex.LEDs:
                                                             configInfo[productID].leds = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             break;
-                                                        case 11:
+                                                        case (int)ConfigIndex.LogSize:
                                                             configInfo[productID].logSize = Int16.Parse(txtReader.Value, System.Globalization.NumberStyles.Integer);
                                                             break;
-                                                        case 12:
+                                                        case (int)ConfigIndex.MultipleVersions:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].multipleVersions = true;
                                                             else
                                                                 configInfo[productID].multipleVersions = false;
                                                             break;
-                                                        case 13:
+                                                        case (int)ConfigIndex.VoicePrompts:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].voicePrompts = true;
                                                             else
                                                                 configInfo[productID].voicePrompts = false;
                                                             break;
-                                                        case 14:
+                                                        case (int)ConfigIndex.Upgrade:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].upgrade = true;
                                                             else
                                                                 configInfo[productID].upgrade = false;
                                                             break;
-                                                        case 15:
+                                                        case (int)ConfigIndex.RetrieveLog:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].retrieveLog = true;
                                                             else
                                                                 configInfo[productID].retrieveLog = false;
                                                             break;
-                                                        case 16:
+                                                        case (int)ConfigIndex.Configuration:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].configuration = true;
                                                             else
                                                                 configInfo[productID].configuration = false;
                                                             break;
-                                                        case 17:
+                                                        case (int)ConfigIndex.Audio:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].audio = true;
                                                             else
                                                                 configInfo[productID].audio = false;
                                                             break;
-                                                        case 18:
+                                                        case (int)ConfigIndex.CSCommand:
                                                             configInfo[productID].csCommand = txtReader.Value;
                                                             break;
-                                                        case 19:
+                                                        case (int)ConfigIndex.Components:
                                                             configInfo[productID].cpComponents = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             break;
-                                                        case 20:
+                                                        case (int)ConfigIndex.HwRev:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].hwRev = true;
                                                             else
                                                                 configInfo[productID].hwRev = false;
                                                             break;
-                                                        case 21:
+                                                        case (int)ConfigIndex.AcmpVer:
                                                             if (Byte.Parse(txtReader.Value.Trim()) == 0)
                                                                 configInfo[productID].acmpVer = 0;
                                                             else
@@ -3189,34 +3189,34 @@ namespace Accessory.Programming.Software
                                         {
                                             switch (columnNum)
                                             {
-                                                case 1:
+                                                case (int)ConfigProperty.Index:
                                                     cpElement.index = Convert.ToUInt16(txtReader.Value);
                                                     break;
-                                                case 2:
+                                                case (int)ConfigProperty.Tag:
                                                     cpElement.tag = txtReader.Value.Trim();
                                                     break;
-                                                case 3:
+                                                case (int)ConfigProperty.Type:
                                                     cpElement.type = txtReader.Value.Trim();
                                                     break;
-                                                case 4:
+                                                case (int)ConfigProperty.Size:
                                                     string[] sizeInfo = txtReader.Value.Trim().Split("[]".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                     cpElement.size = Convert.ToByte(sizeInfo[0]);
                                                     if (sizeInfo.Length > 1)
                                                         cpElement.sizeArrLength = Convert.ToByte(sizeInfo[1]);
                                                     break;
-                                                case 5:
+                                                case (int)ConfigProperty.Q_Format:
                                                     cpElement.q_format = Convert.ToByte(txtReader.Value);
                                                     break;
-                                                case 6:
+                                                case (int)ConfigProperty.Label:
                                                     cpElement.label = txtReader.Value.Trim();
                                                     break;
-                                                case 7:
+                                                case (int)ConfigProperty.Datatype:
                                                     cpElement.datatype = txtReader.Value.Trim();
                                                     break;
-                                                case 8:
+                                                case (int)ConfigProperty.Items:
                                                     cpElement.items = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                     break;
-                                                case 9:
+                                                case (int)ConfigProperty.ItemValues:
                                                     string[] itemValues = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                     decimal[] values = new decimal[itemValues.Length];
                                                     for (int i = 0; i < values.Length; i++)
@@ -3228,22 +3228,22 @@ namespace Accessory.Programming.Software
                                                     }
                                                     cpElement.itemValues = values;
                                                     break;
-                                                case 10:
+                                                case (int)ConfigProperty.Minimum:
                                                     if (cpElement.datatype == "Hexadecimal")
                                                         cpElement.minimum = UInt32.Parse(txtReader.Value, System.Globalization.NumberStyles.AllowHexSpecifier);
                                                     else
                                                         cpElement.minimum = Convert.ToUInt32(txtReader.Value);
                                                     break;
-                                                case 11:
+                                                case (int)ConfigProperty.Maximum:
                                                     if (cpElement.datatype == "Hexadecimal")
                                                         cpElement.maximum = UInt32.Parse(txtReader.Value, System.Globalization.NumberStyles.AllowHexSpecifier);
                                                     else
                                                         cpElement.maximum = Convert.ToUInt32(txtReader.Value);
                                                     break;
-                                                case 12:
+                                                case (int)ConfigProperty.Step:
                                                     cpElement.step = Convert.ToUInt32(txtReader.Value);
                                                     break;
-                                                case 13:
+                                                case (int)ConfigProperty.Default:
                                                     string[] defaultValues = txtReader.Value.Trim().Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                     cpElement.defaultValue = new decimal[defaultValues.Length];
                                                     cpElement.value = new decimal[defaultValues.Length];
@@ -3256,27 +3256,27 @@ namespace Accessory.Programming.Software
                                                         cpElement.value[i] = cpElement.defaultValue[i];
                                                     }
                                                     break;
-                                                case 14:
+                                                case (int)ConfigProperty.Component:
                                                     cpElement.component = txtReader.Value.Trim();
                                                     break;
-                                                case 15:
+                                                case (int)ConfigProperty.Edit:
                                                     if (Convert.ToByte(txtReader.Value) == 0)
                                                         cpElement.edit = false;
                                                     else
                                                         cpElement.edit = true;
                                                     break;
-                                                case 16:
+                                                case (int)ConfigProperty.Show:
                                                     if (Convert.ToByte(txtReader.Value) == 0)
                                                         cpElement.show = false;
                                                     else
                                                         cpElement.show = true;
                                                     break;
-                                                case 17:
+                                                case (int)ConfigProperty.Description:
                                                     cpElement.description = txtReader.Value.Trim();
                                                     if (cpElement.description == "N/A")
                                                         cpElement.description = String.Empty;
                                                     break;
-                                                case 18:
+                                                case (int)ConfigProperty.Dialog:
                                                     cpElement.dialog = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                     break;
                                                 default:
