@@ -961,7 +961,7 @@ namespace Accessory.Programming.Software
                 {
                     if (AccyUtils.IsDeviceInAtmelDFUMode())
                     {
-                        AccyUtils.ResetAtmel(15000);
+                        AccyUtils.ResetAtmel(AppConstants.ATMEL_RESET_TIMEOUT);
                     }
                     DeviceTypeList.Clear();
 
@@ -988,7 +988,7 @@ namespace Accessory.Programming.Software
                         {
                             currentDevice = new rs232Device((SerialDataReceivedEventHandler)null);
                             currentDevice.deviceConfig.PortName = portName;
-                            if ((currentDevice != null) && AccyUtils.ConnectRS232(ref currentDevice, portName, 115200, 8, Parity.None, StopBits.One))
+                            if ((currentDevice != null) && AccyUtils.ConnectRS232(ref currentDevice, portName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                             {
                                 AccyUtils.EnterAtmelTestMode(currentDevice);
                                 AccyUtils.DisconnectRS232(ref currentDevice);
@@ -1171,7 +1171,7 @@ namespace Accessory.Programming.Software
                     EnableControls();
                     return;
                 }
-                if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, 115200, 8, Parity.None, StopBits.One))
+                if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                 {
                     if (configInfo[devNode.Product.ProductID].sendFactoryTest)
                     {
@@ -1212,7 +1212,7 @@ namespace Accessory.Programming.Software
             try
             {
                 DeviceNode devNode = (DeviceNode)e.Argument;
-                if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, 115200, 8, Parity.None, StopBits.One))
+                if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                 {
                     currentDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
 
@@ -1301,7 +1301,7 @@ namespace Accessory.Programming.Software
                         }
                         else
                         {
-                            languages = AccyUtils.GetLanguageInfo(currentDevice, AppConstants.DEFAULT_INSTALL_DIR, 10 * 1000, AppConstants.VP_LANGUAGES_DICT);
+                            languages = AccyUtils.GetLanguageInfo(currentDevice, AppConstants.DEFAULT_INSTALL_DIR, AppConstants.DUMP_PSKEY_TIMEOUT, AppConstants.VP_LANGUAGES_DICT);
                             Thread.Sleep(1000);
                             if ((languages != null) && (languages.Count > 0))
                             {
@@ -1314,7 +1314,7 @@ namespace Accessory.Programming.Software
                                 }
                                 version += ")";
                             }
-                            AccyUtils.ExitCSRMode(AppConstants.DEFAULT_INSTALL_DIR, 10 * 1000);
+                            AccyUtils.ExitCSRMode(AppConstants.DEFAULT_INSTALL_DIR, AppConstants.CSR_EXIT_TIMEOUT);
                         }
                     }
 
@@ -1735,7 +1735,7 @@ namespace Accessory.Programming.Software
                 {
                     foreach (DeviceNode dn in devList)
                     {
-                        if (AccyUtils.ConnectRS232(ref currentDevice, dn.PortName, 115200, 8, Parity.None, StopBits.One))
+                        if (AccyUtils.ConnectRS232(ref currentDevice, dn.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                         {
                             currentDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
 
@@ -1804,7 +1804,7 @@ namespace Accessory.Programming.Software
                 UpdateStatusBar("PLEASE WAIT ...", Brushes.Green);
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, 115200, 8, Parity.None, StopBits.One))
+                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                     {
                         if (configInfo[devNode.Product.ProductID].csrManualReset)
                         {
@@ -1831,10 +1831,10 @@ namespace Accessory.Programming.Software
                             /*****************************Reset Host Interface to UART***********************/
                             if (timerCount < 20000)
                             {
-                                AccyUtils.SetHostInterfaceToUart(currentDevice, AppConstants.DEFAULT_INSTALL_DIR, 10 * 1000);
+                                AccyUtils.SetHostInterfaceToUart(currentDevice, AppConstants.DEFAULT_INSTALL_DIR, AppConstants.MERGE_PSKEY_TIMEOUT);
                                 Thread.Sleep(1000);
                                 /*************************Exit CSR RWCP mode*************************************/
-                                AccyUtils.ExitCSRMode(AppConstants.DEFAULT_INSTALL_DIR, 10 * 1000);
+                                AccyUtils.ExitCSRMode(AppConstants.DEFAULT_INSTALL_DIR, AppConstants.CSR_EXIT_TIMEOUT);
                             }
 
                             statusBarTimerStop = true;
@@ -2021,7 +2021,7 @@ namespace Accessory.Programming.Software
 
                 if (devNode != null)
                 {
-                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, 115200, 8, Parity.None, StopBits.One))
+                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                     {
                         currentDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
                        
@@ -2262,7 +2262,7 @@ namespace Accessory.Programming.Software
 
                 if (devNode != null)
                 {
-                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, 115200, 8, Parity.None, StopBits.One))
+                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                     {
                         currentDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
                         //Construct ACMP command

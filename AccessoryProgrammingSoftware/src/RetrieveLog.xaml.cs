@@ -220,7 +220,7 @@ namespace Accessory.Programming.Software
             device.StatusMessage = "The device log is being retrieved.  Please DO NOT disconnect the USB cable.";
             try
             {
-                if (AccyUtils.ConnectRS232(ref logDevice, device.PortName, 115200, 8, Parity.None, StopBits.One))
+                if (AccyUtils.ConnectRS232(ref logDevice, device.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                 {
                     logDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
                     if (sendFactoryTest)
