@@ -110,7 +110,6 @@ namespace Accessory.Programming.Software
                     {
                         if (process.Id != current.Id)
                         {
-                            IntPtr hWnd = process.MainWindowHandle;
                             AccyUtils.ShowWindowAsync(process.MainWindowHandle, AccyUtils.WinWindowsShow.RESTORE);
                             AccyUtils.SetForegroundWindow(process.MainWindowHandle);
                             break;
@@ -284,9 +283,9 @@ namespace Accessory.Programming.Software
 
                                                                 //create number of elements in list
                                                                 configInfo = new ProductInfo[MAX_PRODUCTS];
-                                                                for (int i1 = 0; i1 < MAX_PRODUCTS; i1++)
+                                                                for (int i = 0; i < MAX_PRODUCTS; i++)
                                                                 {
-                                                                    configInfo[i1] = new ProductInfo();
+                                                                    configInfo[i] = new ProductInfo();
                                                                 }
                                                             }
                                                             else //the rest of config file
@@ -299,12 +298,12 @@ namespace Accessory.Programming.Software
                                                             configInfo[productID].memSize = txtReader.Value;
                                                             break;
                                                         case (int)ConfigIndex.USBID:
-                                                            string[] flashInfo = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                                                            foreach (string str in flashInfo)
+                                                            string[] usbIds = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                                            foreach (string usbId in usbIds)
                                                             {
-                                                                if (!supDevicesDict.ContainsKey(str))
+                                                                if (!supDevicesDict.ContainsKey(usbId))
                                                                 {
-                                                                    supDevicesDict.Add(str, productID);
+                                                                    supDevicesDict.Add(usbId, productID);
                                                                 }
                                                             }
                                                             break;
@@ -610,10 +609,10 @@ namespace Accessory.Programming.Software
                                             //FW checksum                                        
                                             if (txtReader.GetAttribute("fwCS") != null)
                                             {
-                                                string[] tmp = txtReader.GetAttribute("fwCS").Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                                                for (int x = 0; x < tmp.Length; x++)
+                                                string[] fwChecksums = txtReader.GetAttribute("fwCS").Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                                for (int x = 0; x < fwChecksums.Length; x++)
                                                 {
-                                                    upak.atmelInfo[index].atmelFWChecksum.Add(tmp[x].Trim());
+                                                    upak.atmelInfo[index].atmelFWChecksum.Add(fwChecksums[x].Trim());
                                                 }
                                             }
                                             //Firmware file
@@ -736,19 +735,19 @@ namespace Accessory.Programming.Software
 
         public static string RetrieveMD5HashFromFile(string fileName)
         {
-            byte[] retVal = null;
+            byte[] hash = null;
             try
             {
                 FileStream file = new FileStream(fileName, FileMode.Open);
                 MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                retVal = md5.ComputeHash(file);
+                hash = md5.ComputeHash(file);
                 file.Close();
             }
             catch (Exception e0)
             {
                 CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
-            return AccyUtils.ByteArrayToHexString(retVal);
+            return AccyUtils.ByteArrayToHexString(hash);
         }
 
         private void CloseTab(object source, RoutedEventArgs args)
@@ -1606,7 +1605,7 @@ namespace Accessory.Programming.Software
                             //Read version                            
                             storeVersionInfo(devList);
                             //Verify version    
-                            if (!verifyHarewareRevision(devList))
+                            if (!verifyHardwareRevision(devList))
                             {
                                 UpdateStatusBar(String.Empty, null);
 
@@ -1875,7 +1874,7 @@ namespace Accessory.Programming.Software
             return String.Empty;
         }
 
-        private bool verifyHarewareRevision(List<DeviceNode> devList)
+        private bool verifyHardwareRevision(List<DeviceNode> devList)
         {
             try
             {
@@ -2290,7 +2289,7 @@ namespace Accessory.Programming.Software
                         else
                         {
                             byte[] value = null;
-                            string tmpVal = String.Empty;
+                            string hexText = String.Empty;
                             foreach (KeyValuePair<String, accycp.Element> item in codeplug.cpDict)
                             {                                
                                 accycp.Element cpItem = item.Value;
@@ -2298,14 +2297,14 @@ namespace Accessory.Programming.Software
                                 {
                                     if (cpItem.type == "TextBox")
                                     {
-                                        tmpVal = ((TextBox)cpItem.control).Text.Replace("0x", "");
-                                        tmpVal = Regex.Replace(tmpVal, @"\s+", "");
-                                        if ((tmpVal.Length > 0) && (tmpVal.Length % 4 != 0))                                            
+                                        hexText = ((TextBox)cpItem.control).Text.Replace("0x", "");
+                                        hexText = Regex.Replace(hexText, @"\s+", "");
+                                        if ((hexText.Length > 0) && (hexText.Length % 4 != 0))                                            
                                         {
                                             CustomMessageBox.Show("Field: " + cpItem.label + " has invalid data!!!", "Test Commander", MessageBoxButton.OK, MessageBoxImage.Error);
                                             return;
                                         }                                        
-                                        value = AccyUtils.HexStringToByteArray(tmpVal);
+                                        value = AccyUtils.HexStringToByteArray(hexText);
                                     }
                                     else
                                     {
@@ -2327,7 +2326,7 @@ namespace Accessory.Programming.Software
                                         Payload = new byte[5];
                                         AccyUtils.writeByte(Payload, 0, 133);
                                         AccyUtils.writeUInt16(Payload, 1, cpItem.index);
-                                        AccyUtils.writeUInt16(Payload, 3, (UInt16)0);
+                                        AccyUtils.writeUInt16(Payload, 3, 0);
                                     }
                                     
                                     cpWriteCmdPacket = new byte[9 + Payload.Length];
@@ -2409,11 +2408,11 @@ namespace Accessory.Programming.Software
                         if (AccyBluetooth.BluetoothIsEnabled())
                         {
                             btDeviceList = AccyBluetooth.DiscoverDevices(true, true, false, false);
-                            List<BluetoothDeviceInfo> tmpDevList = AccyBluetooth.DiscoverDevices(false, false, false, true);
-                            if (tmpDevList.Count > 0)
+                            List<BluetoothDeviceInfo> discoveredDevices = AccyBluetooth.DiscoverDevices(false, false, false, true);
+                            if (discoveredDevices.Count > 0)
                             {
                                 //Merge lists                            
-                                foreach (BluetoothDeviceInfo device in tmpDevList)
+                                foreach (BluetoothDeviceInfo device in discoveredDevices)
                                 {
                                     if (!btDeviceList.Contains(device))
                                     {
@@ -2567,14 +2566,14 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                string toRemove = ((MenuItem)e.Source).Tag.ToString();
+                string deviceName = ((MenuItem)e.Source).Tag.ToString();
                 foreach (TypeNode tn in rootNode.Types)
                 {
                     foreach (GroupNode gn in tn.Groups)
                     {
                         foreach (DeviceNode dn in gn.Devices)
                         {
-                            if (dn.Text.Equals(toRemove))
+                            if (dn.Text.Equals(deviceName))
                             {
                                 upgradeDeviceMain(dn);
                                 return;
@@ -2647,12 +2646,12 @@ namespace Accessory.Programming.Software
 
         private void miUpgradeGroup_Click(object sender, RoutedEventArgs e)
         {
-            string toRemove = ((MenuItem)e.Source).Tag.ToString();
+            string groupName = ((MenuItem)e.Source).Tag.ToString();
             foreach (TypeNode tn in rootNode.Types)
             {
                 foreach (GroupNode gn in tn.Groups)
                 {
-                    if (gn.Text.Equals(toRemove))
+                    if (gn.Text.Equals(groupName))
                     {
                         upgradeGroupMain(gn);
                         return;
@@ -3595,7 +3594,7 @@ namespace Accessory.Programming.Software
                         break;
                     }
                 }
-                cb.SelectionChanged += new SelectionChangedEventHandler(comboxBox_SelectedIndexChanged);
+                cb.SelectionChanged += new SelectionChangedEventHandler(comboBox_SelectionChanged);
                 cpElement.control = cb;
                 if (cpElement.edit)
                     cb.IsEnabled = false;
@@ -3716,7 +3715,7 @@ namespace Accessory.Programming.Software
             }
         }
 
-        private void comboxBox_SelectedIndexChanged(object sender, EventArgs e)
+        private void comboBox_SelectionChanged(object sender, EventArgs e)
         {
             try
             {

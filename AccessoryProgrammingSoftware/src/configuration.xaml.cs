@@ -86,14 +86,14 @@ namespace Accessory.Programming.Software {
 
                     // There are two equal halves: labels go in column 0 and input controls in
                     // column 1.
-                    ColumnDefinition tenColumn = new ColumnDefinition();
-                    tenColumn.Width = new GridLength(0.5, GridUnitType.Star);
+                    ColumnDefinition labelColumn = new ColumnDefinition();
+                    labelColumn.Width = new GridLength(0.5, GridUnitType.Star);
 
-                    ColumnDefinition oneColumn = new ColumnDefinition();
-                    oneColumn.Width = new GridLength(0.5, GridUnitType.Star);
+                    ColumnDefinition controlColumn = new ColumnDefinition();
+                    controlColumn.Width = new GridLength(0.5, GridUnitType.Star);
 
-                    configGrd.ColumnDefinitions.Insert(0, tenColumn);
-                    configGrd.ColumnDefinitions.Insert(1, oneColumn);
+                    configGrd.ColumnDefinitions.Insert(0, labelColumn);
+                    configGrd.ColumnDefinitions.Insert(1, controlColumn);
 
                     RowDefinition gridRow2;
 
