@@ -157,7 +157,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -203,7 +203,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -467,7 +467,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return false;
             }
@@ -729,7 +729,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception e0)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -745,7 +745,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception e0)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             return AccyUtils.ByteArrayToHexString(hash);
         }
@@ -766,7 +766,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -783,7 +783,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -799,7 +799,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -828,7 +828,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -888,7 +888,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -940,7 +940,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1074,7 +1074,7 @@ namespace Accessory.Programming.Software
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                     {
-                        CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                        CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                     }));
                 }
             }
@@ -1095,7 +1095,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1119,7 +1119,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1134,7 +1134,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1149,7 +1149,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1195,7 +1195,7 @@ namespace Accessory.Programming.Software
                 statusBarTimerStop = true;
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return;
             }
@@ -1343,7 +1343,7 @@ namespace Accessory.Programming.Software
                 statusBarTimerStop = true;
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return;
             }
@@ -1368,7 +1368,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
             return null;
@@ -1383,7 +1383,7 @@ namespace Accessory.Programming.Software
             catch (Exception e0)
             {
                 if (!e0.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1401,7 +1401,7 @@ namespace Accessory.Programming.Software
             catch (Exception e0)
             {
                 if (!e0.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1414,7 +1414,7 @@ namespace Accessory.Programming.Software
             catch (Exception e0)
             {
                 if (!e0.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1427,7 +1427,7 @@ namespace Accessory.Programming.Software
             catch (Exception e0)
             {
                 if (!e0.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1440,7 +1440,7 @@ namespace Accessory.Programming.Software
             catch (Exception e0)
             {
                 if (!e0.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1467,7 +1467,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1487,7 +1487,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1520,7 +1520,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1534,7 +1534,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception e0)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1547,7 +1547,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception e0)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1587,7 +1587,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1669,7 +1669,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1696,7 +1696,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1720,7 +1720,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1786,7 +1786,7 @@ namespace Accessory.Programming.Software
                 statusBarTimerStop = true;
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return;
             }
@@ -1853,7 +1853,7 @@ namespace Accessory.Programming.Software
                 statusBarTimerStop = true;
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return;
             }
@@ -1945,7 +1945,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1971,7 +1971,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1998,7 +1998,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2152,7 +2152,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
             finally
@@ -2207,7 +2207,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2362,7 +2362,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
             finally
@@ -2469,7 +2469,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2496,7 +2496,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2515,7 +2515,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return false;
             }
@@ -2557,7 +2557,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2586,7 +2586,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2606,7 +2606,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2634,7 +2634,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2685,7 +2685,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2705,7 +2705,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2755,7 +2755,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2775,7 +2775,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2817,7 +2817,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2837,7 +2837,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2874,7 +2874,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2894,7 +2894,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
             return IntPtr.Zero;
@@ -2939,7 +2939,7 @@ namespace Accessory.Programming.Software
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                     {
-                        CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                        CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                     }));
                 }
             }
@@ -2972,7 +2972,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3109,7 +3109,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3339,7 +3339,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3510,7 +3510,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3539,7 +3539,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3566,7 +3566,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3603,7 +3603,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3626,7 +3626,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3649,7 +3649,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3673,7 +3673,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3695,7 +3695,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3710,7 +3710,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3734,7 +3734,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3758,7 +3758,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3782,7 +3782,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3859,7 +3859,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3881,7 +3881,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception e0)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 return startObject;
             }
         }
@@ -3898,7 +3898,7 @@ namespace Accessory.Programming.Software
                 // catch reports it and nothing is parsed. One with none is parsed as it stands.
                 if (Doc != null && Doc.GetElementsByTagName("EncryptedData").Count > 0)
                     throw;
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -3923,7 +3923,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }

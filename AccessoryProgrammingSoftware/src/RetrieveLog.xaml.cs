@@ -114,7 +114,7 @@ namespace Accessory.Programming.Software
             catch (Exception ex)
             {
                 retrievingLog = false;
-                CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -153,7 +153,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception ex)
             {
-                message = "Error " + 1015 + ": " + ex.Message;
+                message = "Error " + (int)Errors.EXCEPTION + ": " + ex.Message;
             }
             UpdateStatusBar(string.Empty, null);
             this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate

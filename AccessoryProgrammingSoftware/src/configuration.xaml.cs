@@ -135,7 +135,7 @@ namespace Accessory.Programming.Software {
                 // All three handlers in this class report code 1015, so the code alone does not
                 // tell which one failed.
                 this.Dispatcher.Invoke(DispatcherPriority.Background, (Action)(() => {
-                    apsUtils.CustomMessageBox.Show("Error " + 1015 + ": " + er.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    apsUtils.CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + er.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
 			}
 		}
@@ -155,7 +155,7 @@ namespace Accessory.Programming.Software {
                 }                
             } catch (Exception er) {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, (Action)(() => {
-                    apsUtils.CustomMessageBox.Show("Error " + 1015 + ": " + er.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    apsUtils.CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + er.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -179,7 +179,7 @@ namespace Accessory.Programming.Software {
                 }));
             } catch (Exception er) {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, (Action)(() => {
-                    apsUtils.CustomMessageBox.Show("Error " + 1015 + ": " + er.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    apsUtils.CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + er.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
