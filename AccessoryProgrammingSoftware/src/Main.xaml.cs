@@ -231,8 +231,7 @@ namespace Accessory.Programming.Software
                     string xmlTempPath = Path.GetTempPath() + "config_temp.xml";
                     doc.Save(xmlTempPath);
 
-                    XmlTextReader txtReader = null;
-                    txtReader = new XmlTextReader(xmlTempPath);
+                    XmlTextReader txtReader = new XmlTextReader(xmlTempPath);
                     txtReader.WhitespaceHandling = WhitespaceHandling.None;
                     string data = "";
                     int columnNum = 0;
@@ -532,8 +531,7 @@ namespace Accessory.Programming.Software
                             doc.Save(xmlTempPath);
 
                             //Extract info from the xml file and store them
-                            XmlTextReader txtReader = null;
-                            txtReader = new XmlTextReader(xmlTempPath);
+                            XmlTextReader txtReader = new XmlTextReader(xmlTempPath);
                             txtReader.WhitespaceHandling = WhitespaceHandling.None;
                             PackageInfo upak = null;
                             int index = 0;
@@ -2007,9 +2005,7 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                DeviceNode devNode = null;
-
-                devNode = mainTrv.SelectedItem as DeviceNode;
+                DeviceNode devNode = mainTrv.SelectedItem as DeviceNode;
                 apsInfo.product = (byte)devNode.Product.ProductID;
                 /* Check if this device is supported by Accessory Programming Software or not */
                 if (devNode != null && (!configInfo[devNode.Product.ProductID].configuration))
@@ -2595,8 +2591,7 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                DeviceNode dn = null;
-                dn = mainTrv.SelectedItem as DeviceNode;
+                DeviceNode dn = mainTrv.SelectedItem as DeviceNode;
                 if (dn != null)
                 {
                     retrieveLogMain(dn);
@@ -2694,8 +2689,7 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                DeviceNode dn = null;
-                dn = mainTrv.SelectedItem as DeviceNode;
+                DeviceNode dn = mainTrv.SelectedItem as DeviceNode;
                 if (dn != null)
                 {
                     retrieveLogMain(dn);
@@ -2764,8 +2758,7 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                DeviceNode dn = null;
-                dn = mainTrv.SelectedItem as DeviceNode;
+                DeviceNode dn = mainTrv.SelectedItem as DeviceNode;
                 if (dn != null)
                 {
                     retrieveLogMain(dn);
@@ -3144,8 +3137,7 @@ namespace Accessory.Programming.Software
                 string xmlTempPath = Path.GetTempPath() + "resource_temp.xml";
                 doc.Save(xmlTempPath);
 
-                XmlTextReader txtReader = null;
-                txtReader = new XmlTextReader(xmlTempPath);
+                XmlTextReader txtReader = new XmlTextReader(xmlTempPath);
                 txtReader.WhitespaceHandling = WhitespaceHandling.None;
                 string[] sheetInfo = null;
                 int columnNum = 0;

@@ -17,8 +17,7 @@ namespace Accessory.Programming.Software
 
             // Retrieve version of APS, and display it
             Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            string sVersion = string.Empty;
-            sVersion = string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build);
+            string sVersion = string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build);
 
             label2.Content = string.Format("Version: {0}", sVersion);
         }
