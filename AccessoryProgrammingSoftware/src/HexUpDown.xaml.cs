@@ -37,14 +37,14 @@ namespace Accessory.Programming.Software {
             get {
                 // The stored value is clamped again on every read in case the bounds changed after
                 // it was set. A corrected value is written back and raises a notification.
-                decimal s_value = setValue(hexValue);
-                if (s_value != this.hexValue) {
-                    hexValue = s_value;
+                decimal clamped = clampValue(hexValue);
+                if (clamped != this.hexValue) {
+                    hexValue = clamped;
                 }
                 return hexValue;
             }
             set {
-                hexValue = setValue(value);
+                hexValue = clampValue(value);
             }
         }
         private decimal hexValue {
@@ -77,13 +77,13 @@ namespace Accessory.Programming.Software {
         protected System.Globalization.NumberStyles textStyle = System.Globalization.NumberStyles.AllowHexSpecifier;
 
         private void ValueText_LostFocus(object sender, RoutedEventArgs e) {
-            uint parseHexValue = 0;
+            uint parsedValue = 0;
             // Empty or non-hex text becomes 0, which is then clamped to at least Minimum. For
             // example, "1F" gives 31.
-            if (!uint.TryParse(ValueText.Text, textStyle, null, out parseHexValue)) {
-                parseHexValue = 0;
+            if (!uint.TryParse(ValueText.Text, textStyle, null, out parsedValue)) {
+                parsedValue = 0;
             }
-            this.Value = setValue(parseHexValue);
+            this.Value = clampValue(parsedValue);
         }
         private void DownButton_Click(object sender, RoutedEventArgs e) {
             decimal v = this.Value - this.Increment;
@@ -123,7 +123,7 @@ namespace Accessory.Programming.Software {
             }
             return (int)Math.Log10((double)value) + 1;
         }
-        private decimal setValue(decimal value) {
+        private decimal clampValue(decimal value) {
             decimal result = value;
             if (result > Maximum) result = Maximum;
             if (result < Minimum) result = Minimum;
