@@ -41,7 +41,7 @@ namespace Accessory.Programming.Software
             set { _DeviceTypeList = value; }
         }
         private static ObservableCollection<RootNode> _DeviceTypeList = new ObservableCollection<RootNode>();
-        public static Main MainUiThread = null;
+        public static Main MainWindow = null;
         private static BackgroundWorker updateTreeviewWorker = new BackgroundWorker();
         private static BackgroundWorker disableControlsWorker = new BackgroundWorker();
         private static BackgroundWorker enableControlsWorker = new BackgroundWorker();
@@ -150,7 +150,7 @@ namespace Accessory.Programming.Software
                 ConfigList.Add(configNode);
                 CreateConfigHelpPopup();
 
-                MainUiThread = this;
+                MainWindow = this;
                 UpdateTreeView();
             }
             catch (Exception e0)
