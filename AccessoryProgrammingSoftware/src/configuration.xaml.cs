@@ -64,13 +64,13 @@ namespace Accessory.Programming.Software {
 				Cleanup();
 
 				if(groupNode != null) {
-                    ColumnDefinition gridCol1 = new ColumnDefinition();
-                    gridCol1.Width = new GridLength(1.0, GridUnitType.Star);
-                    configGrd.ColumnDefinitions.Insert(0, gridCol1);
+                    ColumnDefinition pictureColumn = new ColumnDefinition();
+                    pictureColumn.Width = new GridLength(1.0, GridUnitType.Star);
+                    configGrd.ColumnDefinitions.Insert(0, pictureColumn);
 
-                    RowDefinition gridRow1 = new RowDefinition();
-                    gridRow1.Height = new GridLength(1.0, GridUnitType.Star);
-                    configGrd.RowDefinitions.Insert(0, gridRow1);
+                    RowDefinition pictureRow = new RowDefinition();
+                    pictureRow.Height = new GridLength(1.0, GridUnitType.Star);
+                    configGrd.RowDefinitions.Insert(0, pictureRow);
 
                     // The picture is picked by product number, for example ProductID 12 gives
                     // "/Images/Accy12.png".
@@ -95,12 +95,12 @@ namespace Accessory.Programming.Software {
                     configGrd.ColumnDefinitions.Insert(0, labelColumn);
                     configGrd.ColumnDefinitions.Insert(1, controlColumn);
 
-                    RowDefinition gridRow2;
+                    RowDefinition settingRow;
 
                     // Row 0 is a fixed 20-pixel spacer, so setting rows start at index 1.
-                    RowDefinition gridRow1 = new RowDefinition();
-                    gridRow1.Height = new GridLength(20.0);
-                    configGrd.RowDefinitions.Insert(0, gridRow1);
+                    RowDefinition spacerRow = new RowDefinition();
+                    spacerRow.Height = new GridLength(20.0);
+                    configGrd.RowDefinitions.Insert(0, spacerRow);
 
                     int i = 1;
                     // An element gets a row only if it belongs to this device's Text, has show
@@ -109,9 +109,9 @@ namespace Accessory.Programming.Software {
                     foreach (KeyValuePair<string, accycp.Element> el in Main.codeplug.cpDict) {
                         if (deviceNode != null && el.Value.component == deviceNode.Text && el.Value.show && Main.apsInfo.product == el.Value.product) {
 
-                            gridRow2 = new RowDefinition();
-                            gridRow2.Height = new GridLength(35.0);
-                            configGrd.RowDefinitions.Insert(i, gridRow2);
+                            settingRow = new RowDefinition();
+                            settingRow.Height = new GridLength(35.0);
+                            configGrd.RowDefinitions.Insert(i, settingRow);
 
                             Grid.SetRow((UIElement)el.Value.controlLbl, i);
                             Grid.SetColumn((UIElement)el.Value.controlLbl, 0);
