@@ -2052,7 +2052,7 @@ namespace Accessory.Programming.Software
                                 //Wait until received the cp
                                 for (int i = 0; i < 50; i++)
                                 {
-                                    System.Threading.Thread.Sleep(100);
+                                    System.Threading.Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                     if (apsInfo.cpRead)
                                         break;
                                 }
@@ -2077,14 +2077,14 @@ namespace Accessory.Programming.Software
                                         currentDevice.writeData(cpReadCmdPacket);
 
                                         //Wait until received the cp
-                                        Thread.Sleep(100);
+                                        Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                     }
                                 }                                
 
                                 //Wait until received all codeplug
                                 for (int i = 0; i < 50; i++)
                                 {
-                                    System.Threading.Thread.Sleep(100);
+                                    System.Threading.Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                     if (apsInfo.cpRead)
                                         break;
                                 }                                
@@ -2382,7 +2382,7 @@ namespace Accessory.Programming.Software
             AccyUtils.WriteAtmelCodeplug(currentDevice, acmpReq);
             for (int i = 0; i < 50; i++)
             {
-                System.Threading.Thread.Sleep(100);
+                System.Threading.Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                 if (apsInfo.cpWrite)
                     break;
             }
@@ -3441,7 +3441,7 @@ namespace Accessory.Programming.Software
                                     currentDevice.writeData(modelCmdPacket);
                                     for (int i = 0; i < 50; i++)
                                     {
-                                        Thread.Sleep(100);
+                                        Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                         if (rt_model != 0xFF)
                                             break;
                                     }
