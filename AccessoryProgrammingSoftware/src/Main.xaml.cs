@@ -233,7 +233,7 @@ namespace Accessory.Programming.Software
 
                     XmlTextReader txtReader = new XmlTextReader(xmlTempPath);
                     txtReader.WhitespaceHandling = WhitespaceHandling.None;
-                    string data = "";
+                    string rowName = "";
                     int columnNum = 0;
                     byte productID = 0;
                     
@@ -271,11 +271,11 @@ namespace Accessory.Programming.Software
                                                     switch (columnNum)
                                                     {
                                                         case (int)ConfigIndex.ProductName:
-                                                            data = txtReader.Value.Trim();
+                                                            rowName = txtReader.Value.Trim();
                                                             break;
                                                         case (int)ConfigIndex.ProductID:
                                                             //maximum number of products
-                                                            if (data == "MAX_PRODUCTS")
+                                                            if (rowName == "MAX_PRODUCTS")
                                                             {
                                                                 //get maximum number of products
                                                                 MAX_PRODUCTS = Int32.Parse(txtReader.Value, System.Globalization.NumberStyles.Integer);
@@ -290,7 +290,7 @@ namespace Accessory.Programming.Software
                                                             else //the rest of config file
                                                             {
                                                                 productID = Byte.Parse(txtReader.Value, System.Globalization.NumberStyles.Integer);
-                                                                configInfo[productID].productName = data;
+                                                                configInfo[productID].productName = rowName;
                                                             }
                                                             break;
                                                         case (int)ConfigIndex.MemorySize:
