@@ -41,7 +41,7 @@ namespace Accessory.Programming.Software
             set { _DeviceTypeList = value; }
         }
         private static ObservableCollection<RootNode> _DeviceTypeList = new ObservableCollection<RootNode>();
-        public static Main MainUiThread = null;
+        public static Main MainWindow = null;
         private static BackgroundWorker updateTreeviewWorker = new BackgroundWorker();
         private static BackgroundWorker disableControlsWorker = new BackgroundWorker();
         private static BackgroundWorker enableControlsWorker = new BackgroundWorker();
@@ -110,7 +110,6 @@ namespace Accessory.Programming.Software
                     {
                         if (process.Id != current.Id)
                         {
-                            IntPtr hWnd = process.MainWindowHandle;
                             AccyUtils.ShowWindowAsync(process.MainWindowHandle, AccyUtils.WinWindowsShow.RESTORE);
                             AccyUtils.SetForegroundWindow(process.MainWindowHandle);
                             break;
@@ -151,14 +150,14 @@ namespace Accessory.Programming.Software
                 ConfigList.Add(configNode);
                 CreateConfigHelpPopup();
 
-                MainUiThread = this;
+                MainWindow = this;
                 UpdateTreeView();
             }
             catch (Exception e0)
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -204,7 +203,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -232,10 +231,9 @@ namespace Accessory.Programming.Software
                     string xmlTempPath = Path.GetTempPath() + "config_temp.xml";
                     doc.Save(xmlTempPath);
 
-                    XmlTextReader txtReader = null;
-                    txtReader = new XmlTextReader(xmlTempPath);
+                    XmlTextReader txtReader = new XmlTextReader(xmlTempPath);
                     txtReader.WhitespaceHandling = WhitespaceHandling.None;
-                    string data = "";
+                    string rowName = "";
                     int columnNum = 0;
                     byte productID = 0;
                     
@@ -272,43 +270,43 @@ namespace Accessory.Programming.Software
                                                 {
                                                     switch (columnNum)
                                                     {
-                                                        case 1:
-                                                            data = txtReader.Value.Trim();
+                                                        case (int)ConfigIndex.ProductName:
+                                                            rowName = txtReader.Value.Trim();
                                                             break;
-                                                        case 2:
+                                                        case (int)ConfigIndex.ProductID:
                                                             //maximum number of products
-                                                            if (data == "MAX_PRODUCTS")
+                                                            if (rowName == "MAX_PRODUCTS")
                                                             {
                                                                 //get maximum number of products
                                                                 MAX_PRODUCTS = Int32.Parse(txtReader.Value, System.Globalization.NumberStyles.Integer);
 
                                                                 //create number of elements in list
                                                                 configInfo = new ProductInfo[MAX_PRODUCTS];
-                                                                for (int i1 = 0; i1 < MAX_PRODUCTS; i1++)
+                                                                for (int i = 0; i < MAX_PRODUCTS; i++)
                                                                 {
-                                                                    configInfo[i1] = new ProductInfo();
+                                                                    configInfo[i] = new ProductInfo();
                                                                 }
                                                             }
                                                             else //the rest of config file
                                                             {
                                                                 productID = Byte.Parse(txtReader.Value, System.Globalization.NumberStyles.Integer);
-                                                                configInfo[productID].productName = data;
+                                                                configInfo[productID].productName = rowName;
                                                             }
                                                             break;
-                                                        case 3:
+                                                        case (int)ConfigIndex.MemorySize:
                                                             configInfo[productID].memSize = txtReader.Value;
                                                             break;
-                                                        case 4:
-                                                            string[] flashInfo = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                                                            foreach (string str in flashInfo)
+                                                        case (int)ConfigIndex.USBID:
+                                                            string[] usbIds = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                                            foreach (string usbId in usbIds)
                                                             {
-                                                                if (!supDevicesDict.ContainsKey(str))
+                                                                if (!supDevicesDict.ContainsKey(usbId))
                                                                 {
-                                                                    supDevicesDict.Add(str, productID);
+                                                                    supDevicesDict.Add(usbId, productID);
                                                                 }
                                                             }
                                                             break;
-                                                        case 5:
+                                                        case (int)ConfigIndex.Atmel:
                                                             string[] atmelInfo = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             if (atmelInfo[0] == "N")
                                                             {
@@ -328,7 +326,7 @@ namespace Accessory.Programming.Software
                                                                 configInfo[productID].atmelUpgradeTime = Int32.Parse(atmelInfo[3]);
                                                             }
                                                             break;
-                                                        case 6:
+                                                        case (int)ConfigIndex.CSR:
                                                             string[] csrInfo = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             if (csrInfo[0] == "N")
                                                             {
@@ -344,7 +342,7 @@ namespace Accessory.Programming.Software
                                                                 configInfo[productID].csrUpgradeTime = Int32.Parse(csrInfo[2]);
                                                             }
                                                             break;
-                                                        case 7:
+                                                        case (int)ConfigIndex.DSP:
                                                             string[] dspInfo = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             if (dspInfo[0] == "N")
                                                             {
@@ -356,7 +354,7 @@ namespace Accessory.Programming.Software
                                                                 configInfo[productID].dspUpgradeTime = Int32.Parse(dspInfo[1]);
                                                             }
                                                             break;
-                                                        case 8:
+                                                        case (int)ConfigIndex.NXP_KU84:
                                                             string[] nxpku84Info = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             if (nxpku84Info[0] == "Y")
                                                             {
@@ -368,67 +366,67 @@ namespace Accessory.Programming.Software
                                                                 configInfo[productID].nxpku84 = false;
                                                             }
                                                             break;
-                                                        case 9:
+                                                        case (int)ConfigIndex.SendFactoryTest:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].sendFactoryTest = true;
                                                             else
                                                                 configInfo[productID].sendFactoryTest = false;
                                                             break;
-                                                        case 10:
+                                                        case (int)ConfigIndex.LEDs:
                                                             configInfo[productID].leds = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             break;
-                                                        case 11:
+                                                        case (int)ConfigIndex.LogSize:
                                                             configInfo[productID].logSize = Int16.Parse(txtReader.Value, System.Globalization.NumberStyles.Integer);
                                                             break;
-                                                        case 12:
+                                                        case (int)ConfigIndex.MultipleVersions:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].multipleVersions = true;
                                                             else
                                                                 configInfo[productID].multipleVersions = false;
                                                             break;
-                                                        case 13:
+                                                        case (int)ConfigIndex.VoicePrompts:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].voicePrompts = true;
                                                             else
                                                                 configInfo[productID].voicePrompts = false;
                                                             break;
-                                                        case 14:
+                                                        case (int)ConfigIndex.Upgrade:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].upgrade = true;
                                                             else
                                                                 configInfo[productID].upgrade = false;
                                                             break;
-                                                        case 15:
+                                                        case (int)ConfigIndex.RetrieveLog:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].retrieveLog = true;
                                                             else
                                                                 configInfo[productID].retrieveLog = false;
                                                             break;
-                                                        case 16:
+                                                        case (int)ConfigIndex.Configuration:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].configuration = true;
                                                             else
                                                                 configInfo[productID].configuration = false;
                                                             break;
-                                                        case 17:
+                                                        case (int)ConfigIndex.Audio:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].audio = true;
                                                             else
                                                                 configInfo[productID].audio = false;
                                                             break;
-                                                        case 18:
+                                                        case (int)ConfigIndex.CSCommand:
                                                             configInfo[productID].csCommand = txtReader.Value;
                                                             break;
-                                                        case 19:
+                                                        case (int)ConfigIndex.Components:
                                                             configInfo[productID].cpComponents = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                             break;
-                                                        case 20:
+                                                        case (int)ConfigIndex.HwRev:
                                                             if (txtReader.Value.Trim().ToUpper() == "Y")
                                                                 configInfo[productID].hwRev = true;
                                                             else
                                                                 configInfo[productID].hwRev = false;
                                                             break;
-                                                        case 21:
+                                                        case (int)ConfigIndex.AcmpVer:
                                                             if (Byte.Parse(txtReader.Value.Trim()) == 0)
                                                                 configInfo[productID].acmpVer = 0;
                                                             else
@@ -468,7 +466,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return false;
             }
@@ -533,8 +531,7 @@ namespace Accessory.Programming.Software
                             doc.Save(xmlTempPath);
 
                             //Extract info from the xml file and store them
-                            XmlTextReader txtReader = null;
-                            txtReader = new XmlTextReader(xmlTempPath);
+                            XmlTextReader txtReader = new XmlTextReader(xmlTempPath);
                             txtReader.WhitespaceHandling = WhitespaceHandling.None;
                             PackageInfo upak = null;
                             int index = 0;
@@ -610,10 +607,10 @@ namespace Accessory.Programming.Software
                                             //FW checksum                                        
                                             if (txtReader.GetAttribute("fwCS") != null)
                                             {
-                                                string[] tmp = txtReader.GetAttribute("fwCS").Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                                                for (int x = 0; x < tmp.Length; x++)
+                                                string[] fwChecksums = txtReader.GetAttribute("fwCS").Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                                for (int x = 0; x < fwChecksums.Length; x++)
                                                 {
-                                                    upak.atmelInfo[index].atmelFWChecksum.Add(tmp[x].Trim());
+                                                    upak.atmelInfo[index].atmelFWChecksum.Add(fwChecksums[x].Trim());
                                                 }
                                             }
                                             //Firmware file
@@ -730,25 +727,25 @@ namespace Accessory.Programming.Software
             }
             catch (Exception e0)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
         public static string RetrieveMD5HashFromFile(string fileName)
         {
-            byte[] retVal = null;
+            byte[] hash = null;
             try
             {
                 FileStream file = new FileStream(fileName, FileMode.Open);
                 MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                retVal = md5.ComputeHash(file);
+                hash = md5.ComputeHash(file);
                 file.Close();
             }
             catch (Exception e0)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
-            return AccyUtils.ByteArrayToHexString(retVal);
+            return AccyUtils.ByteArrayToHexString(hash);
         }
 
         private void CloseTab(object source, RoutedEventArgs args)
@@ -767,7 +764,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -784,7 +781,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -800,7 +797,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -829,7 +826,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -889,7 +886,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -941,7 +938,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -961,7 +958,7 @@ namespace Accessory.Programming.Software
                 {
                     if (AccyUtils.IsDeviceInAtmelDFUMode())
                     {
-                        AccyUtils.ResetAtmel(15000);
+                        AccyUtils.ResetAtmel(AppConstants.ATMEL_RESET_TIMEOUT);
                     }
                     DeviceTypeList.Clear();
 
@@ -988,7 +985,7 @@ namespace Accessory.Programming.Software
                         {
                             currentDevice = new rs232Device((SerialDataReceivedEventHandler)null);
                             currentDevice.deviceConfig.PortName = portName;
-                            if ((currentDevice != null) && AccyUtils.ConnectRS232(ref currentDevice, portName, 115200, 8, Parity.None, StopBits.One))
+                            if ((currentDevice != null) && AccyUtils.ConnectRS232(ref currentDevice, portName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                             {
                                 AccyUtils.EnterAtmelTestMode(currentDevice);
                                 AccyUtils.DisconnectRS232(ref currentDevice);
@@ -1075,7 +1072,7 @@ namespace Accessory.Programming.Software
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                     {
-                        CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                        CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                     }));
                 }
             }
@@ -1096,7 +1093,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1120,7 +1117,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1135,7 +1132,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1150,7 +1147,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1171,7 +1168,7 @@ namespace Accessory.Programming.Software
                     EnableControls();
                     return;
                 }
-                if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, 115200, 8, Parity.None, StopBits.One))
+                if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                 {
                     if (configInfo[devNode.Product.ProductID].sendFactoryTest)
                     {
@@ -1196,7 +1193,7 @@ namespace Accessory.Programming.Software
                 statusBarTimerStop = true;
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return;
             }
@@ -1212,7 +1209,7 @@ namespace Accessory.Programming.Software
             try
             {
                 DeviceNode devNode = (DeviceNode)e.Argument;
-                if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, 115200, 8, Parity.None, StopBits.One))
+                if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                 {
                     currentDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
 
@@ -1301,7 +1298,7 @@ namespace Accessory.Programming.Software
                         }
                         else
                         {
-                            languages = AccyUtils.GetLanguageInfo(currentDevice, AppConstants.DEFAULT_INSTALL_DIR, 10 * 1000, AppConstants.VP_LANGUAGES_DICT);
+                            languages = AccyUtils.GetLanguageInfo(currentDevice, AppConstants.DEFAULT_INSTALL_DIR, AppConstants.DUMP_PSKEY_TIMEOUT, AppConstants.VP_LANGUAGES_DICT);
                             Thread.Sleep(1000);
                             if ((languages != null) && (languages.Count > 0))
                             {
@@ -1314,7 +1311,7 @@ namespace Accessory.Programming.Software
                                 }
                                 version += ")";
                             }
-                            AccyUtils.ExitCSRMode(AppConstants.DEFAULT_INSTALL_DIR, 10 * 1000);
+                            AccyUtils.ExitCSRMode(AppConstants.DEFAULT_INSTALL_DIR, AppConstants.CSR_EXIT_TIMEOUT);
                         }
                     }
 
@@ -1344,7 +1341,7 @@ namespace Accessory.Programming.Software
                 statusBarTimerStop = true;
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return;
             }
@@ -1369,7 +1366,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
             return null;
@@ -1384,7 +1381,7 @@ namespace Accessory.Programming.Software
             catch (Exception e0)
             {
                 if (!e0.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1402,7 +1399,7 @@ namespace Accessory.Programming.Software
             catch (Exception e0)
             {
                 if (!e0.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1415,7 +1412,7 @@ namespace Accessory.Programming.Software
             catch (Exception e0)
             {
                 if (!e0.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1428,7 +1425,7 @@ namespace Accessory.Programming.Software
             catch (Exception e0)
             {
                 if (!e0.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1441,7 +1438,7 @@ namespace Accessory.Programming.Software
             catch (Exception e0)
             {
                 if (!e0.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1468,7 +1465,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1488,7 +1485,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1521,7 +1518,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1535,7 +1532,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception e0)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1548,7 +1545,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception e0)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1588,7 +1585,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1606,7 +1603,7 @@ namespace Accessory.Programming.Software
                             //Read version                            
                             storeVersionInfo(devList);
                             //Verify version    
-                            if (!verifyHarewareRevision(devList))
+                            if (!verifyHardwareRevision(devList))
                             {
                                 UpdateStatusBar(String.Empty, null);
 
@@ -1670,7 +1667,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1697,7 +1694,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1721,7 +1718,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1735,7 +1732,7 @@ namespace Accessory.Programming.Software
                 {
                     foreach (DeviceNode dn in devList)
                     {
-                        if (AccyUtils.ConnectRS232(ref currentDevice, dn.PortName, 115200, 8, Parity.None, StopBits.One))
+                        if (AccyUtils.ConnectRS232(ref currentDevice, dn.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                         {
                             currentDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
 
@@ -1787,7 +1784,7 @@ namespace Accessory.Programming.Software
                 statusBarTimerStop = true;
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return;
             }
@@ -1804,7 +1801,7 @@ namespace Accessory.Programming.Software
                 UpdateStatusBar("PLEASE WAIT ...", Brushes.Green);
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, 115200, 8, Parity.None, StopBits.One))
+                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                     {
                         if (configInfo[devNode.Product.ProductID].csrManualReset)
                         {
@@ -1831,10 +1828,10 @@ namespace Accessory.Programming.Software
                             /*****************************Reset Host Interface to UART***********************/
                             if (timerCount < 20000)
                             {
-                                AccyUtils.SetHostInterfaceToUart(currentDevice, AppConstants.DEFAULT_INSTALL_DIR, 10 * 1000);
+                                AccyUtils.SetHostInterfaceToUart(currentDevice, AppConstants.DEFAULT_INSTALL_DIR, AppConstants.MERGE_PSKEY_TIMEOUT);
                                 Thread.Sleep(1000);
                                 /*************************Exit CSR RWCP mode*************************************/
-                                AccyUtils.ExitCSRMode(AppConstants.DEFAULT_INSTALL_DIR, 10 * 1000);
+                                AccyUtils.ExitCSRMode(AppConstants.DEFAULT_INSTALL_DIR, AppConstants.CSR_EXIT_TIMEOUT);
                             }
 
                             statusBarTimerStop = true;
@@ -1854,7 +1851,7 @@ namespace Accessory.Programming.Software
                 statusBarTimerStop = true;
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return;
             }
@@ -1875,7 +1872,7 @@ namespace Accessory.Programming.Software
             return String.Empty;
         }
 
-        private bool verifyHarewareRevision(List<DeviceNode> devList)
+        private bool verifyHardwareRevision(List<DeviceNode> devList)
         {
             try
             {
@@ -1946,7 +1943,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1972,7 +1969,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -1999,7 +1996,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2008,9 +2005,7 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                DeviceNode devNode = null;
-
-                devNode = mainTrv.SelectedItem as DeviceNode;
+                DeviceNode devNode = mainTrv.SelectedItem as DeviceNode;
                 apsInfo.product = (byte)devNode.Product.ProductID;
                 /* Check if this device is supported by Accessory Programming Software or not */
                 if (devNode != null && (!configInfo[devNode.Product.ProductID].configuration))
@@ -2021,7 +2016,7 @@ namespace Accessory.Programming.Software
 
                 if (devNode != null)
                 {
-                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, 115200, 8, Parity.None, StopBits.One))
+                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                     {
                         currentDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
                        
@@ -2057,7 +2052,7 @@ namespace Accessory.Programming.Software
                                 //Wait until received the cp
                                 for (int i = 0; i < 50; i++)
                                 {
-                                    System.Threading.Thread.Sleep(100);
+                                    System.Threading.Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                     if (apsInfo.cpRead)
                                         break;
                                 }
@@ -2082,14 +2077,14 @@ namespace Accessory.Programming.Software
                                         currentDevice.writeData(cpReadCmdPacket);
 
                                         //Wait until received the cp
-                                        Thread.Sleep(100);
+                                        Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                     }
                                 }                                
 
                                 //Wait until received all codeplug
                                 for (int i = 0; i < 50; i++)
                                 {
-                                    System.Threading.Thread.Sleep(100);
+                                    System.Threading.Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                     if (apsInfo.cpRead)
                                         break;
                                 }                                
@@ -2153,7 +2148,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
             finally
@@ -2208,7 +2203,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2262,7 +2257,7 @@ namespace Accessory.Programming.Software
 
                 if (devNode != null)
                 {
-                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, 115200, 8, Parity.None, StopBits.One))
+                    if (AccyUtils.ConnectRS232(ref currentDevice, devNode.PortName, AppConstants.BAUD_RATE, AppConstants.DATA_BITS, AppConstants.PARITY, AppConstants.STOP_BITS))
                     {
                         currentDevice.dataReceivedEvent += new SerialDataReceivedEventHandler(ReadUSBData);
                         //Construct ACMP command
@@ -2290,7 +2285,7 @@ namespace Accessory.Programming.Software
                         else
                         {
                             byte[] value = null;
-                            string tmpVal = String.Empty;
+                            string hexText = String.Empty;
                             foreach (KeyValuePair<String, accycp.Element> item in codeplug.cpDict)
                             {                                
                                 accycp.Element cpItem = item.Value;
@@ -2298,14 +2293,14 @@ namespace Accessory.Programming.Software
                                 {
                                     if (cpItem.type == "TextBox")
                                     {
-                                        tmpVal = ((TextBox)cpItem.control).Text.Replace("0x", "");
-                                        tmpVal = Regex.Replace(tmpVal, @"\s+", "");
-                                        if ((tmpVal.Length > 0) && (tmpVal.Length % 4 != 0))                                            
+                                        hexText = ((TextBox)cpItem.control).Text.Replace("0x", "");
+                                        hexText = Regex.Replace(hexText, @"\s+", "");
+                                        if ((hexText.Length > 0) && (hexText.Length % 4 != 0))                                            
                                         {
                                             CustomMessageBox.Show("Field: " + cpItem.label + " has invalid data!!!", "Test Commander", MessageBoxButton.OK, MessageBoxImage.Error);
                                             return;
                                         }                                        
-                                        value = AccyUtils.HexStringToByteArray(tmpVal);
+                                        value = AccyUtils.HexStringToByteArray(hexText);
                                     }
                                     else
                                     {
@@ -2327,7 +2322,7 @@ namespace Accessory.Programming.Software
                                         Payload = new byte[5];
                                         AccyUtils.writeByte(Payload, 0, 133);
                                         AccyUtils.writeUInt16(Payload, 1, cpItem.index);
-                                        AccyUtils.writeUInt16(Payload, 3, (UInt16)0);
+                                        AccyUtils.writeUInt16(Payload, 3, 0);
                                     }
                                     
                                     cpWriteCmdPacket = new byte[9 + Payload.Length];
@@ -2363,7 +2358,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
             finally
@@ -2387,7 +2382,7 @@ namespace Accessory.Programming.Software
             AccyUtils.WriteAtmelCodeplug(currentDevice, acmpReq);
             for (int i = 0; i < 50; i++)
             {
-                System.Threading.Thread.Sleep(100);
+                System.Threading.Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                 if (apsInfo.cpWrite)
                     break;
             }
@@ -2409,11 +2404,11 @@ namespace Accessory.Programming.Software
                         if (AccyBluetooth.BluetoothIsEnabled())
                         {
                             btDeviceList = AccyBluetooth.DiscoverDevices(true, true, false, false);
-                            List<BluetoothDeviceInfo> tmpDevList = AccyBluetooth.DiscoverDevices(false, false, false, true);
-                            if (tmpDevList.Count > 0)
+                            List<BluetoothDeviceInfo> discoveredDevices = AccyBluetooth.DiscoverDevices(false, false, false, true);
+                            if (discoveredDevices.Count > 0)
                             {
                                 //Merge lists                            
-                                foreach (BluetoothDeviceInfo device in tmpDevList)
+                                foreach (BluetoothDeviceInfo device in discoveredDevices)
                                 {
                                     if (!btDeviceList.Contains(device))
                                     {
@@ -2470,7 +2465,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2497,7 +2492,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2516,7 +2511,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
                 return false;
             }
@@ -2558,7 +2553,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2567,14 +2562,14 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                string toRemove = ((MenuItem)e.Source).Tag.ToString();
+                string deviceName = ((MenuItem)e.Source).Tag.ToString();
                 foreach (TypeNode tn in rootNode.Types)
                 {
                     foreach (GroupNode gn in tn.Groups)
                     {
                         foreach (DeviceNode dn in gn.Devices)
                         {
-                            if (dn.Text.Equals(toRemove))
+                            if (dn.Text.Equals(deviceName))
                             {
                                 upgradeDeviceMain(dn);
                                 return;
@@ -2587,7 +2582,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2596,8 +2591,7 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                DeviceNode dn = null;
-                dn = mainTrv.SelectedItem as DeviceNode;
+                DeviceNode dn = mainTrv.SelectedItem as DeviceNode;
                 if (dn != null)
                 {
                     retrieveLogMain(dn);
@@ -2607,7 +2601,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2635,7 +2629,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2647,12 +2641,12 @@ namespace Accessory.Programming.Software
 
         private void miUpgradeGroup_Click(object sender, RoutedEventArgs e)
         {
-            string toRemove = ((MenuItem)e.Source).Tag.ToString();
+            string groupName = ((MenuItem)e.Source).Tag.ToString();
             foreach (TypeNode tn in rootNode.Types)
             {
                 foreach (GroupNode gn in tn.Groups)
                 {
-                    if (gn.Text.Equals(toRemove))
+                    if (gn.Text.Equals(groupName))
                     {
                         upgradeGroupMain(gn);
                         return;
@@ -2686,7 +2680,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2695,8 +2689,7 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                DeviceNode dn = null;
-                dn = mainTrv.SelectedItem as DeviceNode;
+                DeviceNode dn = mainTrv.SelectedItem as DeviceNode;
                 if (dn != null)
                 {
                     retrieveLogMain(dn);
@@ -2706,7 +2699,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2756,7 +2749,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2765,8 +2758,7 @@ namespace Accessory.Programming.Software
         {
             try
             {
-                DeviceNode dn = null;
-                dn = mainTrv.SelectedItem as DeviceNode;
+                DeviceNode dn = mainTrv.SelectedItem as DeviceNode;
                 if (dn != null)
                 {
                     retrieveLogMain(dn);
@@ -2776,7 +2768,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2818,7 +2810,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2838,7 +2830,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2875,7 +2867,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -2895,7 +2887,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
             return IntPtr.Zero;
@@ -2940,7 +2932,7 @@ namespace Accessory.Programming.Software
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                     {
-                        CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                        CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                     }));
                 }
             }
@@ -2973,7 +2965,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3110,7 +3102,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3145,8 +3137,7 @@ namespace Accessory.Programming.Software
                 string xmlTempPath = Path.GetTempPath() + "resource_temp.xml";
                 doc.Save(xmlTempPath);
 
-                XmlTextReader txtReader = null;
-                txtReader = new XmlTextReader(xmlTempPath);
+                XmlTextReader txtReader = new XmlTextReader(xmlTempPath);
                 txtReader.WhitespaceHandling = WhitespaceHandling.None;
                 string[] sheetInfo = null;
                 int columnNum = 0;
@@ -3189,34 +3180,34 @@ namespace Accessory.Programming.Software
                                         {
                                             switch (columnNum)
                                             {
-                                                case 1:
+                                                case (int)ConfigProperty.Index:
                                                     cpElement.index = Convert.ToUInt16(txtReader.Value);
                                                     break;
-                                                case 2:
+                                                case (int)ConfigProperty.Tag:
                                                     cpElement.tag = txtReader.Value.Trim();
                                                     break;
-                                                case 3:
+                                                case (int)ConfigProperty.Type:
                                                     cpElement.type = txtReader.Value.Trim();
                                                     break;
-                                                case 4:
+                                                case (int)ConfigProperty.Size:
                                                     string[] sizeInfo = txtReader.Value.Trim().Split("[]".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                     cpElement.size = Convert.ToByte(sizeInfo[0]);
                                                     if (sizeInfo.Length > 1)
                                                         cpElement.sizeArrLength = Convert.ToByte(sizeInfo[1]);
                                                     break;
-                                                case 5:
+                                                case (int)ConfigProperty.Q_Format:
                                                     cpElement.q_format = Convert.ToByte(txtReader.Value);
                                                     break;
-                                                case 6:
+                                                case (int)ConfigProperty.Label:
                                                     cpElement.label = txtReader.Value.Trim();
                                                     break;
-                                                case 7:
+                                                case (int)ConfigProperty.Datatype:
                                                     cpElement.datatype = txtReader.Value.Trim();
                                                     break;
-                                                case 8:
+                                                case (int)ConfigProperty.Items:
                                                     cpElement.items = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                     break;
-                                                case 9:
+                                                case (int)ConfigProperty.ItemValues:
                                                     string[] itemValues = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                     decimal[] values = new decimal[itemValues.Length];
                                                     for (int i = 0; i < values.Length; i++)
@@ -3228,22 +3219,22 @@ namespace Accessory.Programming.Software
                                                     }
                                                     cpElement.itemValues = values;
                                                     break;
-                                                case 10:
+                                                case (int)ConfigProperty.Minimum:
                                                     if (cpElement.datatype == "Hexadecimal")
                                                         cpElement.minimum = UInt32.Parse(txtReader.Value, System.Globalization.NumberStyles.AllowHexSpecifier);
                                                     else
                                                         cpElement.minimum = Convert.ToUInt32(txtReader.Value);
                                                     break;
-                                                case 11:
+                                                case (int)ConfigProperty.Maximum:
                                                     if (cpElement.datatype == "Hexadecimal")
                                                         cpElement.maximum = UInt32.Parse(txtReader.Value, System.Globalization.NumberStyles.AllowHexSpecifier);
                                                     else
                                                         cpElement.maximum = Convert.ToUInt32(txtReader.Value);
                                                     break;
-                                                case 12:
+                                                case (int)ConfigProperty.Step:
                                                     cpElement.step = Convert.ToUInt32(txtReader.Value);
                                                     break;
-                                                case 13:
+                                                case (int)ConfigProperty.Default:
                                                     string[] defaultValues = txtReader.Value.Trim().Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                     cpElement.defaultValue = new decimal[defaultValues.Length];
                                                     cpElement.value = new decimal[defaultValues.Length];
@@ -3256,27 +3247,27 @@ namespace Accessory.Programming.Software
                                                         cpElement.value[i] = cpElement.defaultValue[i];
                                                     }
                                                     break;
-                                                case 14:
+                                                case (int)ConfigProperty.Component:
                                                     cpElement.component = txtReader.Value.Trim();
                                                     break;
-                                                case 15:
+                                                case (int)ConfigProperty.Edit:
                                                     if (Convert.ToByte(txtReader.Value) == 0)
                                                         cpElement.edit = false;
                                                     else
                                                         cpElement.edit = true;
                                                     break;
-                                                case 16:
+                                                case (int)ConfigProperty.Show:
                                                     if (Convert.ToByte(txtReader.Value) == 0)
                                                         cpElement.show = false;
                                                     else
                                                         cpElement.show = true;
                                                     break;
-                                                case 17:
+                                                case (int)ConfigProperty.Description:
                                                     cpElement.description = txtReader.Value.Trim();
                                                     if (cpElement.description == "N/A")
                                                         cpElement.description = String.Empty;
                                                     break;
-                                                case 18:
+                                                case (int)ConfigProperty.Dialog:
                                                     cpElement.dialog = txtReader.Value.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                                     break;
                                                 default:
@@ -3340,7 +3331,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3450,7 +3441,7 @@ namespace Accessory.Programming.Software
                                     currentDevice.writeData(modelCmdPacket);
                                     for (int i = 0; i < 50; i++)
                                     {
-                                        Thread.Sleep(100);
+                                        Thread.Sleep(AppConstants.TENTH_OF_A_SECOND);
                                         if (rt_model != 0xFF)
                                             break;
                                     }
@@ -3511,7 +3502,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3540,7 +3531,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3567,7 +3558,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3595,7 +3586,7 @@ namespace Accessory.Programming.Software
                         break;
                     }
                 }
-                cb.SelectionChanged += new SelectionChangedEventHandler(comboxBox_SelectedIndexChanged);
+                cb.SelectionChanged += new SelectionChangedEventHandler(comboBox_SelectionChanged);
                 cpElement.control = cb;
                 if (cpElement.edit)
                     cb.IsEnabled = false;
@@ -3604,7 +3595,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3627,7 +3618,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3650,7 +3641,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3674,7 +3665,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3696,7 +3687,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3711,12 +3702,12 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
 
-        private void comboxBox_SelectedIndexChanged(object sender, EventArgs e)
+        private void comboBox_SelectionChanged(object sender, EventArgs e)
         {
             try
             {
@@ -3735,7 +3726,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3759,7 +3750,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3783,7 +3774,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3860,7 +3851,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -3882,7 +3873,7 @@ namespace Accessory.Programming.Software
             }
             catch (Exception e0)
             {
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 return startObject;
             }
         }
@@ -3899,7 +3890,7 @@ namespace Accessory.Programming.Software
                 // catch reports it and nothing is parsed. One with none is parsed as it stands.
                 if (Doc != null && Doc.GetElementsByTagName("EncryptedData").Count > 0)
                     throw;
-                CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -3924,7 +3915,7 @@ namespace Accessory.Programming.Software
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate
                 {
-                    CustomMessageBox.Show("Error " + 1015 + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show("Error " + (int)Errors.EXCEPTION + ": " + e0.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
